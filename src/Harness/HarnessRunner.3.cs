@@ -490,7 +490,7 @@ namespace MotorMod.Harness
             }
             if (!string.IsNullOrEmpty(req.condition))
             {
-                yield return CheckCondition(req.condition, pics, log, errors);
+                yield return CheckCondition(req.condition, errors, log, pics);
             }
             if (req.fx != null && req.fx.Length > 0)
             {

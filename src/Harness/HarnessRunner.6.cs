@@ -385,7 +385,7 @@ namespace MotorMod.Harness
         internal static string ItemName(string prefab) => ObjectDB.instance.GetItemPrefab(prefab).GetComponent<ItemDrop>().m_itemData.m_shared.m_name;
 
         // Per metre covered; nothing at all for one metre or less.
-        internal static float PerMetre(float burnt, float metres) => metres > 1f ? burnt / metres : 0f;
+        internal static float BurnPerMetre(float burnt, float metres) => metres > 1f ? burnt / metres : 0f;
 
         private static bool TryParseStage(string s, out Vector3 v)
         {
@@ -409,7 +409,7 @@ namespace MotorMod.Harness
         }
 
         // A screenshot with the UI on it.
-        private static string ShootUi(string name, BikeDefinition def, List<string> pics)
+        private static string Snapshot(BikeDefinition def, List<string> pics, string name)
         {
             string path = Path.Combine(HarnessMode.Dir, def.Key + "_ui_" + name + ".png");
             // The old file is deleted first, so a leftover file from an earlier run cannot pass
@@ -425,24 +425,9 @@ namespace MotorMod.Harness
         }
 
         // Generated ground at the point lies more than depth below the level.
-        private static bool GroundBelow(float x, float z, float depth, float level, WorldGenerator world)
+        private static bool AcceptsFloor(WorldGenerator world, float level, float x, float z, float depth)
         {
             return world.GetHeight(x, z) < level - depth;
-        }
-
-        private class Target
-        {
-            public Character c;
-            public string name;
-            public float hp0;
-            public float minHp;
-            public Vector2 spot;
-            /// <summary>
-            /// The starting value of 999 is far out, so any real distance recorded later will be
-            /// lower.
-            /// </summary>
-            public float closest = 999f;
-            public readonly HashSet<string> effects = new HashSet<string>();
         }
 
         private class FieldInfoCache

@@ -45,7 +45,7 @@ namespace MotorMod.Harness
             PlacePlayer(player, bike.transform.position - bike.transform.right * 3f, Quaternion.LookRotation(bike.transform.right));
             log.Add(string.Format("condition: fresh: state {0}, tint {1:0.00}, smoking {2}; hover: {3}",
                 condition.Current, Tint(bike), condition.Smoking, bike.GetHoverText().Replace("\n", " | ")));
-            if (condition.Current != BikeCondition.State.Clean || Tint(bike) < 0.99f)
+            if (condition.Current != BikeCondition.State.Fresh || Tint(bike) < 0.99f)
                 errors.Add("condition: a fresh bike is not clean");
             ShootStage(def, bike, pics, errors, "fresh");
             // Two hits of 40 % of Max each walk the bike down from 100 % to 60 % (worn) and then
@@ -92,7 +92,7 @@ namespace MotorMod.Harness
             yield return new WaitForSeconds(0.5f);
 
             log.Add(string.Format("condition: repaired: state {0}, tint {1:0.00}, smoking {2}", condition.Current, Tint(bike), condition.Smoking));
-            if (condition.Current != BikeCondition.State.Clean || Tint(bike) < 0.99f || condition.Smoking)
+            if (condition.Current != BikeCondition.State.Fresh || Tint(bike) < 0.99f || condition.Smoking)
                 errors.Add("condition: a repaired bike is not clean again");
             bike.Remove();
         }
@@ -100,7 +100,7 @@ namespace MotorMod.Harness
         // Hammer and wreck. A damaged bike shows its condition bar under the hammer,
         // the hammer's repair restores it, and hammering it down leaves its materials
         // on the ground without a wreck bag.
-        IEnumerator CheckHammerAndWreck(string key, List<string> errors, List<string> log, List<string> pics)
+        IEnumerator CheckUi(string key, List<string> pics, List<string> log, List<string> errors)
         {
             BikeDefinition def = BikeDefinition.Find(key);
             Player player = Player.m_localPlayer;
@@ -225,7 +225,7 @@ namespace MotorMod.Harness
         // Music on the bike. A short step-off fades the level over FadeOutSeconds and
         // resumes the same song where it was; an absence past the grace period pauses
         // the playlist, which resumes where it paused. Mute and skip are checked last.
-        IEnumerator RunMusic(Player player, MotorcycleController bike, List<string> errors, List<string> log)
+        IEnumerator MusicTest(MotorcycleController bike, Player player, List<string> log, List<string> errors)
         {
             SoundtrackManager music = SoundtrackManager.Instance;
             if (music == null) { errors.Add("music: no soundtrack component"); yield break; }

@@ -108,8 +108,8 @@ namespace MotorMod.Harness
                     && i.m_dropPrefab != null && i.m_dropPrefab.name == prefab))
             { log.Add("wearing " + prefab + ": still on"); return; }
 
-            foreach (var item in inv.GetEquippedItems().Where(i => i.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Helmet).ToList())
-                p.UnequipItem(item);
+            foreach (var helmet in inv.GetEquippedItems().Where(i => i.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Helmet).ToList())
+                p.UnequipItem(helmet);
             // A null or empty prefab only takes all helmets off.
             if (string.IsNullOrEmpty(prefab)) return;
 

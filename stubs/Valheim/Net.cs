@@ -1,0 +1,836 @@
+// Stand-in for the game's networking (see README.md): ZNet as a local server whose only peer is this machine, ZDOs
+// with values by hash, ZNetView/ZRoutedRpc calls delivered in process, ZNetScene's prefabs and instances, ZPackage.
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.Runtime.CompilerServices;
+using System.Runtime.ExceptionServices;
+using UnityEngine;
+using Object = UnityEngine.Object;
+
+public enum OnlineBackendType
+{
+    None,
+    Steamworks,
+    PlayFab,
+    CustomSocket
+}
+
+public static class StringExtensionMethods
+{
+    // A stable 32-bit FNV-1a hash over the UTF-16 code units: the same string gives the same number in every run.
+    public static int GetStableHashCode(this string str)
+    {
+        unchecked
+        {
+            uint hash = 2166136261u;
+            foreach (char c in str ?? "")
+            {
+                hash = (hash ^ (byte)c) * 16777619u;
+                hash = (hash ^ (byte)(c >> 8)) * 16777619u;
+            }
+            return (int)hash;
+        }
+    }
+}
+
+public struct ZDOID : IEquatable<ZDOID>
+{
+    public static readonly ZDOID None = default;
+
+    public ZDOID(long userID, uint id)
+    {
+        UserID = userID;
+        ID = id;
+    }
+
+    public long UserID { get; }
+    public uint ID { get; }
+
+    public bool IsNone() => UserID == 0L && ID == 0u;
+
+    public bool Equals(ZDOID other) => UserID == other.UserID && ID == other.ID;
+    public override bool Equals(object obj) => obj is ZDOID other && Equals(other);
+    public override int GetHashCode() => HashCode.Combine(UserID, ID);
+    public static bool operator ==(ZDOID a, ZDOID b) => a.Equals(b);
+    public static bool operator !=(ZDOID a, ZDOID b) => !a.Equals(b);
+    public override string ToString() => UserID.ToString(CultureInfo.InvariantCulture) + ":" + ID.ToString(CultureInfo.InvariantCulture);
+}
+
+public static class ZDOVars
+{
+    public static readonly int s_health = "health".GetStableHashCode();
+    public static readonly int s_inUse = "InUse".GetStableHashCode();
+    public static readonly int s_user = "user".GetStableHashCode();
+    public static readonly int s_creator = "creator".GetStableHashCode();
+    public static readonly int s_items = "items".GetStableHashCode();
+    public static readonly int s_stack = "stack".GetStableHashCode();
+    public static readonly int s_quality = "quality".GetStableHashCode();
+}
+
+// One networked object's data: typed values by hash, owner, position and rotation.
+public class ZDO
+{
+    public enum ObjectType
+    {
+        Default,
+        Prioritized,
+        Solid,
+        Terrain
+    }
+
+    public ZDOID m_uid;
+
+    private long m_owner;
+    private int m_prefab;
+    private Vector3 m_position;
+    private Quaternion m_rotation = Quaternion.identity;
+    private ObjectType m_type;
+    private bool m_persistent;
+    private bool m_distant;
+    private bool m_valid = true;
+    private readonly Dictionary<int, float> m_floats = new Dictionary<int, float>();
+    private readonly Dictionary<int, int> m_ints = new Dictionary<int, int>();
+    private readonly Dictionary<int, long> m_longs = new Dictionary<int, long>();
+    private readonly Dictionary<int, string> m_strings = new Dictionary<int, string>();
+    private readonly Dictionary<int, Vector3> m_vecs = new Dictionary<int, Vector3>();
+    private readonly Dictionary<int, Quaternion> m_quats = new Dictionary<int, Quaternion>();
+    private readonly Dictionary<int, byte[]> m_bytes = new Dictionary<int, byte[]>();
+
+    public uint DataRevision { get; private set; }
+    public uint OwnerRevision { get; private set; }
+
+    public ZDO() { }
+
+    public ZDO(ZDOID id, Vector3 position)
+    {
+        m_uid = id;
+        m_position = position;
+    }
+
+    public bool IsValid() => m_valid;
+    internal void Invalidate() => m_valid = false;
+
+    public void Set(string name, float value) => Set(name.GetStableHashCode(), value);
+    public void Set(string name, int value) => Set(name.GetStableHashCode(), value);
+    public void Set(string name, long value) => Set(name.GetStableHashCode(), value);
+    public void Set(string name, bool value) => Set(name.GetStableHashCode(), value);
+    public void Set(string name, string value) => Set(name.GetStableHashCode(), value);
+    public void Set(string name, Vector3 value) => Set(name.GetStableHashCode(), value);
+    public void Set(string name, Quaternion value) => Set(name.GetStableHashCode(), value);
+    public void Set(string name, byte[] value) => Set(name.GetStableHashCode(), value);
+    public void Set(string name, ZDOID value) => Set(name.GetStableHashCode(), value);
+
+    public void Set(int hash, float value) { m_floats[hash] = value; DataRevision++; }
+    public void Set(int hash, int value, bool okForNotOwner = false) { m_ints[hash] = value; DataRevision++; }
+    public void Set(int hash, long value) { m_longs[hash] = value; DataRevision++; }
+    public void Set(int hash, bool value) => Set(hash, value ? 1 : 0);
+    public void Set(int hash, string value) { m_strings[hash] = value ?? ""; DataRevision++; }
+    public void Set(int hash, Vector3 value) { m_vecs[hash] = value; DataRevision++; }
+    public void Set(int hash, Quaternion value) { m_quats[hash] = value; DataRevision++; }
+    public void Set(int hash, byte[] value) { m_bytes[hash] = value; DataRevision++; }
+
+    // A ZDOID is kept as two longs under the hash and the hash + 1, as a pair of values.
+    public void Set(int hash, ZDOID value)
+    {
+        Set(hash, value.UserID);
+        Set(hash + 1, (long)value.ID);
+    }
+
+    public float GetFloat(string name, float defaultValue = 0f) => GetFloat(name.GetStableHashCode(), defaultValue);
+    public int GetInt(string name, int defaultValue = 0) => GetInt(name.GetStableHashCode(), defaultValue);
+    public long GetLong(string name, long defaultValue = 0L) => GetLong(name.GetStableHashCode(), defaultValue);
+    public bool GetBool(string name, bool defaultValue = false) => GetBool(name.GetStableHashCode(), defaultValue);
+    public string GetString(string name, string defaultValue = "") => GetString(name.GetStableHashCode(), defaultValue);
+    public Vector3 GetVec3(string name, Vector3 defaultValue) => GetVec3(name.GetStableHashCode(), defaultValue);
+    public Quaternion GetQuaternion(string name, Quaternion defaultValue) => GetQuaternion(name.GetStableHashCode(), defaultValue);
+    public byte[] GetByteArray(string name, byte[] defaultValue = null) => GetByteArray(name.GetStableHashCode(), defaultValue);
+
+    public float GetFloat(int hash, float defaultValue = 0f) => m_floats.TryGetValue(hash, out float v) ? v : defaultValue;
+    public int GetInt(int hash, int defaultValue = 0) => m_ints.TryGetValue(hash, out int v) ? v : defaultValue;
+    public long GetLong(int hash, long defaultValue = 0L) => m_longs.TryGetValue(hash, out long v) ? v : defaultValue;
+    public bool GetBool(int hash, bool defaultValue = false) => m_ints.TryGetValue(hash, out int v) ? v != 0 : defaultValue;
+    public string GetString(int hash, string defaultValue = "") => m_strings.TryGetValue(hash, out string v) ? v : defaultValue;
+    public Vector3 GetVec3(int hash, Vector3 defaultValue) => m_vecs.TryGetValue(hash, out Vector3 v) ? v : defaultValue;
+    public Quaternion GetQuaternion(int hash, Quaternion defaultValue) => m_quats.TryGetValue(hash, out Quaternion v) ? v : defaultValue;
+    public byte[] GetByteArray(int hash, byte[] defaultValue = null) => m_bytes.TryGetValue(hash, out byte[] v) ? v : defaultValue;
+
+    public ZDOID GetZDOID(int hash)
+    {
+        long user = GetLong(hash);
+        long id = GetLong(hash + 1);
+        return user == 0L && id == 0L ? ZDOID.None : new ZDOID(user, (uint)id);
+    }
+
+    public bool RemoveFloat(int hash) => m_floats.Remove(hash);
+    public bool RemoveInt(int hash) => m_ints.Remove(hash);
+    public bool RemoveLong(int hash) => m_longs.Remove(hash);
+
+    public Vector3 GetPosition() => m_position;
+    public void SetPosition(Vector3 pos) => m_position = pos;
+    public Quaternion GetRotation() => m_rotation;
+    public void SetRotation(Quaternion rot) => m_rotation = rot;
+
+    public int GetPrefab() => m_prefab;
+    public void SetPrefab(int prefab) => m_prefab = prefab;
+    public ObjectType Type { get => m_type; set => m_type = value; }
+    public void SetType(ObjectType type) => m_type = type;
+    public bool Persistent { get => m_persistent; set => m_persistent = value; }
+    public bool Distant { get => m_distant; set => m_distant = value; }
+
+    public long GetOwner() => m_owner;
+    public bool IsOwner() => m_owner == ZNet.GetUID();
+    public bool HasOwner() => m_owner != 0L;
+
+    public void SetOwner(long uid)
+    {
+        if (m_owner == uid) return;
+        m_owner = uid;
+        OwnerRevision++;
+    }
+
+    public override string ToString() => "ZDO " + m_uid;
+}
+
+// Keeps the ZDOs of the session by id.
+public class ZDOMan
+{
+    private static ZDOMan s_instance;
+    private readonly Dictionary<ZDOID, ZDO> m_objectsByID = new Dictionary<ZDOID, ZDO>();
+    private uint m_nextUid = 1u;
+
+    public static ZDOMan instance => s_instance ??= new ZDOMan();
+
+    public ZDOMan() => s_instance = this;
+
+    internal static void Reset() => s_instance = null;
+
+    public static long GetSessionID() => ZNet.GetUID();
+
+    public ZDO CreateNewZDO(Vector3 position, int prefabHash)
+    {
+        var zdo = new ZDO(new ZDOID(GetSessionID(), m_nextUid++), position);
+        zdo.SetOwner(GetSessionID());
+        zdo.SetPrefab(prefabHash);
+        m_objectsByID[zdo.m_uid] = zdo;
+        return zdo;
+    }
+
+    public ZDO GetZDO(ZDOID id) => !id.IsNone() && m_objectsByID.TryGetValue(id, out ZDO zdo) ? zdo : null;
+
+    public void DestroyZDO(ZDO zdo)
+    {
+        if (zdo == null) return;
+        m_objectsByID.Remove(zdo.m_uid);
+        zdo.Invalidate();
+    }
+
+    public int NrOfObjects() => m_objectsByID.Count;
+
+    public List<ZDO> GetAllZDOs() => new List<ZDO>(m_objectsByID.Values);
+}
+
+// The session: a local server with one peer, this machine.
+public class ZNet : MonoBehaviour
+{
+    public static ZNet instance;
+    public static OnlineBackendType m_onlineBackend = OnlineBackendType.Steamworks;
+
+    private static long s_uid;
+    private static bool s_isServer = true;
+    private static bool s_openServer;
+    private static bool s_publicServer;
+    private static string s_serverName = "";
+    private static string s_password = "";
+    private static string s_serverHost = "";
+    private static World s_world;
+
+    private double m_netTime;
+    private ZDOID m_characterID;
+
+    private void Awake()
+    {
+        instance = this;
+        new ZDOMan();
+    }
+
+    private void Update()
+    {
+        m_netTime += Time.deltaTime;
+    }
+
+    private void OnDestroy()
+    {
+        if (instance != this) return;
+        instance = null;
+        ZRoutedRpc.ClearInstance();
+        ZDOMan.Reset();
+    }
+
+    // This machine's session id, made once per process.
+    public static long GetUID()
+    {
+        if (s_uid == 0L) s_uid = new System.Random().NextInt64(1L, long.MaxValue);
+        return s_uid;
+    }
+
+    public bool IsServer() => s_isServer;
+    public bool IsDedicated() => false;
+    public static bool IsOpenServer() => s_openServer;
+    public static bool IsPublicServer() => s_publicServer;
+    public static string GetServerName() => s_serverName;
+    public static string GetServerPassword() => s_password;
+    public static World GetWorldIfHosting() => s_isServer ? s_world : null;
+
+    // This machine plus its peers, of which there are none.
+    public int GetNrOfPlayers() => 1;
+
+    public double GetTimeSeconds() => m_netTime;
+    public float GetWrappedDayTimeSeconds() => (float)(m_netTime % 1800.0);
+
+    public string GetWorldName() => s_world != null ? s_world.m_name : s_serverName;
+
+    public void SetCharacterID(ZDOID id) => m_characterID = id;
+    public ZDOID GetCharacterID() => m_characterID;
+
+    // The ZDOs of the players' characters: this machine's own, as the only peer.
+    public List<ZDO> GetAllCharacterZDOS()
+    {
+        var list = new List<ZDO>();
+        ZDO own = ZDOMan.instance.GetZDO(m_characterID);
+        if (own != null) list.Add(own);
+        return list;
+    }
+
+    public void GetAllCharacterZDOS(List<ZDO> result)
+    {
+        result.Clear();
+        result.AddRange(GetAllCharacterZDOS());
+    }
+
+    public static void SetServer(bool server, bool openServer, bool publicServer, string serverName, string password, World world)
+    {
+        s_isServer = server;
+        s_openServer = openServer;
+        s_publicServer = publicServer;
+        s_serverName = serverName ?? "";
+        s_password = password ?? "";
+        s_world = world;
+    }
+
+    public static void ResetServerHost() => s_serverHost = "";
+
+    public static void SetServerHost(string host) => s_serverHost = host ?? "";
+
+    public static string GetServerHost() => s_serverHost;
+}
+
+public class ZSteamMatchmaking
+{
+    private static ZSteamMatchmaking s_instance;
+    private bool m_listing;
+
+    public static ZSteamMatchmaking instance => s_instance;
+
+    public static void Initialize()
+    {
+        if (s_instance == null) s_instance = new ZSteamMatchmaking();
+    }
+
+    public void RegisterServer(string name, bool password, string version, uint networkVersion, bool publicServer, string worldName)
+        => m_listing = publicServer;
+
+    public void StopServerListing() => m_listing = false;
+
+    public bool IsListing() => m_listing;
+}
+
+// Hands RPC arguments over in process: what goes over the wire in the game is copied here (packages, hit data),
+// numbers are converted to the receiver's parameter type.
+internal static class RpcArgs
+{
+    public static T Get<T>(object[] args, int index, string method)
+    {
+        if (args == null || index >= args.Length)
+            throw new ArgumentException($"RPC {method}: argument {index + 1} is missing");
+        return (T)Convert(args[index], typeof(T), method);
+    }
+
+    private static object Convert(object value, Type type, string method)
+    {
+        if (value == null) return type.IsValueType ? Activator.CreateInstance(type) : null;
+        if (value is ZPackage pkg) value = new ZPackage(pkg.GetArray());
+        else if (value is HitData hit) value = hit.Clone();
+        if (type.IsInstanceOfType(value)) return value;
+        try
+        {
+            if (type.IsEnum) return Enum.ToObject(type, System.Convert.ToInt64(value, CultureInfo.InvariantCulture));
+            if (value is IConvertible && typeof(IConvertible).IsAssignableFrom(type))
+                return System.Convert.ChangeType(value, type, CultureInfo.InvariantCulture);
+        }
+        catch (Exception e) when (e is InvalidCastException || e is FormatException || e is OverflowException) { }
+        throw new ArgumentException($"RPC {method}: a {value.GetType().Name} can't be read as {type.Name}");
+    }
+
+    // Calls a handler; a reflection wrapper never hides the handler's own exception.
+    public static void Call(Action<long, object[]> handler, long sender, object[] args)
+    {
+        try { handler(sender, args ?? Array.Empty<object>()); }
+        catch (System.Reflection.TargetInvocationException e) when (e.InnerException != null)
+        {
+            ExceptionDispatchInfo.Capture(e.InnerException).Throw();
+        }
+    }
+}
+
+// Named RPC handlers by hash, shared by ZNetView and ZRoutedRpc.
+public class RpcTable
+{
+    private readonly Dictionary<int, Action<long, object[]>> m_functions = new Dictionary<int, Action<long, object[]>>();
+
+    public void Add(string name, Action<long, object[]> call) => m_functions[name.GetStableHashCode()] = call;
+    public void Remove(string name) => m_functions.Remove(name.GetStableHashCode());
+    public bool TryGet(string name, out Action<long, object[]> call) => m_functions.TryGetValue(name.GetStableHashCode(), out call);
+}
+
+public class ZRoutedRpc
+{
+    public const long Everybody = 0L;
+
+    private static ZRoutedRpc s_instance;
+    private readonly bool m_server;
+    private readonly RpcTable m_functions = new RpcTable();
+
+    public Action<long> m_onNewPeer;
+
+    public static ZRoutedRpc instance => s_instance;
+
+    public ZRoutedRpc(bool server)
+    {
+        m_server = server;
+        s_instance = this;
+    }
+
+    internal static void ClearInstance() => s_instance = null;
+
+    public void Register(string name, Action<long> f) => m_functions.Add(name, (s, a) => f(s));
+    public void Register<T>(string name, Action<long, T> f) => m_functions.Add(name, (s, a) => f(s, RpcArgs.Get<T>(a, 0, name)));
+    public void Register<T, U>(string name, Action<long, T, U> f)
+        => m_functions.Add(name, (s, a) => f(s, RpcArgs.Get<T>(a, 0, name), RpcArgs.Get<U>(a, 1, name)));
+    public void Register<T, U, V>(string name, Action<long, T, U, V> f)
+        => m_functions.Add(name, (s, a) => f(s, RpcArgs.Get<T>(a, 0, name), RpcArgs.Get<U>(a, 1, name), RpcArgs.Get<V>(a, 2, name)));
+    public void Register<T, U, V, B>(string name, Action<long, T, U, V, B> f)
+        => m_functions.Add(name, (s, a) => f(s, RpcArgs.Get<T>(a, 0, name), RpcArgs.Get<U>(a, 1, name), RpcArgs.Get<V>(a, 2, name), RpcArgs.Get<B>(a, 3, name)));
+
+    public void Unregister(string name) => m_functions.Remove(name);
+
+    // The server is this machine.
+    public long GetServerPeerID() => ZNet.GetUID();
+
+    public void InvokeRoutedRPC(string methodName, params object[] parameters)
+        => InvokeRoutedRPC(GetServerPeerID(), methodName, parameters);
+
+    public void InvokeRoutedRPC(long targetPeerID, string methodName, params object[] parameters)
+        => InvokeRoutedRPC(targetPeerID, ZDOID.None, methodName, parameters);
+
+    // Delivered at once when it is meant for everybody or for this machine; other peers don't exist, so nothing
+    // else arrives anywhere.
+    public void InvokeRoutedRPC(long targetPeerID, ZDOID targetZDO, string methodName, params object[] parameters)
+    {
+        if (targetPeerID != Everybody && targetPeerID != ZNet.GetUID()) return;
+        long sender = ZNet.GetUID();
+        if (targetZDO.IsNone())
+        {
+            if (m_functions.TryGet(methodName, out Action<long, object[]> call)) RpcArgs.Call(call, sender, parameters);
+            return;
+        }
+        ZNetView view = ZNetScene.instance != null ? ZNetScene.instance.FindInstance(targetZDO)?.GetComponent<ZNetView>() : null;
+        if (view != null) view.HandleRoutedRPC(sender, methodName, parameters);
+    }
+}
+
+public class ZNetView : MonoBehaviour
+{
+    public const long Everybody = 0L;
+
+    public static bool m_forceDisableInit;
+
+    public bool m_persistent;
+    public bool m_distant;
+    public ZDO.ObjectType m_type;
+    public bool m_syncInitialScale;
+
+    private ZDO m_zdo;
+    private RpcTable m_functions;
+
+    private RpcTable Functions => m_functions ??= new RpcTable();
+
+    private void Awake()
+    {
+        if (m_forceDisableInit || ZNetScene.instance == null) return;
+        m_zdo = ZDOMan.instance.CreateNewZDO(transform.position, GetPrefabName().GetStableHashCode());
+        m_zdo.SetRotation(transform.rotation);
+        m_zdo.SetType(m_type);
+        m_zdo.Persistent = m_persistent;
+        m_zdo.Distant = m_distant;
+        ZNetScene.instance.AddInstance(m_zdo, this);
+    }
+
+    private void OnDestroy()
+    {
+        if (m_zdo == null) return;
+        ZDO zdo = m_zdo;
+        m_zdo = null;
+        if (ZNetScene.instance != null) ZNetScene.instance.RemoveInstance(zdo);
+        if (zdo.IsOwner()) ZDOMan.instance.DestroyZDO(zdo);
+    }
+
+    public string GetPrefabName()
+    {
+        string n = gameObject.name;
+        int clone = n.IndexOf("(Clone)", StringComparison.Ordinal);
+        return (clone >= 0 ? n.Substring(0, clone) : n).Trim();
+    }
+
+    public ZDO GetZDO() => m_zdo;
+
+    public bool IsValid() => m_zdo != null && m_zdo.IsValid();
+
+    public void ResetZDO() => m_zdo = null;
+
+    public bool IsOwner() => IsValid() && m_zdo.IsOwner();
+
+    public bool HasOwner() => IsValid() && m_zdo.HasOwner();
+
+    public void ClaimOwnership()
+    {
+        if (IsValid() && !m_zdo.IsOwner()) m_zdo.SetOwner(ZNet.GetUID());
+    }
+
+    public bool IsPersistent() => m_persistent;
+
+    public void Register(string name, Action<long> f) => Functions.Add(name, (s, a) => f(s));
+    public void Register<T>(string name, Action<long, T> f) => Functions.Add(name, (s, a) => f(s, RpcArgs.Get<T>(a, 0, name)));
+    public void Register<T, U>(string name, Action<long, T, U> f)
+        => Functions.Add(name, (s, a) => f(s, RpcArgs.Get<T>(a, 0, name), RpcArgs.Get<U>(a, 1, name)));
+    public void Register<T, U, V>(string name, Action<long, T, U, V> f)
+        => Functions.Add(name, (s, a) => f(s, RpcArgs.Get<T>(a, 0, name), RpcArgs.Get<U>(a, 1, name), RpcArgs.Get<V>(a, 2, name)));
+    public void Register<T, U, V, B>(string name, Action<long, T, U, V, B> f)
+        => Functions.Add(name, (s, a) => f(s, RpcArgs.Get<T>(a, 0, name), RpcArgs.Get<U>(a, 1, name), RpcArgs.Get<V>(a, 2, name), RpcArgs.Get<B>(a, 3, name)));
+
+    public void Unregister(string name) => Functions.Remove(name);
+
+    // To the object's owner.
+    public void InvokeRPC(string method, params object[] parameters)
+    {
+        if (!IsValid()) return;
+        InvokeRPC(m_zdo.GetOwner(), method, parameters);
+    }
+
+    // To one peer, or to Everybody (this machine included).
+    public void InvokeRPC(long targetID, string method, params object[] parameters)
+    {
+        if (!IsValid()) return;
+        if (ZRoutedRpc.instance != null) ZRoutedRpc.instance.InvokeRoutedRPC(targetID, m_zdo.m_uid, method, parameters);
+        else if (targetID == Everybody || targetID == ZNet.GetUID()) HandleRoutedRPC(ZNet.GetUID(), method, parameters);
+    }
+
+    internal void HandleRoutedRPC(long sender, string method, object[] parameters)
+    {
+        if (Functions.TryGet(method, out Action<long, object[]> call)) RpcArgs.Call(call, sender, parameters);
+    }
+}
+
+// The network scene: the named prefabs (ZNetScene.Awake fills them with the vanilla content) and the live instances
+// by ZDO.
+public class ZNetScene : MonoBehaviour
+{
+    public static ZNetScene instance;
+
+    public List<GameObject> m_prefabs = new List<GameObject>();
+    public List<GameObject> m_nonNetViewPrefabs = new List<GameObject>();
+
+    // Prefabs by the stable hash of their name (the modding library adds its own here too).
+    public Dictionary<int, GameObject> m_namedPrefabs = new Dictionary<int, GameObject>();
+
+    private readonly Dictionary<ZDO, ZNetView> m_instances = new Dictionary<ZDO, ZNetView>();
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void Awake()
+    {
+        instance = this;
+        foreach (GameObject prefab in Vanilla.NetPrefabs)
+            if (!m_prefabs.Contains(prefab)) m_prefabs.Add(prefab);
+        foreach (GameObject prefab in Vanilla.NonNetPrefabs)
+            if (!m_nonNetViewPrefabs.Contains(prefab)) m_nonNetViewPrefabs.Add(prefab);
+        foreach (GameObject prefab in m_prefabs)
+            if (prefab != null) m_namedPrefabs[prefab.name.GetStableHashCode()] = prefab;
+        foreach (GameObject prefab in m_nonNetViewPrefabs)
+            if (prefab != null) m_namedPrefabs[prefab.name.GetStableHashCode()] = prefab;
+    }
+
+    private void OnDestroy()
+    {
+        if (instance == this) instance = null;
+    }
+
+    // The owner's objects keep their ZDO's position and rotation in step with where they are.
+    private void LateUpdate()
+    {
+        foreach (KeyValuePair<ZDO, ZNetView> pair in m_instances)
+        {
+            if (pair.Value == null || !pair.Key.IsOwner()) continue;
+            pair.Key.SetPosition(pair.Value.transform.position);
+            pair.Key.SetRotation(pair.Value.transform.rotation);
+        }
+    }
+
+    public GameObject GetPrefab(string name)
+    {
+        if (string.IsNullOrEmpty(name)) return null;
+        if (m_namedPrefabs.TryGetValue(name.GetStableHashCode(), out GameObject prefab) && prefab != null && prefab.name == name) return prefab;
+        foreach (GameObject p in m_prefabs)
+            if (p != null && p.name == name) return p;
+        foreach (GameObject p in m_nonNetViewPrefabs)
+            if (p != null && p.name == name) return p;
+        return null;
+    }
+
+    public GameObject GetPrefab(int hash)
+    {
+        if (m_namedPrefabs.TryGetValue(hash, out GameObject prefab) && prefab != null) return prefab;
+        foreach (GameObject p in m_prefabs)
+            if (p != null && p.name.GetStableHashCode() == hash) return p;
+        foreach (GameObject p in m_nonNetViewPrefabs)
+            if (p != null && p.name.GetStableHashCode() == hash) return p;
+        return null;
+    }
+
+    public List<string> GetPrefabNames()
+    {
+        var names = new List<string>();
+        foreach (GameObject p in m_prefabs) if (p != null) names.Add(p.name);
+        foreach (GameObject p in m_nonNetViewPrefabs) if (p != null) names.Add(p.name);
+        return names;
+    }
+
+    // The whole world is loaded around every point.
+    public bool IsAreaReady(Vector3 point) => true;
+
+    // Ends a networked object: its ZDO goes (when this machine owns it), then the object.
+    public void Destroy(GameObject go)
+    {
+        if (go == null) return;
+        ZNetView view = go.GetComponent<ZNetView>();
+        if (view != null && view.GetZDO() != null)
+        {
+            ZDO zdo = view.GetZDO();
+            view.ResetZDO();
+            m_instances.Remove(zdo);
+            if (zdo.IsOwner()) ZDOMan.instance.DestroyZDO(zdo);
+        }
+        Object.Destroy(go);
+    }
+
+    internal void AddInstance(ZDO zdo, ZNetView view) => m_instances[zdo] = view;
+
+    internal void RemoveInstance(ZDO zdo) => m_instances.Remove(zdo);
+
+    public bool HaveInstance(ZDO zdo) => zdo != null && m_instances.ContainsKey(zdo);
+
+    public ZNetView FindInstance(ZDO zdo) => zdo != null && m_instances.TryGetValue(zdo, out ZNetView view) ? view : null;
+
+    public GameObject FindInstance(ZDOID id)
+    {
+        ZDO zdo = ZDOMan.instance.GetZDO(id);
+        ZNetView view = FindInstance(zdo);
+        return view != null ? view.gameObject : null;
+    }
+
+    public int NrOfInstances() => m_instances.Count;
+}
+
+// Marks an object whose transform the game sends to other peers; with one machine nothing is sent.
+public class ZSyncTransform : MonoBehaviour
+{
+    public bool m_syncPosition = true;
+    public bool m_syncRotation = true;
+    public bool m_syncScale;
+    public bool m_syncBodyVelocity;
+    public bool m_characterParentSync;
+}
+
+// A binary message, written and read with BinaryWriter/BinaryReader.
+public class ZPackage
+{
+    private MemoryStream m_stream = new MemoryStream();
+    private BinaryWriter m_writer;
+    private BinaryReader m_reader;
+
+    public ZPackage()
+    {
+        m_writer = new BinaryWriter(m_stream);
+        m_reader = new BinaryReader(m_stream);
+    }
+
+    public ZPackage(byte[] data) : this()
+    {
+        Load(data);
+    }
+
+    public ZPackage(byte[] data, int dataSize) : this()
+    {
+        m_stream.Write(data, 0, dataSize);
+        m_stream.Position = 0L;
+    }
+
+    public ZPackage(string base64String) : this()
+    {
+        if (!string.IsNullOrEmpty(base64String)) Load(System.Convert.FromBase64String(base64String));
+    }
+
+    public void Load(byte[] data)
+    {
+        Clear();
+        m_stream.Write(data, 0, data.Length);
+        m_stream.Position = 0L;
+    }
+
+    public void Clear()
+    {
+        m_writer.Flush();
+        m_stream.SetLength(0L);
+        m_stream.Position = 0L;
+    }
+
+    public void Write(ZPackage pkg)
+    {
+        byte[] array = pkg.GetArray();
+        m_writer.Write(array.Length);
+        m_writer.Write(array);
+    }
+
+    public void Write(byte[] array)
+    {
+        m_writer.Write(array.Length);
+        m_writer.Write(array);
+    }
+
+    public void Write(byte data) => m_writer.Write(data);
+    public void Write(sbyte data) => m_writer.Write(data);
+    public void Write(char data) => m_writer.Write(data);
+    public void Write(bool data) => m_writer.Write(data);
+    public void Write(short data) => m_writer.Write(data);
+    public void Write(ushort data) => m_writer.Write(data);
+    public void Write(int data) => m_writer.Write(data);
+    public void Write(uint data) => m_writer.Write(data);
+    public void Write(long data) => m_writer.Write(data);
+    public void Write(ulong data) => m_writer.Write(data);
+    public void Write(float data) => m_writer.Write(data);
+    public void Write(double data) => m_writer.Write(data);
+    public void Write(string data) => m_writer.Write(data ?? "");
+
+    public void Write(ZDOID id)
+    {
+        m_writer.Write(id.UserID);
+        m_writer.Write(id.ID);
+    }
+
+    public void Write(Vector3 v3)
+    {
+        m_writer.Write(v3.x);
+        m_writer.Write(v3.y);
+        m_writer.Write(v3.z);
+    }
+
+    public void Write(Vector2 v2)
+    {
+        m_writer.Write(v2.x);
+        m_writer.Write(v2.y);
+    }
+
+    public void Write(Quaternion q)
+    {
+        m_writer.Write(q.x);
+        m_writer.Write(q.y);
+        m_writer.Write(q.z);
+        m_writer.Write(q.w);
+    }
+
+    public ZPackage ReadPackage() => new ZPackage(m_reader.ReadBytes(m_reader.ReadInt32()));
+
+    public void ReadPackage(ref ZPackage pkg)
+    {
+        pkg ??= new ZPackage();
+        pkg.Load(m_reader.ReadBytes(m_reader.ReadInt32()));
+    }
+
+    public byte[] ReadByteArray() => m_reader.ReadBytes(m_reader.ReadInt32());
+    public byte ReadByte() => m_reader.ReadByte();
+    public sbyte ReadSByte() => m_reader.ReadSByte();
+    public char ReadChar() => m_reader.ReadChar();
+    public bool ReadBool() => m_reader.ReadBoolean();
+    public short ReadShort() => m_reader.ReadInt16();
+    public ushort ReadUShort() => m_reader.ReadUInt16();
+    public int ReadInt() => m_reader.ReadInt32();
+    public uint ReadUInt() => m_reader.ReadUInt32();
+    public long ReadLong() => m_reader.ReadInt64();
+    public ulong ReadULong() => m_reader.ReadUInt64();
+    public float ReadSingle() => m_reader.ReadSingle();
+    public double ReadDouble() => m_reader.ReadDouble();
+    public string ReadString() => m_reader.ReadString();
+
+    public ZDOID ReadZDOID()
+    {
+        long user = m_reader.ReadInt64();
+        uint id = m_reader.ReadUInt32();
+        return new ZDOID(user, id);
+    }
+
+    public Vector3 ReadVector3()
+    {
+        float x = m_reader.ReadSingle();
+        float y = m_reader.ReadSingle();
+        float z = m_reader.ReadSingle();
+        return new Vector3(x, y, z);
+    }
+
+    public Vector2 ReadVector2()
+    {
+        float x = m_reader.ReadSingle();
+        float y = m_reader.ReadSingle();
+        return new Vector2(x, y);
+    }
+
+    public Quaternion ReadQuaternion()
+    {
+        float x = m_reader.ReadSingle();
+        float y = m_reader.ReadSingle();
+        float z = m_reader.ReadSingle();
+        float w = m_reader.ReadSingle();
+        return new Quaternion(x, y, z, w);
+    }
+
+    public string GetBase64() => System.Convert.ToBase64String(GetArray());
+
+    public byte[] GetArray()
+    {
+        m_writer.Flush();
+        return m_stream.ToArray();
+    }
+
+    public void SetPos(int pos)
+    {
+        m_writer.Flush();
+        m_stream.Position = pos;
+    }
+
+    public int GetPos() => (int)m_stream.Position;
+
+    public int Size()
+    {
+        m_writer.Flush();
+        return (int)m_stream.Length;
+    }
+}
