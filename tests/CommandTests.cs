@@ -69,8 +69,9 @@ public class CommandTests
     }
 
     [Fact]
-    public void HarnessNeedsItsFlag()
+    public void HarnessNeedsItsFlagAndMusicReachesTheSoundtrack()
     {
         Assert.Contains("Harness is only available when the game was started with -motorharness", Play.Type("motor harness hel"));
+        Assert.StartsWith("> motor music status\nhost: ", Play.Type("motor music status"));
     }
 }
