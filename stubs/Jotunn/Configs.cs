@@ -35,11 +35,12 @@ public class RequirementConfig
     public string Item { get; set; } = "";
     public int Amount { get; set; } = 1;
     public int AmountPerLevel { get; set; }
-    public bool Recover { get; set; }
+    // Recovered by default: a removed or broken piece gives its materials back.
+    public bool Recover { get; set; } = true;
 
     public RequirementConfig() { }
 
-    public RequirementConfig(string item, int amount, int amountPerLevel = 0, bool recover = false)
+    public RequirementConfig(string item, int amount, int amountPerLevel = 0, bool recover = true)
     {
         Item = item;
         Amount = amount;

@@ -205,8 +205,13 @@ public class PrefabManager
     {
         ZNetScene scene = ZNetScene.instance;
         if (scene == null || gameObject == null) return;
-        if (!scene.m_prefabs.Contains(gameObject) && scene.GetPrefab(gameObject.name) == null)
-            scene.m_prefabs.Add(gameObject);
+        GameObject existing = scene.GetPrefab(gameObject.name);
+        if (existing != null && existing != gameObject)
+        {
+            JotunnLog.Log.LogWarning($"ZNetScene already holds a prefab named {gameObject.name}, this one is left out");
+            return;
+        }
+        if (!scene.m_prefabs.Contains(gameObject)) scene.m_prefabs.Add(gameObject);
         scene.m_namedPrefabs[gameObject.name.GetStableHashCode()] = gameObject;
     }
 

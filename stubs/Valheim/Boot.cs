@@ -7,7 +7,6 @@ using System.IO;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using UnityEngine;
-using UnityEngine.SceneManagement;
 using Object = UnityEngine.Object;
 
 public static class FileHelpers
@@ -328,7 +327,6 @@ public class FejdStartup : MonoBehaviour
     {
         GameObject go = new GameObject("FejdStartup");
         FejdStartup menu = go.AddComponent<FejdStartup>();
-        SceneManager.LoadScene("start", LoadSceneMode.Additive);
         return menu;
     }
 
@@ -396,7 +394,6 @@ public class FejdStartup : MonoBehaviour
 
         main.AddComponent<Game>();
 
-        SceneManager.LoadScene("main", LoadSceneMode.Additive);
         Object.Destroy(gameObject);
     }
 }

@@ -1,6 +1,4 @@
-// Stand-in for the game's building and world types (see README.md): Piece, WearNTear (health in the ZDO, damage
-// through its RPC), HitData, EffectList, the flat world (WorldGenerator, ZoneSystem, Heightmap), water (Floating) and
-// the interfaces objects answer to (Hoverable, Interactable, IDestructible).
+// Stand-in for the game's building and world types (see README.md): Piece, WearNTear, HitData, EffectList, flat world, water.
 using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
@@ -695,8 +693,8 @@ public class WorldGenerator
     }
 }
 
-// The zones: all loaded, on the flat ground. The sea lies below that ground (m_waterLevel -100, where the game
-// has 30 above its sea floor), so no sea floods the land; water is only where Floating.SetWater put it.
+// The zones: all loaded, on the flat ground. The sea level m_waterLevel is -100 here (the game has 30 over its sea
+// floor): below the ground, so no sea floods the land unless it is raised; other water is where Floating.SetWater put it.
 public class ZoneSystem : MonoBehaviour
 {
     public static ZoneSystem instance;
@@ -746,8 +744,9 @@ public enum LiquidType
     All = 10
 }
 
-// Keeps a body at the water surface (plus m_waterLevelOffset). The water itself is stand-in only: SetWater/AddWater
-// put a level over a round area (x/z distance from its centre), ClearWater takes it all away.
+// Keeps a body at the water surface (plus m_waterLevelOffset). Water is the sea (ZoneSystem.m_waterLevel, where that is
+// above the ground) and the stand-in-only areas: SetWater/AddWater put a level over a round area (x/z distance from its
+// centre), ClearWater takes them away.
 public class Floating : MonoBehaviour
 {
     private struct WaterArea
@@ -786,6 +785,9 @@ public class Floating : MonoBehaviour
     {
         if (type == LiquidType.Tar) return -10000f;
         float level = -10000f;
+        // The sea, where it stands over the ground.
+        if (ZoneSystem.instance != null && ZoneSystem.instance.m_waterLevel > WorldGenerator.instance.GetHeight(p.x, p.z))
+            level = ZoneSystem.instance.m_waterLevel;
         foreach (WaterArea w in s_water)
         {
             float dx = p.x - w.Center.x;

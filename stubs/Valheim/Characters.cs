@@ -162,6 +162,7 @@ public class Character : MonoBehaviour, IDestructible
         m_localHealth = health;
         if (m_nview != null && m_nview.IsValid()) m_nview.GetZDO().Set(ZDOVars.s_health, health);
         if (health <= 0f) OnDeath();
+        else m_dead = false;
     }
 
     public float GetHealthPercentage() => GetMaxHealth() > 0f ? GetHealth() / GetMaxHealth() : 0f;
@@ -921,6 +922,8 @@ public static class ZInput
 
     private static void OnFrameStart()
     {
+        s_downFrame.Clear();
+        s_upFrame.Clear();
         foreach (KeyCode key in s_pendingDown) s_downFrame[key] = Time.frameCount;
         foreach (KeyCode key in s_pendingUp) s_upFrame[key] = Time.frameCount;
         s_pendingDown.Clear();

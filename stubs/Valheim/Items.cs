@@ -1,5 +1,4 @@
-// Stand-in for the game's items (see README.md): ObjectDB with the item prefabs and recipes, ItemDrop with its item
-// data, Inventory (slots, stacks, counted and removed by shared name), Container, Recipe, CraftingStation, PieceTable.
+// Stand-in for the game's items (see README.md): ObjectDB, ItemDrop, Inventory, Container, Recipe, CraftingStation, PieceTable.
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -1,11 +1,9 @@
-// Stand-in for the game's networking (see README.md): ZNet as a local server whose only peer is this machine, ZDOs
-// with values by hash, ZNetView/ZRoutedRpc calls delivered in process, ZNetScene's prefabs and instances, ZPackage.
+// Stand-in for the game's networking (see README.md): ZNet (local server, one peer), ZDO, ZNetView, ZNetScene, ZRoutedRpc, ZPackage.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Runtime.CompilerServices;
-using System.Runtime.ExceptionServices;
 using UnityEngine;
 using Object = UnityEngine.Object;
 
@@ -298,7 +296,9 @@ public class ZNet : MonoBehaviour
     public List<ZDO> GetAllCharacterZDOS()
     {
         var list = new List<ZDO>();
-        ZDO own = ZDOMan.instance.GetZDO(m_characterID);
+        ZDOID id = m_characterID;
+        if (id.IsNone() && Player.m_localPlayer != null) id = Player.m_localPlayer.GetZDOID();
+        ZDO own = ZDOMan.instance.GetZDO(id);
         if (own != null) list.Add(own);
         return list;
     }
@@ -373,13 +373,13 @@ internal static class RpcArgs
         throw new ArgumentException($"RPC {method}: a {value.GetType().Name} can't be read as {type.Name}");
     }
 
-    // Calls a handler; a reflection wrapper never hides the handler's own exception.
-    public static void Call(Action<long, object[]> handler, long sender, object[] args)
+    // Calls a handler. As on the game's network, a failing handler is logged at the receiver and the caller goes on.
+    public static void Call(string method, Action<long, object[]> handler, long sender, object[] args)
     {
         try { handler(sender, args ?? Array.Empty<object>()); }
-        catch (System.Reflection.TargetInvocationException e) when (e.InnerException != null)
+        catch (Exception e)
         {
-            ExceptionDispatchInfo.Capture(e.InnerException).Throw();
+            Debug.LogError($"RPC {method} failed: {e}");
         }
     }
 }
@@ -442,7 +442,7 @@ public class ZRoutedRpc
         long sender = ZNet.GetUID();
         if (targetZDO.IsNone())
         {
-            if (m_functions.TryGet(methodName, out Action<long, object[]> call)) RpcArgs.Call(call, sender, parameters);
+            if (m_functions.TryGet(methodName, out Action<long, object[]> call)) RpcArgs.Call(methodName, call, sender, parameters);
             return;
         }
         ZNetView view = ZNetScene.instance != null ? ZNetScene.instance.FindInstance(targetZDO)?.GetComponent<ZNetView>() : null;
@@ -538,7 +538,7 @@ public class ZNetView : MonoBehaviour
 
     internal void HandleRoutedRPC(long sender, string method, object[] parameters)
     {
-        if (Functions.TryGet(method, out Action<long, object[]> call)) RpcArgs.Call(call, sender, parameters);
+        if (Functions.TryGet(method, out Action<long, object[]> call)) RpcArgs.Call(method, call, sender, parameters);
     }
 }
 

@@ -1,11 +1,11 @@
-// Stand-in for the game's own content (see README.md): only the prefabs and items the plug-in asks for by name, as
-// blank prefab objects carrying the components the code reads (ItemDrop with its shared name, WearNTear, Container,
-// Floating, ParticleSystem parts under the paths the code names, Character for a creature). Built once; ZNetScene.Awake
-// registers them and ObjectDB.Awake lists the items.
+// Stand-in for the game's own content (see README.md): only the prefabs and items the plug-in asks for by name, as blank prefabs.
 using System.Collections.Generic;
 using UnityEngine;
 using Object = UnityEngine.Object;
 
+// Blank objects carrying the components the code reads (ItemDrop with its shared name, WearNTear, Container, Floating,
+// ParticleSystem parts under the paths the code names, Character for a creature); built once, never awake.
+// ZNetScene.Awake registers them and ObjectDB.Awake lists the items.
 public static class Vanilla
 {
     private static readonly object s_lock = new object();
@@ -28,8 +28,13 @@ public static class Vanilla
     {
         lock (s_lock)
         {
-            if (s_built) return;
+            // Built again when the engine's objects were all destroyed (EngineLoop.Reset).
+            if (s_built && s_net.Count > 0 && s_net[0] != null) return;
             s_built = true;
+            s_net.Clear();
+            s_nonNet.Clear();
+            s_items.Clear();
+            s_byName.Clear();
             BuildItems();
             BuildEffects();
             BuildPieces();
