@@ -46,7 +46,8 @@ public static class Host
         bool realTime = !System.Console.IsInputRedirected;
         while (!Application.QuitRequested && !lines.IsCompleted)
         {
-            if (lines.TryTake(out string? typed))
+            // Lines wait until the game's console is up.
+            if (global::Console.instance != null && lines.TryTake(out string? typed))
             {
                 global::Console.instance.TryRunCommand(typed);
                 EngineLoop.Frames(10);

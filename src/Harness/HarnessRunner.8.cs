@@ -27,7 +27,7 @@ namespace MotorMod.Harness
         }
 
         // The colour factor BikeCondition put on the paint, read back from the renderers' property
-        // blocks: 1 fresh, 0.72 worn, 0.45 wrecked.
+        // blocks: 1 fresh (no block), 0.72 worn, 0.45 wrecked.
         private static float Tint(MotorcycleController bike)
         {
             int color = Shader.PropertyToID("_Color");
@@ -39,8 +39,9 @@ namespace MotorMod.Harness
                 for (int i = 0; i < mats.Length; i++)
                 {
                     if (mats[i] == null || !mats[i].HasProperty(color)) continue;
+                    // Parts BikeCondition leaves alone (bags, lamp) have no block; the paint has one.
                     r.GetPropertyBlock(block, i);
-                    if (block.isEmpty) return 1f;
+                    if (block.isEmpty) continue;
                     float paint = mats[i].GetColor(color).maxColorComponent;
                     return paint > 0f ? block.GetColor(color).maxColorComponent / paint : 1f;
                 }

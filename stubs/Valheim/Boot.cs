@@ -310,6 +310,10 @@ public class FejdStartup : MonoBehaviour
     {
         instance = this;
         if (ZSteamMatchmaking.instance == null) ZSteamMatchmaking.Initialize();
+        // The game's command line argument -savedir <folder> puts the save folder there.
+        string[] args = Environment.GetCommandLineArgs();
+        int savedir = Array.IndexOf(args, "-savedir");
+        if (savedir >= 0 && savedir + 1 < args.Length) Utils.SetSaveDataPath(args[savedir + 1]);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
