@@ -78,6 +78,10 @@ public static class Play
         Player.transform.SetPositionAndRotation(Vector3.zero, Quaternion.identity);
         global::Terminal.m_cheat = false;
         MessageHud.Shown.Clear();
+        Player.GetInventory().RemoveAll();
+        Player.SetHover(null);
+        InventoryGui.instance?.Hide();
+        Floating.ClearWater();
     }
 
     /// <summary>A bike spawned with `motor &lt;key&gt;` 3.5 m ahead of the player.</summary>
