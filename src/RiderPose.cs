@@ -197,10 +197,10 @@ namespace MotorMod
                 m_sitDepth = MotorModPlugin.SitDepth.Value;
                 m_seatSource += SitDepthNote();
                 float offset = def != null ? def.SeatOffsetUp.Value : 0f;
-                // With no readable seat mesh, the sit depth is measured from the marker itself
-                // instead of from the surface above it.
+                // With no readable seat mesh, the sit depth is measured from the marker itself,
+                // which already stands SeatOffsetUp higher (ApplySeatOffset).
                 Vector3 want = float.IsNaN(top)
-                    ? m_bike.m_seatMarker.position + up * (m_sitDepth + offset)
+                    ? m_bike.m_seatMarker.position + up * m_sitDepth
                     : frame.TransformPoint(new Vector3(local.x, top + m_sitDepth + offset, local.z));
                 // The attach point moves by the hips' error, so the hips land on the wanted point.
                 // For example, hips 4 cm below the target raise the attach point by 4 cm.
