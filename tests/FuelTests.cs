@@ -15,15 +15,7 @@ public static class Hands
 
     public static Inventory Bag => Play.Player.GetInventory();
 
-    /// <summary>Aims at the object and presses the keys (E, Shift+E, a hotbar key).</summary>
-    public static void Use(GameObject at, params KeyCode[] keys)
-    {
-        Play.Player.SetHover(at);
-        Play.Press(keys);
-        Play.Player.SetHover(null);
-    }
-
-    public static void AltUse(GameObject at) => Use(at, KeyCode.LeftShift, KeyCode.E);
+    public static void AltUse(GameObject at) => Play.Use(at, KeyCode.LeftShift, KeyCode.E);
 
     public static string Last => Play.Messages.LastOrDefault();
 
@@ -31,8 +23,7 @@ public static class Hands
     public static void Mount(MotorcycleController bike)
     {
         Play.Player.transform.position = bike.transform.position + bike.transform.right;
-        Use(bike.gameObject, KeyCode.E);
-        Assert.Same(bike, Play.Player.GetDoodadController());
+        Play.Mount(bike);
     }
 
     /// <summary>Another peer's player in the saddle (or nobody, with 0).</summary>
@@ -116,14 +107,14 @@ public class FuelTests
         Hands.Give(Hands.Bag, "Wood", 5);
         Hands.Give(Hands.Bag, "Coal", 5);
         Hands.Give(bike.Storage.GetInventory(), "SurtlingCore", 3);
-        Hands.Use(bike.gameObject, KeyCode.Alpha2);
-        Hands.Use(bike.gameObject, KeyCode.Alpha3);
+        Play.Use(bike.gameObject, KeyCode.Alpha2);
+        Play.Use(bike.gameObject, KeyCode.Alpha3);
         Assert.Equal(0f, bike.Fuel.Metres);
         Assert.Equal(5, Hands.Count(Hands.Bag, "$item_wood"));
         Assert.Equal(5, Hands.Count(Hands.Bag, "$item_coal"));
         Assert.DoesNotContain(Play.Messages, m => m.Contains("tank") || m.Contains("Fuel"));
 
-        Hands.Use(bike.gameObject, KeyCode.Alpha1);
+        Play.Use(bike.gameObject, KeyCode.Alpha1);
         Assert.Matches(@"^Fuel 4\d% \(2 surtling core\)$", Hands.Last);
         Assert.Equal(2668f, bike.Fuel.Metres, 1);
         Assert.Equal(0, Hands.Count(Hands.Bag));
@@ -174,7 +165,7 @@ public class FuelTests
             Assert.Equal(1f, bike.Fuel.Fraction);
             Assert.DoesNotContain("Fuel", bike.GetHoverText());
             Hands.Give(Hands.Bag, "SurtlingCore", 1);
-            Hands.Use(bike.gameObject, KeyCode.Alpha1);
+            Play.Use(bike.gameObject, KeyCode.Alpha1);
             Assert.Equal("Fuel is switched off on this world", Hands.Last);
             Assert.Equal(1, Hands.Count(Hands.Bag));
 
@@ -199,12 +190,12 @@ public class FuelTests
         Assert.Contains("Fuel 0%", bike.Storage.GetHoverText());
 
         Hands.RiddenBy(bike, 424242L);
-        Hands.Use(bike.Storage.gameObject, KeyCode.E);
+        Play.Use(bike.Storage.gameObject, KeyCode.E);
         Assert.Equal("Someone is riding it", Hands.Last);
         Assert.False(InventoryGui.IsVisible());
         Hands.RiddenBy(bike, 0L);
 
-        Hands.Use(bike.Storage.gameObject, KeyCode.E);
+        Play.Use(bike.Storage.gameObject, KeyCode.E);
         Assert.Same(bike.Storage, InventoryGui.instance.GetCurrentContainer());
         Assert.True(bike.BagsOpen);
         InventoryGui.instance.Hide();

@@ -84,17 +84,34 @@ public static class Play
         Floating.ClearWater();
     }
 
-    /// <summary>A bike spawned with `motor &lt;key&gt;` 3.5 m ahead of the player.</summary>
-    public static MotorcycleController Spawn(string key = "hel")
+    /// <summary>A bike spawned with `motor &lt;key&gt;` 3.5 m ahead of the player, its tank set with
+    /// `motor fuel` when a percent is given.</summary>
+    public static MotorcycleController Spawn(string key = "hel", int fuel = -1)
     {
         bool cheat = global::Terminal.m_cheat;
         global::Terminal.m_cheat = true;
         Type("motor " + key);
-        global::Terminal.m_cheat = cheat;
         MotorcycleController bike = UnityEngine.Object.FindObjectsByType<MotorcycleController>(FindObjectsSortMode.None)
             .OrderBy(b => Vector3.Distance(b.transform.position, Player.transform.position)).First();
         EngineLoop.Seconds(0.5f);
+        if (fuel >= 0) Type("motor fuel " + fuel);
+        global::Terminal.m_cheat = cheat;
         return bike;
+    }
+
+    /// <summary>Aims at the object and presses the keys (E, Shift+E, a hotbar key).</summary>
+    public static void Use(GameObject at, params KeyCode[] keys)
+    {
+        Player.SetHover(at);
+        Press(keys);
+        Player.SetHover(null);
+    }
+
+    /// <summary>Gets on the bike with the use key.</summary>
+    public static void Mount(MotorcycleController bike)
+    {
+        Use(bike.gameObject, KeyCode.E);
+        Assert.Same(bike, Player.GetDoodadController());
     }
 
     public static IEnumerable<string> Messages => MessageHud.Shown.Select(m => m.text);

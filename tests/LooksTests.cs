@@ -17,13 +17,9 @@ public class LooksTests
     /// <summary>A bike spawned with a full tank and mounted with the use key.</summary>
     static MotorcycleController Ride(string key)
     {
-        MotorcycleController bike = Play.Spawn(key);
+        MotorcycleController bike = Play.Spawn(key, 100);
         global::Terminal.m_cheat = true;
-        Play.Type("motor fuel 100");
-        Play.Player.SetHover(bike.gameObject);
-        Play.Press(KeyCode.E);
-        Play.Player.SetHover(null);
-        Assert.Same(bike, Play.Player.GetDoodadController());
+        Play.Mount(bike);
         return bike;
     }
 

@@ -17,10 +17,7 @@ public class RidingTests
     /// <summary>A hel with its tank at that percent, the player aiming at it.</summary>
     static MotorcycleController Bike(int fuel = 100)
     {
-        MotorcycleController bike = Play.Spawn();
-        global::Terminal.m_cheat = true;
-        Play.Type("motor fuel " + fuel);
-        global::Terminal.m_cheat = false;
+        MotorcycleController bike = Play.Spawn(fuel: fuel);
         Me.SetHover(bike.gameObject);
         return bike;
     }

@@ -62,19 +62,10 @@ public class SoundTests : IDisposable
         .Select(l => l.Split('\t')).Where(p => p[0] == file)
         .Select(p => p.Skip(3).Select(v => float.Parse(v, System.Globalization.CultureInfo.InvariantCulture)).ToArray()).FirstOrDefault();
 
-    static void Mount(MotorcycleController bike)
-    {
-        Play.Player.SetHover(bike.gameObject);
-        Play.Press(KeyCode.E);
-        Play.Player.SetHover(null);
-    }
-
     static MotorcycleController FueledBike()
     {
-        MotorcycleController bike = Play.Spawn();
         Play.Type("devcommands");
-        Play.Type("motor fuel 100");
-        return bike;
+        return Play.Spawn(fuel: 100);
     }
 
     [Fact]
@@ -160,7 +151,7 @@ public class SoundTests : IDisposable
         AudioSource gameMusic = (AudioSource)AccessTools.Field(typeof(MusicMan), "m_musicSource").GetValue(MusicMan.instance)!;
         gameMusic.volume = 1f;
         MotorcycleController bike = FueledBike();
-        Mount(bike);
+        Play.Mount(bike);
         Play.Seconds(2f);                                          // riding on land: no music
         Assert.Null(Music.CurrentSong);
         Floating.SetWater(0.5f, Vector3.zero, 100f);
@@ -191,7 +182,7 @@ public class SoundTests : IDisposable
         }
         finally { SoundtrackManager.GraceSeconds.Value = grace; }
         float paused = Music.HostPausedOffset;
-        Mount(bike);
+        Play.Mount(bike);
         Assert.True(EngineLoop.RunUntil(() => Music.Audible, 5f), Music.Describe());
         Assert.False(Music.HostPaused);
         Assert.Equal(paused, source.time, 0.5f);
@@ -234,7 +225,7 @@ public class SoundTests : IDisposable
         EngineAudio audio = bike.GetComponent<EngineAudio>();
         AudioSource Source(string name) => bike.transform.Find("audio_" + name).GetComponent<AudioSource>();
         Assert.Equal("Off", audio.Audible());
-        Mount(bike);
+        Play.Mount(bike);
         Assert.Equal("Starting once:0.80", audio.Audible());
         Assert.Equal("startup_short", Source("oneshot").clip.name);
         Play.Seconds(1.7f);
@@ -263,7 +254,7 @@ public class SoundTests : IDisposable
         MotorModPlugin.EngineVolume.Value = 0.5f;
         try
         {
-            Mount(bike);
+            Play.Mount(bike);
             Assert.Equal("Starting once:0.50", audio.Audible());
             Assert.Equal("startup_full", Source("oneshot").clip.name);
         }
