@@ -15,7 +15,6 @@ public static class Chainloader
     private static readonly ManualLogSource Log = BepInEx.Logging.Logger.CreateLogSource("BepInEx");
 
     public static Dictionary<string, PluginInfo> PluginInfos { get; } = new Dictionary<string, PluginInfo>();
-    public static List<BaseUnityPlugin> Plugins => PluginInfos.Values.Where(p => p.Instance != null).Select(p => p.Instance).ToList();
 
     // Stand-in only: every *.dll under the folder (and its subfolders), plug-ins started in dependency order.
     public static List<BaseUnityPlugin> LoadPlugins(string pluginFolder)
@@ -31,9 +30,6 @@ public static class Chainloader
         }
         return Start(found);
     }
-
-    // Stand-in only: loads one plug-in DLL and starts every plug-in in it.
-    public static BaseUnityPlugin[] LoadPlugin(string dllPath) => Start(FindPlugins(dllPath)).ToArray();
 
     private static List<(Type type, PluginInfo info)> FindPlugins(string dllPath)
     {
@@ -52,7 +48,6 @@ public static class Chainloader
             {
                 Metadata = metadata,
                 Dependencies = (BepInDependency[])Attribute.GetCustomAttributes(type, typeof(BepInDependency)),
-                TypeName = type.FullName,
                 Location = path,
             }));
         }

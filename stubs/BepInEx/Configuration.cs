@@ -42,13 +42,11 @@ public class ConfigDescription
 {
     public string Description { get; }
     public AcceptableValueBase AcceptableValues { get; }
-    public object[] Tags { get; }
 
     public ConfigDescription(string description, AcceptableValueBase acceptableValues = null, params object[] tags)
     {
         Description = description ?? throw new ArgumentNullException(nameof(description));
         AcceptableValues = acceptableValues;
-        Tags = tags ?? Array.Empty<object>();
     }
 
     public static ConfigDescription Empty { get; } = new ConfigDescription("");
@@ -61,7 +59,6 @@ public abstract class AcceptableValueBase
     protected AcceptableValueBase(Type valueType) { ValueType = valueType; }
 
     public abstract object Clamp(object value);
-    public abstract bool IsValid(object value);
     public abstract string ToDescriptionString();
 }
 
@@ -86,32 +83,8 @@ public class AcceptableValueRange<T> : AcceptableValueBase where T : IComparable
         return value;
     }
 
-    public override bool IsValid(object value) => MinValue.CompareTo(value) <= 0 && MaxValue.CompareTo(value) >= 0;
-
     public override string ToDescriptionString() =>
         $"# Acceptable value range: From {TomlTypeConverter.ConvertToString(MinValue, typeof(T))} to {TomlTypeConverter.ConvertToString(MaxValue, typeof(T))}";
-}
-
-public class AcceptableValueList<T> : AcceptableValueBase where T : IEquatable<T>
-{
-    public virtual T[] AcceptableValues { get; }
-
-    public AcceptableValueList(params T[] acceptableValues) : base(typeof(T))
-    {
-        if (acceptableValues == null || acceptableValues.Length == 0) throw new ArgumentException("At least one acceptable value is needed");
-        AcceptableValues = acceptableValues;
-    }
-
-    public override object Clamp(object value) => IsValid(value) ? value : AcceptableValues[0];
-    public override bool IsValid(object value) => value is T v && AcceptableValues.Any(x => x.Equals(v));
-    public override string ToDescriptionString() =>
-        "# Acceptable values: " + string.Join(", ", AcceptableValues.Select(x => TomlTypeConverter.ConvertToString(x, typeof(T))));
-}
-
-public sealed class SettingChangedEventArgs : EventArgs
-{
-    public ConfigEntryBase ChangedSetting { get; }
-    public SettingChangedEventArgs(ConfigEntryBase changedSetting) { ChangedSetting = changedSetting; }
 }
 
 public abstract class ConfigEntryBase
@@ -181,15 +154,9 @@ public sealed class ConfigEntry<T> : ConfigEntryBase
 {
     private T m_value;
 
-    public event EventHandler SettingChanged;
-
     internal ConfigEntry(ConfigFile configFile, ConfigDefinition definition, T defaultValue, ConfigDescription configDescription)
         : base(configFile, definition, typeof(T), defaultValue, configDescription)
     {
-        configFile.SettingChanged += (sender, args) =>
-        {
-            if (args.ChangedSetting == this) SettingChanged?.Invoke(sender, args);
-        };
         m_value = ClampValue(defaultValue);
     }
 
@@ -212,7 +179,7 @@ public sealed class ConfigEntry<T> : ConfigEntryBase
     }
 }
 
-public class ConfigFile : IDictionary<ConfigDefinition, ConfigEntryBase>
+public class ConfigFile
 {
     internal static readonly ManualLogSource Log = Logger.CreateLogSource("BepInEx");
 
@@ -224,12 +191,6 @@ public class ConfigFile : IDictionary<ConfigDefinition, ConfigEntryBase>
     private Dictionary<ConfigDefinition, string> OrphanedEntries { get; } = new Dictionary<ConfigDefinition, string>();
 
     public string ConfigFilePath { get; }
-    public bool SaveOnConfigSet { get; set; } = true;
-
-    public event EventHandler<SettingChangedEventArgs> SettingChanged;
-    public event EventHandler ConfigReloaded;
-
-    public ConfigFile(string configPath, bool saveOnInit) : this(configPath, saveOnInit, null) { }
 
     public ConfigFile(string configPath, bool saveOnInit, BepInPlugin ownerMetadata)
     {
@@ -265,24 +226,12 @@ public class ConfigFile : IDictionary<ConfigDefinition, ConfigEntryBase>
                 finally { m_disableSaving = false; }
                 OrphanedEntries.Remove(configDefinition);
             }
-            if (SaveOnConfigSet) Save();
+            Save();
             return entry;
         }
     }
 
-    public bool TryGetEntry<T>(string section, string key, out ConfigEntry<T> entry)
-        => TryGetEntry(new ConfigDefinition(section, key), out entry);
-
-    public bool TryGetEntry<T>(ConfigDefinition configDefinition, out ConfigEntry<T> entry)
-    {
-        lock (m_ioLock)
-        {
-            entry = Entries.TryGetValue(configDefinition, out ConfigEntryBase found) ? found as ConfigEntry<T> : null;
-            return entry != null;
-        }
-    }
-
-    // Reads the file again: every bound entry takes the file's value (raising SettingChanged where it changed);
+    // Reads the file again: every bound entry takes the file's value;
     // keys nobody bound are kept and written back on the next save.
     public void Reload()
     {
@@ -315,7 +264,6 @@ public class ConfigFile : IDictionary<ConfigDefinition, ConfigEntryBase>
             }
             finally { m_disableSaving = false; }
         }
-        ConfigReloaded?.Invoke(this, EventArgs.Empty);
     }
 
     public void Save()
@@ -354,35 +302,8 @@ public class ConfigFile : IDictionary<ConfigDefinition, ConfigEntryBase>
     internal void OnSettingChanged(object sender, ConfigEntryBase changedEntry)
     {
         if (changedEntry == null) throw new ArgumentNullException(nameof(changedEntry));
-        SettingChanged?.Invoke(sender, new SettingChangedEventArgs(changedEntry));
-        if (SaveOnConfigSet && !m_disableSaving) Save();
+        if (!m_disableSaving) Save();
     }
-
-    // ---- dictionary view of the bound entries ----
-
-    public ConfigEntryBase this[ConfigDefinition key] { get { lock (m_ioLock) return Entries[key]; } set => throw new InvalidOperationException("Use Bind"); }
-    public ConfigEntryBase this[string section, string key] => this[new ConfigDefinition(section, key)];
-    public ICollection<ConfigDefinition> Keys { get { lock (m_ioLock) return Entries.Keys.ToList(); } }
-    public ICollection<ConfigEntryBase> Values { get { lock (m_ioLock) return Entries.Values.ToList(); } }
-    public int Count { get { lock (m_ioLock) return Entries.Count; } }
-    public bool IsReadOnly => false;
-    public bool ContainsKey(ConfigDefinition key) { lock (m_ioLock) return Entries.ContainsKey(key); }
-    public bool TryGetValue(ConfigDefinition key, out ConfigEntryBase value) { lock (m_ioLock) return Entries.TryGetValue(key, out value); }
-    public bool Contains(KeyValuePair<ConfigDefinition, ConfigEntryBase> item) { lock (m_ioLock) return ((ICollection<KeyValuePair<ConfigDefinition, ConfigEntryBase>>)Entries).Contains(item); }
-    public bool Remove(ConfigDefinition key) { lock (m_ioLock) return Entries.Remove(key); }
-    public bool Remove(KeyValuePair<ConfigDefinition, ConfigEntryBase> item) { lock (m_ioLock) return ((ICollection<KeyValuePair<ConfigDefinition, ConfigEntryBase>>)Entries).Remove(item); }
-    public void Clear() { lock (m_ioLock) Entries.Clear(); }
-    public void Add(ConfigDefinition key, ConfigEntryBase value) => throw new InvalidOperationException("Use Bind");
-    public void Add(KeyValuePair<ConfigDefinition, ConfigEntryBase> item) => throw new InvalidOperationException("Use Bind");
-    public void CopyTo(KeyValuePair<ConfigDefinition, ConfigEntryBase>[] array, int arrayIndex)
-    {
-        lock (m_ioLock) ((ICollection<KeyValuePair<ConfigDefinition, ConfigEntryBase>>)Entries).CopyTo(array, arrayIndex);
-    }
-    public IEnumerator<KeyValuePair<ConfigDefinition, ConfigEntryBase>> GetEnumerator()
-    {
-        lock (m_ioLock) return Entries.ToList().GetEnumerator();
-    }
-    IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
 }
 
 // Values as text, in the invariant culture.
@@ -392,17 +313,8 @@ public static class TomlTypeConverter
     {
         [typeof(string)] = (o => Escape((string)o), s => Unescape(Unquote(s))),
         [typeof(bool)] = (o => ((bool)o).ToString().ToLowerInvariant(), s => bool.Parse(s)),
-        [typeof(byte)] = (o => ((byte)o).ToString(CultureInfo.InvariantCulture), s => byte.Parse(s, CultureInfo.InvariantCulture)),
-        [typeof(sbyte)] = (o => ((sbyte)o).ToString(CultureInfo.InvariantCulture), s => sbyte.Parse(s, CultureInfo.InvariantCulture)),
-        [typeof(short)] = (o => ((short)o).ToString(CultureInfo.InvariantCulture), s => short.Parse(s, CultureInfo.InvariantCulture)),
-        [typeof(ushort)] = (o => ((ushort)o).ToString(CultureInfo.InvariantCulture), s => ushort.Parse(s, CultureInfo.InvariantCulture)),
         [typeof(int)] = (o => ((int)o).ToString(CultureInfo.InvariantCulture), s => int.Parse(s, CultureInfo.InvariantCulture)),
-        [typeof(uint)] = (o => ((uint)o).ToString(CultureInfo.InvariantCulture), s => uint.Parse(s, CultureInfo.InvariantCulture)),
-        [typeof(long)] = (o => ((long)o).ToString(CultureInfo.InvariantCulture), s => long.Parse(s, CultureInfo.InvariantCulture)),
-        [typeof(ulong)] = (o => ((ulong)o).ToString(CultureInfo.InvariantCulture), s => ulong.Parse(s, CultureInfo.InvariantCulture)),
         [typeof(float)] = (o => ((float)o).ToString(CultureInfo.InvariantCulture), s => float.Parse(s, NumberStyles.Float, CultureInfo.InvariantCulture)),
-        [typeof(double)] = (o => ((double)o).ToString(CultureInfo.InvariantCulture), s => double.Parse(s, NumberStyles.Float, CultureInfo.InvariantCulture)),
-        [typeof(decimal)] = (o => ((decimal)o).ToString(CultureInfo.InvariantCulture), s => decimal.Parse(s, NumberStyles.Float, CultureInfo.InvariantCulture)),
     };
 
     public static bool CanConvert(Type type) => type.IsEnum || s_converters.ContainsKey(type);
@@ -420,9 +332,6 @@ public static class TomlTypeConverter
         if (!s_converters.TryGetValue(valueType, out var c)) throw new InvalidOperationException($"Cannot convert to type {valueType}");
         return c.fromText(value);
     }
-
-    public static T ConvertToValue<T>(string value) => (T)ConvertToValue(value, typeof(T));
-    public static string ConvertToString<T>(T value) => ConvertToString(value, typeof(T));
 
     private static string Unquote(string s) =>
         s.Length >= 2 && s[0] == '"' && s[s.Length - 1] == '"' ? s.Substring(1, s.Length - 2) : s;

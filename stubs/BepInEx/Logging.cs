@@ -11,46 +11,28 @@ public enum LogLevel
     All = Fatal | Error | Warning | Message | Info | Debug
 }
 
-public interface ILogSource : IDisposable
-{
-    string SourceName { get; }
-}
-
-public class ManualLogSource : ILogSource
+public class ManualLogSource
 {
     public string SourceName { get; }
 
     public ManualLogSource(string sourceName) { SourceName = sourceName; }
 
     public void Log(LogLevel level, object data) => Logger.Write(level, SourceName, data);
-    public void LogFatal(object data) => Log(LogLevel.Fatal, data);
     public void LogError(object data) => Log(LogLevel.Error, data);
     public void LogWarning(object data) => Log(LogLevel.Warning, data);
-    public void LogMessage(object data) => Log(LogLevel.Message, data);
     public void LogInfo(object data) => Log(LogLevel.Info, data);
-    public void LogDebug(object data) => Log(LogLevel.Debug, data);
-
-    public void Dispose() => Logger.Sources.Remove(this);
 }
 
 public static class Logger
 {
     private static readonly object s_lock = new object();
 
-    public static ICollection<ILogSource> Sources { get; } = new List<ILogSource>();
-
-    // Stand-in only: every full line logged so far (thread-safe, clearable), and an event per line,
-    // so tests can read the log.
+    // Stand-in only: every full line logged so far (thread-safe), so tests can read the log.
     public static LogLines Lines { get; } = new LogLines();
-    public static event Action<string> LineLogged;
-
-    // Stand-in only: set false to keep lines off the console (they still reach Lines and LineLogged).
-    public static bool WriteToConsole { get; set; } = true;
 
     public static ManualLogSource CreateLogSource(string sourceName)
     {
         var source = new ManualLogSource(sourceName);
-        lock (s_lock) Sources.Add(source);
         return source;
     }
 
@@ -60,9 +42,8 @@ public static class Logger
         lock (s_lock)
         {
             Lines.Add(line);
-            if (WriteToConsole) Console.Out.WriteLine(line);
+            Console.Out.WriteLine(line);
         }
-        LineLogged?.Invoke(line);
     }
 
     private static string LevelName(LogLevel level)
@@ -80,7 +61,6 @@ public sealed class LogLines : IReadOnlyList<string>
 
     public int Count { get { lock (m_lines) return m_lines.Count; } }
     public string this[int index] { get { lock (m_lines) return m_lines[index]; } }
-    public void Clear() { lock (m_lines) m_lines.Clear(); }
     public string[] ToArray() { lock (m_lines) return m_lines.ToArray(); }
     internal void Add(string line) { lock (m_lines) m_lines.Add(line); }
 

@@ -40,18 +40,10 @@ public class BepInDependency : Attribute
     }
 }
 
-[AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
-public class BepInProcess : Attribute
-{
-    public string ProcessName { get; protected set; }
-    public BepInProcess(string ProcessName) { this.ProcessName = ProcessName; }
-}
-
 public class PluginInfo
 {
     public BepInPlugin Metadata { get; internal set; }
     public IEnumerable<BepInDependency> Dependencies { get; internal set; } = Array.Empty<BepInDependency>();
-    public string TypeName { get; internal set; }
     public string Location { get; internal set; }
     public BaseUnityPlugin Instance { get; internal set; }
 
@@ -77,7 +69,6 @@ public abstract class BaseUnityPlugin : MonoBehaviour
             {
                 Metadata = metadata,
                 Dependencies = (BepInDependency[])Attribute.GetCustomAttributes(type, typeof(BepInDependency)),
-                TypeName = type.FullName,
                 Location = type.Assembly.Location,
             };
         }
@@ -90,27 +81,20 @@ public abstract class BaseUnityPlugin : MonoBehaviour
 
 public static class Paths
 {
-    private static string s_root, s_config, s_plugins, s_gameRoot;
+    private static string s_config;
 
-    // All settable (stand-in only) so a test can point them at a temporary folder.
+    // ConfigPath is settable (stand-in only) so a test can point it at a temporary folder.
     public static string GameRootPath
     {
-        get => s_gameRoot ?? AppContext.BaseDirectory;
-        set => s_gameRoot = value;
+        get => AppContext.BaseDirectory;
     }
     public static string BepInExRootPath
     {
-        get => s_root ?? Path.Combine(GameRootPath, "BepInEx");
-        set => s_root = value;
+        get => Path.Combine(GameRootPath, "BepInEx");
     }
     public static string ConfigPath
     {
         get => s_config ?? Path.Combine(BepInExRootPath, "config");
         set => s_config = value;
-    }
-    public static string PluginPath
-    {
-        get => s_plugins ?? Path.Combine(BepInExRootPath, "plugins");
-        set => s_plugins = value;
     }
 }

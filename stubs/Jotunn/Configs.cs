@@ -7,27 +7,17 @@ namespace Jotunn.Configs;
 public static class PieceTables
 {
     public const string Hammer = "_HammerPieceTable";
-    public const string Cultivator = "_CultivatorPieceTable";
-    public const string Hoe = "_HoePieceTable";
 }
 
 public static class PieceCategories
 {
     public const string Misc = "Misc";
-    public const string Crafting = "Crafting";
-    public const string Building = "Building";
-    public const string Furniture = "Furniture";
 }
 
 public static class CraftingStations
 {
-    public const string None = "";
     public const string Workbench = "piece_workbench";
     public const string Forge = "forge";
-    public const string Cauldron = "piece_cauldron";
-    public const string Stonecutter = "piece_stonecutter";
-    public const string ArtisanTable = "piece_artisanstation";
-    public const string BlackForge = "blackforge";
 }
 
 public class RequirementConfig
@@ -37,8 +27,6 @@ public class RequirementConfig
     public int AmountPerLevel { get; set; }
     // Recovered by default: a removed or broken piece gives its materials back.
     public bool Recover { get; set; } = true;
-
-    public RequirementConfig() { }
 
     public RequirementConfig(string item, int amount, int amountPerLevel = 0, bool recover = true)
     {
@@ -87,12 +75,6 @@ public class PieceConfig
     public Sprite Icon { get; set; }
     public RequirementConfig[] Requirements { get; set; } = new RequirementConfig[0];
 
-    public void AddRequirement(RequirementConfig requirement)
-    {
-        var list = new List<RequirementConfig>(Requirements ?? new RequirementConfig[0]) { requirement };
-        Requirements = list.ToArray();
-    }
-
     public Piece.Requirement[] GetRequirements() => RequirementConfig.Resolve(Requirements, Name);
 
     // Writes what is known now onto the piece; requirements and station need the game's prefabs and wait for registration.
@@ -116,18 +98,8 @@ public class ItemConfig
     public string Name { get; set; }
     public string Description { get; set; }
     public string CraftingStation { get; set; }
-    public string RepairStation { get; set; }
-    public int MinStationLevel { get; set; } = 1;
     public Sprite[] Icons { get; set; }
-    public int Amount { get; set; } = 1;
-    public bool Enabled { get; set; } = true;
     public RequirementConfig[] Requirements { get; set; } = new RequirementConfig[0];
-
-    public void AddRequirement(RequirementConfig requirement)
-    {
-        var list = new List<RequirementConfig>(Requirements ?? new RequirementConfig[0]) { requirement };
-        Requirements = list.ToArray();
-    }
 
     public Piece.Requirement[] GetRequirements() => RequirementConfig.Resolve(Requirements, Name);
 

@@ -21,7 +21,6 @@ public class CustomPrefab : CustomEntity
         FixReference = fixReference;
     }
 
-    public bool IsValid() => Prefab != null && Prefab.GetComponent<ZNetView>() != null;
     public override string ToString() => Prefab != null ? Prefab.name : "(no prefab)";
 }
 
@@ -31,7 +30,6 @@ public class CustomPiece : CustomEntity
     public Piece Piece { get; }
     public bool FixReference { get; set; }
     public string PieceTable { get; set; }
-    public string Category { get; set; }
     public PieceConfig Config { get; }
 
     public CustomPiece(GameObject piecePrefab, bool fixReference, PieceConfig pieceConfig)
@@ -46,7 +44,6 @@ public class CustomPiece : CustomEntity
         }
         Piece = piecePrefab.GetComponent<Piece>() ?? piecePrefab.AddComponent<Piece>();
         PieceTable = Config.PieceTable;
-        Category = Config.Category;
         Config.Apply(piecePrefab);
     }
 
@@ -78,12 +75,6 @@ public class CustomItem : CustomEntity
             Recipe = new CustomRecipe(this);
     }
 
-    // A copy of the game's (or an added) prefab under a new name.
-    public CustomItem(string name, string basePrefabName, ItemConfig itemConfig)
-        : this(PrefabManager.Instance.CreateClonedPrefab(name, basePrefabName), false, itemConfig)
-    {
-    }
-
     public bool IsValid() => ItemPrefab != null && ItemDrop != null;
     public override string ToString() => ItemPrefab != null ? ItemPrefab.name : "(no prefab)";
 }
@@ -91,10 +82,9 @@ public class CustomItem : CustomEntity
 // The recipe of a custom item; the game's Recipe is built when the item is registered into ObjectDB.
 public class CustomRecipe : CustomEntity
 {
-    public CustomItem Item { get; }
     public Recipe Recipe { get; internal set; }
 
-    internal CustomRecipe(CustomItem item) { Item = item; }
+    internal CustomRecipe(CustomItem item) { }
 }
 
 public abstract class ConsoleCommand
@@ -102,11 +92,6 @@ public abstract class ConsoleCommand
     public abstract string Name { get; }
     public abstract string Help { get; }
     public virtual bool IsCheat => false;
-    public virtual bool IsNetwork => false;
-    public virtual bool IsSecret => false;
-    public virtual bool OnlyServer => false;
 
     public abstract void Run(string[] args);
-
-    public virtual List<string> CommandOptionList() => null;
 }

@@ -53,15 +53,4 @@ namespace Jotunn.Utils
 public sealed class ConfigurationManagerAttributes
 {
     public bool IsAdminOnly;
-    public bool? Browsable;
-    public bool? ReadOnly;
-    public bool? IsAdvanced;
-    public bool? ShowRangeAsPercent;
-    public bool? HideDefaultButton;
-    public bool? HideSettingName;
-    public int? Order;
-    public string Category;
-    public string DispName;
-    public string Description;
-    public object DefaultValue;
 }

@@ -160,17 +160,6 @@ public class PrefabManager
         return CreateClonedPrefab(name, baseObject);
     }
 
-    public GameObject CreateEmptyPrefab(string name, bool addZNetView = true)
-    {
-        var go = new GameObject(name);
-        Object.MarkAsPrefab(go);
-        if (addZNetView) go.AddComponent<ZNetView>();
-        Clones.Add(go);
-        return go;
-    }
-
-    public void AddPrefab(GameObject prefab) => AddPrefab(new CustomPrefab(prefab, false));
-
     public void AddPrefab(CustomPrefab customPrefab)
     {
         if (customPrefab?.Prefab == null)
@@ -190,8 +179,6 @@ public class PrefabManager
         Prefabs.Add(name, customPrefab);
         if (GameHooks.SceneRegistered) RegisterToZNetScene(customPrefab.Prefab);
     }
-
-    public void RemovePrefab(string name) => Prefabs.Remove(name);
 
     // Added prefabs first, then the game's scene and items, then the copies made here.
     public GameObject GetPrefab(string name)
@@ -297,8 +284,6 @@ public class PieceManager
         return true;
     }
 
-    public CustomPiece GetPiece(string pieceName) => Pieces.FirstOrDefault(p => p.PiecePrefab.name == pieceName);
-
     // The piece table by its prefab name (PieceTables.Hammer is "_HammerPieceTable"), found on the game's tools.
     public PieceTable GetPieceTable(string name)
     {
@@ -383,8 +368,6 @@ public class ItemManager
         return true;
     }
 
-    public CustomItem GetItem(string itemName) => Items.FirstOrDefault(i => i.ItemPrefab.name == itemName);
-
     internal void RegisterAll(ObjectDB db)
     {
         Items.RemoveAll(i => i.ItemPrefab == null);
@@ -403,12 +386,8 @@ public class ItemManager
             Recipe recipe = ScriptableObject.CreateInstance<Recipe>();
             recipe.name = "Recipe_" + prefab.name;
             recipe.m_item = custom.ItemDrop;
-            recipe.m_amount = config.Amount;
-            recipe.m_enabled = config.Enabled;
-            recipe.m_minStationLevel = config.MinStationLevel;
             recipe.m_resources = config.GetRequirements();
             recipe.m_craftingStation = Station(config.CraftingStation, custom);
-            recipe.m_repairStation = Station(config.RepairStation, custom);
             custom.Recipe.Recipe = recipe;
             db.m_recipes.RemoveAll(r => r != null && r.name == recipe.name);
             db.m_recipes.Add(recipe);
@@ -433,8 +412,6 @@ public class CommandManager
 
     private readonly List<ConsoleCommand> m_commands = new List<ConsoleCommand>();
 
-    public IReadOnlyList<ConsoleCommand> CustomCommands => m_commands;
-
     private CommandManager() { }
 
     // Registered into the game's console at once: a typed line "name a b" runs Run(new[] { "a", "b" }).
@@ -450,7 +427,6 @@ public class CommandManager
     private static void Register(ConsoleCommand cmd)
     {
         // The game's command registers itself in Terminal.commands; its Args hold the command name first.
-        new Terminal.ConsoleCommand(cmd.Name, cmd.Help, args => cmd.Run(args.Args.Skip(1).ToArray()), cmd.IsCheat, cmd.IsNetwork,
-            cmd.OnlyServer, cmd.IsSecret, false, () => cmd.CommandOptionList() ?? new List<string>());
+        new Terminal.ConsoleCommand(cmd.Name, cmd.Help, args => cmd.Run(args.Args.Skip(1).ToArray()), cmd.IsCheat);
     }
 }

@@ -16,33 +16,14 @@ namespace UnityEngine
 
     public static class Application
     {
-        // Stand-in: settable so a host or a test can choose.
-        public static bool isBatchMode { get; set; }
-        public static RuntimePlatform platform { get; set; } = RuntimePlatform.LinuxPlayer;
-        public static bool isEditor => false;
-        public static bool isPlaying => true;
+        public static bool isBatchMode { get; }
+        public static RuntimePlatform platform { get; } = RuntimePlatform.LinuxPlayer;
         public static bool runInBackground { get; set; }
         public static int targetFrameRate { get; set; } = -1;
-        public static string version { get; set; } = "1.0";
-        public static string productName { get; set; } = "Game";
-        public static string companyName { get; set; } = "DefaultCompany";
-        public static string unityVersion => "6000.0.0f1";
-        public static string dataPath { get; set; } = Path.Combine(AppContext.BaseDirectory, "Data");
-
-        private static string s_persistentDataPath;
-        public static string persistentDataPath
-        {
-            get => s_persistentDataPath ?? Path.Combine(
-                Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".config", "unity3d", companyName, productName);
-            set => s_persistentDataPath = value;
-        }
-
-        public static event Action quitting;
 
         // Stand-in only: the last address given to OpenURL, and whether Quit was asked for.
         public static string LastOpenedURL { get; private set; }
         public static bool QuitRequested { get; private set; }
-        public static int QuitExitCode { get; private set; }
 
         public static void OpenURL(string url)
         {
@@ -56,21 +37,6 @@ namespace UnityEngine
         {
             if (QuitRequested) return;
             QuitRequested = true;
-            QuitExitCode = exitCode;
-            Action a = quitting;
-            if (a == null) return;
-            foreach (Action h in a.GetInvocationList())
-            {
-                try { h(); }
-                catch (Exception ex) { Debug.LogException(ex); }
-            }
-        }
-
-        internal static void ResetState()
-        {
-            QuitRequested = false;
-            QuitExitCode = 0;
-            LastOpenedURL = null;
         }
     }
 
@@ -81,15 +47,11 @@ namespace UnityEngine
 
         public static int width => s_width;
         public static int height => s_height;
-        public static float dpi => 96f;
 
         public static bool fullScreen
         {
             get => s_mode != FullScreenMode.Windowed;
-            set => s_mode = value ? FullScreenMode.FullScreenWindow : FullScreenMode.Windowed;
         }
-
-        public static FullScreenMode fullScreenMode { get => s_mode; set => s_mode = value; }
 
         public static void SetResolution(int width, int height, FullScreenMode fullscreenMode)
         {
@@ -97,9 +59,6 @@ namespace UnityEngine
             s_height = height;
             s_mode = fullscreenMode;
         }
-
-        public static void SetResolution(int width, int height, bool fullscreen)
-            => SetResolution(width, height, fullscreen ? FullScreenMode.FullScreenWindow : FullScreenMode.Windowed);
     }
 
     public static class QualitySettings
@@ -122,27 +81,20 @@ namespace UnityEngine
         private static float s_timeScale = 1f;
 
         public static float time => (float)(s_inFixedStep ? s_fixedTime : s_time);
-        public static double timeAsDouble => s_inFixedStep ? s_fixedTime : s_time;
         public static float deltaTime => s_inFixedStep ? s_fixedDeltaTime : s_deltaTime;
-        public static float fixedTime => (float)s_fixedTime;
         public static float unscaledTime => (float)s_unscaledTime;
         public static float unscaledDeltaTime => s_unscaledDeltaTime;
         public static float realtimeSinceStartup => (float)s_realtime;
-        public static double realtimeSinceStartupAsDouble => s_realtime;
         public static int frameCount => s_frameCount;
-        public static bool inFixedTimeStep => s_inFixedStep;
-        public static float smoothDeltaTime => s_deltaTime;
 
         public static float fixedDeltaTime
         {
             get => s_fixedDeltaTime;
-            set => s_fixedDeltaTime = Math.Max(0.0001f, value);
         }
 
         public static float timeScale
         {
             get => s_timeScale;
-            set => s_timeScale = Math.Max(0f, value);
         }
 
         internal static void BeginFrame(float dt)
@@ -154,29 +106,12 @@ namespace UnityEngine
             s_deltaTime = dt * s_timeScale;
             s_time += s_deltaTime;
         }
-
-        internal static void ResetTime()
-        {
-            s_time = s_fixedTime = s_unscaledTime = s_realtime = 0;
-            s_deltaTime = s_unscaledDeltaTime = 0f;
-            s_frameCount = 0;
-            s_inFixedStep = false;
-            s_fixedDeltaTime = 0.02f;
-            s_timeScale = 1f;
-        }
     }
 
     public static class Debug
     {
-        public static void Log(object message) => Console.Out.WriteLine(message);
-        public static void Log(object message, Object context) => Log(message);
-        public static void LogFormat(string format, params object[] args) => Log(string.Format(format, args));
         public static void LogWarning(object message) => Console.Out.WriteLine(message);
-        public static void LogWarning(object message, Object context) => LogWarning(message);
-        public static void LogWarningFormat(string format, params object[] args) => LogWarning(string.Format(format, args));
         public static void LogError(object message) => Console.Error.WriteLine(message);
-        public static void LogError(object message, Object context) => LogError(message);
-        public static void LogErrorFormat(string format, params object[] args) => LogError(string.Format(format, args));
 
         public static void LogException(Exception exception)
         {
@@ -192,26 +127,16 @@ namespace UnityEngine
         }
 
         public static void LogException(Exception exception, Object context) => LogException(exception);
-
-        public static void DrawLine(Vector3 start, Vector3 end) { }
-        public static void DrawLine(Vector3 start, Vector3 end, Color color, float duration = 0f) { }
-        public static void DrawRay(Vector3 start, Vector3 dir) { }
-        public static void DrawRay(Vector3 start, Vector3 dir, Color color, float duration = 0f) { }
     }
 
     public static class Random
     {
         private static System.Random s_rng = new System.Random();
 
-        public static void InitState(int seed) => s_rng = new System.Random(seed);
-
         // [0, 1] inclusive, as the engine documents.
         public static float value => (float)(s_rng.Next(0, 16777217) / 16777216.0);
 
         public static float Range(float minInclusive, float maxInclusive) => minInclusive + (maxInclusive - minInclusive) * value;
-
-        public static int Range(int minInclusive, int maxExclusive)
-            => minInclusive >= maxExclusive ? minInclusive : s_rng.Next(minInclusive, maxExclusive);
 
         public static Vector3 onUnitSphere
         {
@@ -224,15 +149,6 @@ namespace UnityEngine
         }
 
         public static Vector3 insideUnitSphere => onUnitSphere * MathF.Cbrt(value);
-
-        public static Vector2 insideUnitCircle
-        {
-            get
-            {
-                float a = Range(0f, 2f * MathF.PI), r = MathF.Sqrt(value);
-                return new Vector2(r * MathF.Cos(a), r * MathF.Sin(a));
-            }
-        }
 
         public static Quaternion rotation => Quaternion.Euler(Range(0f, 360f), Range(0f, 360f), Range(0f, 360f));
     }
@@ -255,8 +171,6 @@ namespace UnityEngine
         }
 
         private int m_Mask;
-
-        public int value { get => m_Mask; set => m_Mask = value; }
 
         public static implicit operator int(LayerMask mask) => mask.m_Mask;
         public static implicit operator LayerMask(int intVal) => new LayerMask { m_Mask = intVal };
@@ -285,21 +199,12 @@ namespace UnityEngine
     [AttributeUsage(AttributeTargets.Field)]
     public sealed class SerializeField : Attribute { }
 
-    [AttributeUsage(AttributeTargets.Field)]
-    public sealed class HideInInspector : Attribute { }
-
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
     public sealed class RequireComponent : Attribute
     {
-        public Type m_Type0, m_Type1, m_Type2;
+        public Type m_Type0;
         public RequireComponent(Type requiredComponent) { m_Type0 = requiredComponent; }
-        public RequireComponent(Type requiredComponent, Type requiredComponent2) : this(requiredComponent) { m_Type1 = requiredComponent2; }
-        public RequireComponent(Type requiredComponent, Type requiredComponent2, Type requiredComponent3)
-            : this(requiredComponent, requiredComponent2) { m_Type2 = requiredComponent3; }
     }
-
-    [AttributeUsage(AttributeTargets.Class)]
-    public sealed class DisallowMultipleComponent : Attribute { }
 
     public enum KeyCode
     {

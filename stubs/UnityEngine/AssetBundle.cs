@@ -22,7 +22,6 @@ namespace UnityEngine
         private readonly List<Entry> m_entries = new();
         private readonly string m_path;
         private Material m_blankMaterial;
-        private bool m_unloaded;
 
         private AssetBundle(string path)
         {
@@ -30,10 +29,7 @@ namespace UnityEngine
             m_name = Path.GetFileName(path);
         }
 
-        public bool isStreamedSceneAssetBundle => false;
-
         public static AssetBundle LoadFromFile(string path) => LoadFromFile(path, 0u, 0ul);
-        public static AssetBundle LoadFromFile(string path, uint crc) => LoadFromFile(path, crc, 0ul);
 
         public static AssetBundle LoadFromFile(string path, uint crc, ulong offset)
         {
@@ -86,13 +82,10 @@ namespace UnityEngine
 
         public T LoadAsset<T>(string name) where T : Object => LoadAsset(name, typeof(T)) as T;
 
-        public Object LoadAsset(string name) => LoadAsset(name, typeof(Object));
-
         public Object LoadAsset(string name, Type type)
         {
             if (name == null) throw new ArgumentNullException(nameof(name));
             if (type == null) throw new ArgumentNullException(nameof(type));
-            if (m_unloaded) return null;
             foreach (Entry e in m_entries)
             {
                 if (!string.Equals(e.Name, name, StringComparison.OrdinalIgnoreCase)) continue;
@@ -104,34 +97,6 @@ namespace UnityEngine
                 if (asset is Sprite sp && type.IsInstanceOfType(sp.texture)) return sp.texture;
             }
             return null;
-        }
-
-        public Object[] LoadAllAssets() => LoadAllAssets(typeof(Object));
-        public T[] LoadAllAssets<T>() where T : Object => Array.ConvertAll(LoadAllAssets(typeof(T)), o => (T)o);
-
-        public Object[] LoadAllAssets(Type type)
-        {
-            var all = new List<Object>();
-            if (m_unloaded) return all.ToArray();
-            foreach (Entry e in m_entries)
-            {
-                Object asset = Build(e);
-                if (asset != null && type.IsInstanceOfType(asset)) all.Add(asset);
-            }
-            return all.ToArray();
-        }
-
-        public string[] GetAllAssetNames() => m_entries.ConvertAll(e => e.Name.ToLowerInvariant()).ToArray();
-
-        public bool Contains(string name) => m_entries.Exists(e => string.Equals(e.Name, name, StringComparison.OrdinalIgnoreCase));
-
-        public void Unload(bool unloadAllLoadedObjects)
-        {
-            if (unloadAllLoadedObjects)
-                foreach (Entry e in m_entries)
-                    if (e.Asset) DestroyImmediate(e.Asset, true);
-            foreach (Entry e in m_entries) e.Asset = null;
-            m_unloaded = true;
         }
 
         // Each asset is made once, on first load.

@@ -8,24 +8,19 @@ namespace UnityEngine.Audio
 {
     public class AudioMixerGroup : Object
     {
-        internal AudioMixer m_mixer;
         internal string m_path;
 
-        internal AudioMixerGroup(AudioMixer mixer, string path)
+        internal AudioMixerGroup(string path)
         {
-            m_mixer = mixer;
             m_path = path ?? "";
             int slash = m_path.LastIndexOf('/');
             m_name = slash >= 0 ? m_path.Substring(slash + 1) : m_path;
         }
-
-        public AudioMixer audioMixer => m_mixer;
     }
 
     public class AudioMixer : Object
     {
         internal readonly List<AudioMixerGroup> m_groups = new();
-        internal readonly Dictionary<string, float> m_floats = new();
 
         // Stand-in only: a mixer holding groups by name. A name may be a path ("Master/SFX"); the group's name is its last part.
         public AudioMixer(string name, params string[] groupNames)
@@ -33,10 +28,8 @@ namespace UnityEngine.Audio
             m_name = name ?? "";
             if (groupNames != null)
                 foreach (string g in groupNames)
-                    if (!string.IsNullOrEmpty(g)) m_groups.Add(new AudioMixerGroup(this, g));
+                    if (!string.IsNullOrEmpty(g)) m_groups.Add(new AudioMixerGroup(g));
         }
-
-        public AudioMixerGroup outputAudioMixerGroup { get; set; }
 
         // Groups whose path, or the part of it from some level down, begins with subPath (case-insensitive).
         public AudioMixerGroup[] FindMatchingGroups(string subPath)
@@ -60,17 +53,6 @@ namespace UnityEngine.Audio
             }
             return result.ToArray();
         }
-
-        public bool SetFloat(string name, float value)
-        {
-            if (name == null) return false;
-            m_floats[name] = value;
-            return true;
-        }
-
-        public bool GetFloat(string name, out float value) => m_floats.TryGetValue(name ?? "", out value);
-
-        public bool ClearFloat(string name) => name != null && m_floats.Remove(name);
     }
 }
 
@@ -83,31 +65,19 @@ namespace UnityEngine
     }
 
     public enum AudioRolloffMode { Logarithmic = 0, Linear = 1, Custom = 2 }
-    public enum AudioDataLoadState { Unloaded = 0, Loading = 1, Loaded = 2, Failed = 3 }
     public enum AudioClipLoadType { DecompressOnLoad = 0, CompressedInMemory = 1, Streaming = 2 }
 
     public sealed class AudioClip : Object
     {
-        public delegate void PCMReaderCallback(float[] data);
-        public delegate void PCMSetPositionCallback(int position);
-
         internal float[] m_data = Array.Empty<float>();   // interleaved
         internal int m_samples;                            // per channel
         internal int m_channels = 1;
         internal int m_frequency = 44100;
         internal AudioClipLoadType m_loadType = AudioClipLoadType.DecompressOnLoad;
-        internal AudioDataLoadState m_loadState = AudioDataLoadState.Loaded;
 
         private AudioClip() { }
 
         public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream)
-            => Create(name, lengthSamples, channels, frequency, stream, null, null);
-
-        public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream, PCMReaderCallback pcmreadercallback)
-            => Create(name, lengthSamples, channels, frequency, stream, pcmreadercallback, null);
-
-        public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream,
-            PCMReaderCallback pcmreadercallback, PCMSetPositionCallback pcmsetpositioncallback)
         {
             if (channels <= 0) throw new ArgumentException("Number of channels must be greater than zero");
             if (frequency <= 0) throw new ArgumentException("Frequency must be greater than zero");
@@ -121,11 +91,6 @@ namespace UnityEngine
                 m_data = new float[(long)lengthSamples * channels],
                 m_loadType = stream ? AudioClipLoadType.Streaming : AudioClipLoadType.DecompressOnLoad,
             };
-            if (pcmreadercallback != null)
-            {
-                pcmsetpositioncallback?.Invoke(0);
-                pcmreadercallback(clip.m_data);
-            }
             return clip;
         }
 
@@ -146,15 +111,6 @@ namespace UnityEngine
         public int samples => m_samples;
         public int channels => m_channels;
         public int frequency => m_frequency;
-        public AudioClipLoadType loadType => m_loadType;
-        public AudioDataLoadState loadState => m_loadState;
-        public bool preloadAudioData => true;
-        public bool loadInBackground => false;
-        public bool ambisonic => false;
-
-        public bool LoadAudioData() => true;
-        public bool UnloadAudioData() => true;
-
         // Reads interleaved samples from offsetSamples (per channel) on, wrapping around at the end.
         public bool GetData(float[] data, int offsetSamples)
         {
@@ -204,18 +160,13 @@ namespace UnityEngine
         internal float m_pitch = 1f;
         internal bool m_loop;
         internal bool m_playOnAwake = true;
-        internal bool m_mute;
         internal float m_spatialBlend;
         internal float m_minDistance = 1f;
         internal float m_maxDistance = 500f;
         internal AudioRolloffMode m_rolloffMode = AudioRolloffMode.Logarithmic;
         internal int m_priority = 128;
         internal float m_dopplerLevel = 1f;
-        internal float m_spread;
-        internal float m_panStereo;
-        internal float m_reverbZoneMix = 1f;
-        internal bool m_bypassEffects, m_bypassListenerEffects, m_bypassReverbZones;
-        internal bool m_ignoreListenerPause, m_ignoreListenerVolume;
+        internal bool m_bypassReverbZones;
         internal AudioMixerGroup m_outputAudioMixerGroup;
 
         // play state
@@ -223,31 +174,22 @@ namespace UnityEngine
         internal bool m_paused;
         internal double m_time;
         internal double m_delay;
-        internal List<double> m_oneShots = new();   // seconds left of each one-shot
 
         public AudioClip clip { get => m_clip; set { if (!ReferenceEquals(m_clip, value)) { m_clip = value; m_time = 0d; } } }
         public float volume { get => m_volume; set => m_volume = Math.Clamp(value, 0f, 1f); }
         public float pitch { get => m_pitch; set => m_pitch = Math.Clamp(value, -3f, 3f); }
         public bool loop { get => m_loop; set => m_loop = value; }
         public bool playOnAwake { get => m_playOnAwake; set => m_playOnAwake = value; }
-        public bool mute { get => m_mute; set => m_mute = value; }
         public float spatialBlend { get => m_spatialBlend; set => m_spatialBlend = Math.Clamp(value, 0f, 1f); }
         public float minDistance { get => m_minDistance; set => m_minDistance = Math.Max(0f, value); }
         public float maxDistance { get => m_maxDistance; set => m_maxDistance = Math.Max(m_minDistance, value); }
         public AudioRolloffMode rolloffMode { get => m_rolloffMode; set => m_rolloffMode = value; }
         public int priority { get => m_priority; set => m_priority = Math.Clamp(value, 0, 256); }
         public float dopplerLevel { get => m_dopplerLevel; set => m_dopplerLevel = Math.Clamp(value, 0f, 5f); }
-        public float spread { get => m_spread; set => m_spread = Math.Clamp(value, 0f, 360f); }
-        public float panStereo { get => m_panStereo; set => m_panStereo = Math.Clamp(value, -1f, 1f); }
-        public float reverbZoneMix { get => m_reverbZoneMix; set => m_reverbZoneMix = Math.Clamp(value, 0f, 1.1f); }
-        public bool bypassEffects { get => m_bypassEffects; set => m_bypassEffects = value; }
-        public bool bypassListenerEffects { get => m_bypassListenerEffects; set => m_bypassListenerEffects = value; }
         public bool bypassReverbZones { get => m_bypassReverbZones; set => m_bypassReverbZones = value; }
-        public bool ignoreListenerPause { get => m_ignoreListenerPause; set => m_ignoreListenerPause = value; }
-        public bool ignoreListenerVolume { get => m_ignoreListenerVolume; set => m_ignoreListenerVolume = value; }
         public AudioMixerGroup outputAudioMixerGroup { get => m_outputAudioMixerGroup; set => m_outputAudioMixerGroup = value; }
 
-        public bool isPlaying => !m_paused && ((m_playing && m_clip != null) || m_oneShots.Count > 0);
+        public bool isPlaying => !m_paused && m_playing && m_clip != null;
 
         // Seconds into the clip; setting it seeks (kept within the clip).
         public float time
@@ -256,17 +198,10 @@ namespace UnityEngine
             set => m_time = m_clip != null ? Math.Clamp(value, 0d, Math.Max(0d, m_clip.length)) : 0d;
         }
 
-        public int timeSamples
-        {
-            get => m_clip != null ? (int)(m_time * m_clip.frequency) : 0;
-            set => time = m_clip != null ? (float)value / m_clip.frequency : 0f;
-        }
-
         internal override void AfterClone(Object source)
         {
             m_playing = m_paused = false;
             m_time = m_delay = 0d;
-            m_oneShots = new List<double>();
         }
 
         private void OnEnable()
@@ -278,7 +213,6 @@ namespace UnityEngine
         {
             m_playing = m_paused = false;
             m_time = m_delay = 0d;
-            m_oneShots.Clear();
             s_playing.Remove(this);
         }
 
@@ -292,10 +226,6 @@ namespace UnityEngine
         }
 
         public void Play() => Play(0d);
-
-        public void Play(ulong delay) => Play(delay / 44100d);
-
-        public void PlayDelayed(float delay) => Play(Math.Max(0d, delay));
 
         private void Play(double delay)
         {
@@ -312,33 +242,22 @@ namespace UnityEngine
             Track();
         }
 
-        public void PlayOneShot(AudioClip clip) => PlayOneShot(clip, 1f);
-
-        public void PlayOneShot(AudioClip clip, float volumeScale)
-        {
-            if (clip == null) { Debug.LogWarning("PlayOneShot was called with a null AudioClip."); return; }
-            if (!CanPlay()) return;
-            m_oneShots.Add(clip.length / Math.Max(0.01, Math.Abs(m_pitch)));
-            Track();
-        }
-
         public void Stop()
         {
             m_playing = m_paused = false;
             m_time = m_delay = 0d;
-            m_oneShots.Clear();
             s_playing.Remove(this);
         }
 
         public void Pause()
         {
-            if (m_playing || m_oneShots.Count > 0) m_paused = true;
+            if (m_playing) m_paused = true;
         }
 
         public void UnPause()
         {
             m_paused = false;
-            if (m_playing || m_oneShots.Count > 0) Track();
+            if (m_playing) Track();
         }
 
         private void Track()
@@ -351,23 +270,21 @@ namespace UnityEngine
             if (!s_playing.Contains(this)) s_playing.Add(this);
         }
 
-        // Audio runs on real (unscaled) time; a paused listener holds every source that doesn't ignore it.
+        // Audio runs on real (unscaled) time.
         private static void AdvanceAll(float dt)
         {
             foreach (AudioSource s in s_playing.ToArray())
             {
                 if (!s || !s.isActiveAndEnabled) { s_playing.Remove(s); continue; }
-                if (s.m_paused || (AudioListener.pause && !s.m_ignoreListenerPause)) continue;
+                if (s.m_paused) continue;
                 s.Advance(dt);
-                if (!s.m_playing && s.m_oneShots.Count == 0) s_playing.Remove(s);
+                if (!s.m_playing) s_playing.Remove(s);
             }
         }
 
         internal void Advance(double dt)
         {
             double rate = Math.Abs(m_pitch);
-            for (int i = m_oneShots.Count - 1; i >= 0; i--)
-                if ((m_oneShots[i] -= dt) <= 0d) m_oneShots.RemoveAt(i);
             if (!m_playing) return;
             if (m_clip == null) { m_playing = false; m_time = 0d; return; }
             if (m_delay > 0d)
@@ -394,12 +311,5 @@ namespace UnityEngine
         private static float s_volume = 1f;
 
         public static float volume { get => s_volume; set => s_volume = Math.Clamp(value, 0f, 1f); }
-        public static bool pause { get; set; }
-    }
-
-    public sealed class AudioSettings
-    {
-        public static int outputSampleRate => 48000;
-        public static double dspTime => Time.realtimeSinceStartup;
     }
 }

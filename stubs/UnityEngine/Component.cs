@@ -34,23 +34,13 @@ public class Component : Object
         if (m_gameObject != null) m_gameObject.m_name = value ?? ""; else m_name = value ?? "";
     }
 
-    public string tag { get => m_gameObject.tag; set => m_gameObject.tag = value; }
-    public bool CompareTag(string tag) => m_gameObject.CompareTag(tag);
-
     public T GetComponent<T>() => m_gameObject.GetComponent<T>();
-    public Component GetComponent(Type type) => m_gameObject.GetComponent(type);
-    public bool TryGetComponent<T>(out T component) => m_gameObject.TryGetComponent(out component);
     public T[] GetComponents<T>() => m_gameObject.GetComponents<T>();
-    public Component[] GetComponents(Type type) => m_gameObject.GetComponents(type);
-    public void GetComponents<T>(List<T> results) => m_gameObject.GetComponents(results);
     public T GetComponentInChildren<T>() => m_gameObject.GetComponentInChildren<T>(false);
     public T GetComponentInChildren<T>(bool includeInactive) => m_gameObject.GetComponentInChildren<T>(includeInactive);
     public T[] GetComponentsInChildren<T>() => m_gameObject.GetComponentsInChildren<T>(false);
     public T[] GetComponentsInChildren<T>(bool includeInactive) => m_gameObject.GetComponentsInChildren<T>(includeInactive);
-    public void GetComponentsInChildren<T>(bool includeInactive, List<T> results) => m_gameObject.GetComponentsInChildren(includeInactive, results);
     public T GetComponentInParent<T>() => m_gameObject.GetComponentInParent<T>(false);
-    public T GetComponentInParent<T>(bool includeInactive) => m_gameObject.GetComponentInParent<T>(includeInactive);
-    public T[] GetComponentsInParent<T>(bool includeInactive = false) => m_gameObject.GetComponentsInParent<T>(includeInactive);
 
     internal static Component CreateInstance(Type type)
     {
@@ -140,30 +130,15 @@ public class MonoBehaviour : Behaviour
         return co;
     }
 
-    public void StopCoroutine(Coroutine routine)
-    {
-        if (routine != null && routine.m_owner == this) routine.Stop();
-    }
-
-    public void StopCoroutine(IEnumerator routine)
-    {
-        foreach (Coroutine co in m_coroutines.ToArray())
-            if (co.StartedWith(routine)) co.Stop();
-    }
-
     public void StopAllCoroutines()
     {
         foreach (Coroutine co in m_coroutines.ToArray()) co.Stop();
         m_coroutines.Clear();
     }
-
-    public static void print(object message) => Debug.Log(message);
 }
 
 public class ScriptableObject : Object
 {
-    public ScriptableObject() { }
-
     public static T CreateInstance<T>() where T : ScriptableObject => (T)CreateInstance(typeof(T));
 
     public static ScriptableObject CreateInstance(Type type)
@@ -211,8 +186,6 @@ internal static class Messages
             return mi;
         }
     }
-
-    internal static bool Has(Type type, string message) => Find(type, message) != null;
 
     // Sends to a component, catching and logging what it throws (as the engine does). Returns the result.
     internal static object Send(Component c, string message, object arg = null, Type argType = null) => SendTo(c, message, arg, argType);

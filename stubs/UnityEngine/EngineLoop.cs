@@ -92,21 +92,6 @@ public static class EngineLoop
 
     private static Func<double> Clock() => Time.timeScale > 0f ? () => Time.s_time : () => Time.s_unscaledTime;
 
-    // Destroys every object at once (OnDisable/OnDestroy run), drops coroutines and resets time (for tests).
-    public static void Reset()
-    {
-        foreach (GameObject go in s_gameObjects.ToArray())
-            if (!go.m_destroyed && go.m_transform.m_parent == null) DestroyNow(go);
-        foreach (GameObject go in s_gameObjects.ToArray())
-            if (!go.m_destroyed) DestroyNow(go);
-        s_gameObjects.Clear();
-        s_behaviours.Clear();
-        s_coroutines.Clear();
-        s_pendingDestroy.Clear();
-        Time.ResetTime();
-        Application.ResetState();
-    }
-
     // Delivers a message with one argument (e.g. "OnCollisionStay" with a Collision) to every enabled
     // behaviour of the object, as the physics would (a test plays that part). Returns how many received it.
     public static int SendMessageTo(GameObject go, string message, object arg)
@@ -158,7 +143,6 @@ public static class EngineLoop
 
     internal static void ScheduleDestroy(Object obj, float t)
     {
-        obj.m_destroyPending = true;
         s_pendingDestroy.Add((obj, Time.s_time + Math.Max(0f, t)));
     }
 
@@ -274,24 +258,6 @@ public sealed class WaitForSeconds : YieldInstruction
     public WaitForSeconds(float seconds) { m_Seconds = seconds; }
 }
 
-// Resume on the next frame (there is no separate end-of-frame or fixed-step resume point here).
-public sealed class WaitForEndOfFrame : YieldInstruction { }
-public sealed class WaitForFixedUpdate : YieldInstruction { }
-
-public sealed class WaitUntil : CustomYieldInstruction
-{
-    private readonly Func<bool> m_predicate;
-    public WaitUntil(Func<bool> predicate) { m_predicate = predicate; }
-    public override bool keepWaiting => !m_predicate();
-}
-
-public sealed class WaitWhile : CustomYieldInstruction
-{
-    private readonly Func<bool> m_predicate;
-    public WaitWhile(Func<bool> predicate) { m_predicate = predicate; }
-    public override bool keepWaiting => m_predicate();
-}
-
 public class CustomYieldInstruction : IEnumerator
 {
     public virtual bool keepWaiting => false;
@@ -321,9 +287,8 @@ public class WaitForSecondsRealtime : CustomYieldInstruction
 public class AsyncOperation : YieldInstruction
 {
     private bool m_isDone;
-    private Action<AsyncOperation> m_completed;
 
-    // Settable by the engine stand-ins (h3's web requests); setting it true raises `completed` once.
+    // Settable by the engine stand-ins (h3's web requests).
     public virtual bool isDone
     {
         get => m_isDone;
@@ -332,34 +297,16 @@ public class AsyncOperation : YieldInstruction
             if (value && !m_isDone)
             {
                 m_isDone = true;
-                m_completed?.Invoke(this);
             }
             else m_isDone = value;
         }
     }
-
-    public virtual float progress => isDone ? 1f : 0f;
-    public int priority { get; set; }
-    public bool allowSceneActivation { get; set; } = true;
-
-    public event Action<AsyncOperation> completed
-    {
-        add
-        {
-            if (isDone) value?.Invoke(this);
-            else m_completed += value;
-        }
-        remove => m_completed -= value;
-    }
-
-    internal void InvokeCompleted() => m_completed?.Invoke(this);
 }
 
 public sealed class Coroutine : YieldInstruction
 {
     internal readonly MonoBehaviour m_owner;
     internal bool m_done;
-    private readonly IEnumerator m_first;
     private readonly Stack<IEnumerator> m_stack = new();
     private object m_wait;
     private int m_waitFrame;
@@ -368,11 +315,8 @@ public sealed class Coroutine : YieldInstruction
     internal Coroutine(MonoBehaviour owner, IEnumerator routine)
     {
         m_owner = owner;
-        m_first = routine;
         m_stack.Push(routine);
     }
-
-    internal bool StartedWith(IEnumerator routine) => ReferenceEquals(m_first, routine);
 
     private List<Coroutine> m_waiters;
 

@@ -12,14 +12,10 @@ public sealed class GameObject : Object
     internal readonly List<Component> m_components = new();
     internal Transform m_transform;
     internal bool m_activeSelf = true;
-    internal string m_tag = "Untagged";
-    internal bool m_dontDestroyOnLoad;
     private int m_layer;
 
     // Stand-in only: a prefab/asset object never gets Awake/OnEnable/Start/Update and is not found by FindObjectsByType.
     public bool IsPrefabAsset { get; internal set; }
-
-    public GameObject() : this("New Game Object") { }
 
     public GameObject(string name) : this(name, Type.EmptyTypes) { }
 
@@ -51,7 +47,6 @@ public sealed class GameObject : Object
     }
 
     public Transform transform => m_transform;
-    public GameObject gameObject => this;
 
     public int layer
     {
@@ -62,9 +57,6 @@ public sealed class GameObject : Object
             m_layer = value;
         }
     }
-
-    public string tag { get => m_tag; set => m_tag = value ?? "Untagged"; }
-    public bool CompareTag(string tag) => m_tag == tag;
 
     public bool activeSelf => m_activeSelf;
 
@@ -158,13 +150,8 @@ public sealed class GameObject : Object
             return rt;
         }
         foreach (RequireComponent req in componentType.GetCustomAttributes(typeof(RequireComponent), true))
-            foreach (Type t in new[] { req.m_Type0, req.m_Type1, req.m_Type2 })
+            foreach (Type t in new[] { req.m_Type0 })
                 if (t != null && GetComponent(t) == null) AddComponent(t);
-        if (componentType.IsDefined(typeof(DisallowMultipleComponent), true) && GetComponent(componentType) != null)
-        {
-            Debug.LogWarning($"Can't add component '{componentType.Name}' to {name} because it disallows multiple instances.");
-            return null;
-        }
         Component c = Component.CreateInstance(componentType);
         AttachComponent(c);
         if (IsLiveActive) c.Wake();
@@ -185,29 +172,7 @@ public sealed class GameObject : Object
         return null;
     }
 
-    public bool TryGetComponent<T>(out T component)
-    {
-        component = GetComponent<T>();
-        return component != null;
-    }
-
-    public bool TryGetComponent(Type type, out Component component)
-    {
-        component = GetComponent(type);
-        return component != null;
-    }
-
     public T[] GetComponents<T>() => m_components.OfType<T>().ToArray();
-
-    public Component[] GetComponents(Type type) => m_components.Where(type.IsInstanceOfType).ToArray();
-
-    public void GetComponents<T>(List<T> results)
-    {
-        results.Clear();
-        results.AddRange(m_components.OfType<T>());
-    }
-
-    public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
 
     public T GetComponentInChildren<T>(bool includeInactive)
     {
@@ -215,24 +180,9 @@ public sealed class GameObject : Object
         return default;
     }
 
-    public Component GetComponentInChildren(Type type, bool includeInactive = false)
-    {
-        foreach (Component c in EnumerateInChildren<Component>(this, includeInactive))
-            if (type.IsInstanceOfType(c)) return c;
-        return null;
-    }
-
     public T[] GetComponentsInChildren<T>() => GetComponentsInChildren<T>(false);
 
     public T[] GetComponentsInChildren<T>(bool includeInactive) => EnumerateInChildren<T>(this, includeInactive).ToArray();
-
-    public void GetComponentsInChildren<T>(bool includeInactive, List<T> results)
-    {
-        results.Clear();
-        results.AddRange(EnumerateInChildren<T>(this, includeInactive));
-    }
-
-    public void GetComponentsInChildren<T>(List<T> results) => GetComponentsInChildren(false, results);
 
     public T GetComponentInParent<T>() => GetComponentInParent<T>(false);
 
@@ -241,8 +191,6 @@ public sealed class GameObject : Object
         foreach (T t in EnumerateInParent<T>(this, includeInactive)) return t;
         return default;
     }
-
-    public T[] GetComponentsInParent<T>(bool includeInactive = false) => EnumerateInParent<T>(this, includeInactive).ToArray();
 
     internal static IEnumerable<T> EnumerateInChildren<T>(GameObject go, bool includeInactive)
     {
@@ -291,27 +239,5 @@ public sealed class GameObject : Object
         if (t == null) return false;
         go.AddComponent(t);
         return true;
-    }
-
-    public static GameObject Find(string name)
-    {
-        if (string.IsNullOrEmpty(name)) return null;
-        string path = name.TrimStart('/');
-        int slash = path.IndexOf('/');
-        string first = slash < 0 ? path : path.Substring(0, slash);
-        foreach (GameObject go in EngineLoop.AllGameObjects())
-        {
-            if (go.m_destroyed || go.IsPrefabAsset || !go.activeInHierarchy) continue;
-            if (slash < 0)
-            {
-                if (go.name == first) return go;
-            }
-            else if (go.m_transform.m_parent == null && go.name == first)
-            {
-                Transform t = go.m_transform.Find(path.Substring(slash + 1));
-                if (t != null && t.gameObject.activeInHierarchy) return t.gameObject;
-            }
-        }
-        return null;
     }
 }

@@ -9,13 +9,6 @@ namespace UnityEngine.Networking
     public class DownloadHandler : IDisposable
     {
         internal byte[] m_data;
-        internal string m_error;
-        internal bool m_isDone;
-
-        public bool isDone => m_isDone;
-        public string error => m_error;
-        public byte[] data => m_data;
-        public string text => m_data != null ? System.Text.Encoding.UTF8.GetString(m_data) : null;
 
         // Fills the handler from a local file; returns the failure (result and message) or null on success.
         internal virtual (UnityWebRequest.Result, string)? Receive(string path)
@@ -27,22 +20,15 @@ namespace UnityEngine.Networking
         public virtual void Dispose() { }
     }
 
-    public sealed class DownloadHandlerBuffer : DownloadHandler
-    {
-        public static string GetContent(UnityWebRequest www) => www?.downloadHandler?.text;
-    }
-
     public sealed class DownloadHandlerAudioClip : DownloadHandler
     {
         private readonly AudioType m_audioType;
         private AudioClip m_clip;
 
         public DownloadHandlerAudioClip(string url, AudioType audioType) { m_audioType = audioType; }
-        public DownloadHandlerAudioClip(Uri uri, AudioType audioType) { m_audioType = audioType; }
 
         public bool streamAudio { get; set; }
         public bool compressed { get; set; }
-        public AudioClip audioClip => m_clip;
 
         // The clip of a finished request, or null when it failed.
         public static AudioClip GetContent(UnityWebRequest www)
@@ -150,10 +136,6 @@ namespace UnityEngine.Networking
         private UnityWebRequestAsyncOperation m_operation;
         private bool m_disposed;
 
-        public UnityWebRequest() { }
-        public UnityWebRequest(string url) { this.url = url; }
-        public UnityWebRequest(string url, string method) { this.url = url; this.method = method; }
-
         internal UnityWebRequest(string url, string method, DownloadHandler downloadHandler)
         {
             this.url = url;
@@ -164,26 +146,16 @@ namespace UnityEngine.Networking
         public string url { get; set; }
         public string method { get; set; } = kHttpVerbGET;
         public DownloadHandler downloadHandler { get; set; }
-        public bool disposeDownloadHandlerOnDispose { get; set; } = true;
         public Result result { get; private set; } = Result.InProgress;
         public string error { get; private set; }
-        public bool isDone { get; private set; }
-        public long responseCode { get; private set; }
-        public float downloadProgress => isDone ? 1f : (m_operation != null ? 0f : -1f);
-        public ulong downloadedBytes => (ulong)(downloadHandler?.m_data?.Length ?? 0);
-        public int timeout { get; set; }
-
-        public static UnityWebRequest Get(string uri) => new UnityWebRequest(uri, kHttpVerbGET, new DownloadHandlerBuffer());
 
         // Only local files are reachable: a file:// address is read (and decoded by the handler) right away.
         public UnityWebRequestAsyncOperation SendWebRequest()
         {
             if (m_disposed) throw new ObjectDisposedException(nameof(UnityWebRequest));
             if (m_operation != null) throw new InvalidOperationException("UnityWebRequest has already been sent; its request cannot be sent multiple times");
-            m_operation = new UnityWebRequestAsyncOperation(this);
+            m_operation = new UnityWebRequestAsyncOperation();
             Run();
-            isDone = true;
-            if (downloadHandler != null) downloadHandler.m_isDone = true;
             m_operation.isDone = true;
             return m_operation;
         }
@@ -213,7 +185,6 @@ namespace UnityEngine.Networking
                     Fail(failure.Value.Item1, failure.Value.Item2);
                     return;
                 }
-                responseCode = 200;
                 result = Result.Success;
             }
             catch (Exception e)
@@ -226,35 +197,23 @@ namespace UnityEngine.Networking
         {
             result = r;
             error = message;
-            if (downloadHandler != null) downloadHandler.m_error = message;
-        }
-
-        public void Abort()
-        {
-            if (isDone) return;
-            Fail(Result.ConnectionError, "Request aborted");
-            isDone = true;
         }
 
         public void Dispose()
         {
             if (m_disposed) return;
             m_disposed = true;
-            if (disposeDownloadHandlerOnDispose) downloadHandler?.Dispose();
+            downloadHandler?.Dispose();
         }
     }
 
     public class UnityWebRequestAsyncOperation : AsyncOperation
     {
-        internal UnityWebRequestAsyncOperation(UnityWebRequest request) { webRequest = request; }
-        public UnityWebRequest webRequest { get; }
     }
 
     public static class UnityWebRequestMultimedia
     {
         public static UnityWebRequest GetAudioClip(string uri, AudioType audioType)
             => new UnityWebRequest(uri, UnityWebRequest.kHttpVerbGET, new DownloadHandlerAudioClip(uri, audioType));
-
-        public static UnityWebRequest GetAudioClip(Uri uri, AudioType audioType) => GetAudioClip(uri?.AbsoluteUri, audioType);
     }
 }

@@ -16,10 +16,7 @@ public class Object
     private static int s_nextId;
     internal int m_instanceId = NextId();
     internal bool m_destroyed;
-    internal bool m_destroyPending;
     internal string m_name = "";
-
-    public Object() { }
 
     public string name
     {
@@ -96,8 +93,6 @@ public class Object
 
     public static void DontDestroyOnLoad(Object target)
     {
-        GameObject go = target as GameObject ?? (target as Component)?.gameObject;
-        if (go != null) go.transform.root.gameObject.m_dontDestroyOnLoad = true;
     }
 
     // ---- Find ----
@@ -119,21 +114,6 @@ public class Object
         }
         return result.ToArray();
     }
-
-    public static T FindFirstObjectByType<T>() where T : Object
-    {
-        T[] all = FindObjectsByType<T>(FindObjectsSortMode.InstanceID);
-        return all.Length > 0 ? all[0] : null;
-    }
-
-    public static T FindAnyObjectByType<T>() where T : Object => FindFirstObjectByType<T>();
-
-    public static T FindObjectOfType<T>() where T : Object => FindFirstObjectByType<T>();
-
-    public static T[] FindObjectsOfType<T>() where T : Object => FindObjectsByType<T>(FindObjectsSortMode.None);
-
-    public static T[] FindObjectsOfType<T>(bool includeInactive) where T : Object
-        => FindObjectsByType<T>(includeInactive ? FindObjectsInactive.Include : FindObjectsInactive.Exclude, FindObjectsSortMode.None);
 
     // ---- Prefab flag (stand-in only) ----
 
@@ -159,24 +139,11 @@ public class Object
 
     // ---- Instantiate ----
 
-    public static Object Instantiate(Object original) => InstantiateCore(original, null, false, null, null);
-    public static Object Instantiate(Object original, Transform parent) => InstantiateCore(original, parent, false, null, null);
-    public static Object Instantiate(Object original, Transform parent, bool instantiateInWorldSpace)
-        => InstantiateCore(original, parent, instantiateInWorldSpace, null, null);
-    public static Object Instantiate(Object original, Vector3 position, Quaternion rotation)
-        => InstantiateCore(original, null, true, position, rotation);
-    public static Object Instantiate(Object original, Vector3 position, Quaternion rotation, Transform parent)
-        => InstantiateCore(original, parent, true, position, rotation);
-
     public static T Instantiate<T>(T original) where T : Object => (T)InstantiateCore(original, null, false, null, null);
-    public static T Instantiate<T>(T original, Transform parent) where T : Object
-        => (T)InstantiateCore(original, parent, false, null, null);
     public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object
         => (T)InstantiateCore(original, parent, worldPositionStays, null, null);
     public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object
         => (T)InstantiateCore(original, null, true, position, rotation);
-    public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object
-        => (T)InstantiateCore(original, parent, true, position, rotation);
 
     private static Object InstantiateCore(Object original, Transform parent, bool worldSpace, Vector3? position, Quaternion? rotation)
     {
@@ -257,7 +224,6 @@ internal static class Cloner
         map[src] = dst;
         map[src.transform] = dst.transform;
         dst.layer = src.layer;
-        dst.m_tag = src.m_tag;
         dst.m_activeSelf = src.m_activeSelf;
         if (parent != null) dst.transform.AttachTo(parent);
         Transform st = src.transform;
@@ -293,7 +259,6 @@ internal static class Cloner
         }
         copy.m_instanceId = NewId();
         copy.m_destroyed = false;
-        copy.m_destroyPending = false;
         copy.m_name = original.m_name;
         try { copy.AfterClone(original); }
         catch (Exception ex) { Debug.LogException(ex); }

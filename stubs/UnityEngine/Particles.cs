@@ -1,5 +1,5 @@
 // Stand-in for the Unity engine's ParticleSystem (see README.md): modules keep their values (struct modules write through
-// to their system), Play/Stop/Pause are state, and particleCount counts what emission made while emitting, over each
+// to their system), Play/Stop are state, and particleCount counts what emission made while emitting, over each
 // particle's start lifetime. Nothing is drawn; particles are only counted.
 using System;
 using System.Collections.Generic;
@@ -7,13 +7,11 @@ using System.Collections.Generic;
 namespace UnityEngine
 {
     public enum ParticleSystemCurveMode { Constant = 0, Curve = 1, TwoCurves = 2, TwoConstants = 3 }
-    public enum ParticleSystemGradientMode { Color = 0, Gradient = 1, TwoColors = 2, TwoGradients = 3, RandomColor = 4 }
     public enum ParticleSystemSimulationSpace { Local = 0, World = 1, Custom = 2 }
     public enum ParticleSystemScalingMode { Hierarchy = 0, Local = 1, Shape = 2 }
     public enum ParticleSystemStopBehavior { StopEmittingAndClear = 0, StopEmitting = 1 }
     public enum ParticleSystemCustomData { Custom1 = 0, Custom2 = 1 }
     public enum ParticleSystemCustomDataMode { Disabled = 0, Vector = 1, Color = 2 }
-    public enum ParticleSystemInheritVelocityMode { Initial = 0, Current = 1 }
     public enum ParticleSystemRenderMode { Billboard = 0, Stretch = 1, HorizontalBillboard = 2, VerticalBillboard = 3, Mesh = 4, None = 5 }
     public enum ParticleSystemRenderSpace { View = 0, World = 1, Local = 2, Facing = 3, Velocity = 4 }
 
@@ -30,18 +28,12 @@ namespace UnityEngine
         // main
         internal float duration = 5f;
         internal bool loop = true;
-        internal bool prewarm;
-        internal ParticleSystem.MinMaxCurve startDelay = 0f;
         internal ParticleSystem.MinMaxCurve startLifetime = 5f;
         internal ParticleSystem.MinMaxCurve startSpeed = 5f;
         internal ParticleSystem.MinMaxCurve startSize = 1f;
-        internal ParticleSystem.MinMaxCurve startRotation = 0f;
         internal ParticleSystem.MinMaxGradient startColor = Color.white;
         internal ParticleSystem.MinMaxCurve gravityModifier = 0f;
         internal ParticleSystemSimulationSpace simulationSpace = ParticleSystemSimulationSpace.Local;
-        internal Transform customSimulationSpace;
-        internal float simulationSpeed = 1f;
-        internal bool useUnscaledTime;
         internal ParticleSystemScalingMode scalingMode = ParticleSystemScalingMode.Local;
         internal bool playOnAwake = true;
         internal int maxParticles = 1000;
@@ -55,12 +47,8 @@ namespace UnityEngine
         internal ParticleSystemShapeType shapeType = ParticleSystemShapeType.Cone;
         internal float angle = 25f;
         internal float radius = 1f;
-        internal float radiusThickness = 1f;
-        internal float arc = 360f;
-        internal float length = 5f;
         internal Vector3 shapePosition;
         internal Vector3 shapeRotation;
-        internal Vector3 shapeScale = Vector3.one;
         internal Mesh shapeMesh;
         internal MeshRenderer shapeMeshRenderer;
         internal SkinnedMeshRenderer shapeSkinnedMeshRenderer;
@@ -75,11 +63,6 @@ namespace UnityEngine
         internal ParticleSystem.MinMaxGradient[] customColors = { Color.white, Color.white };
         // inherit velocity
         internal bool inheritVelocityEnabled;
-        internal ParticleSystemInheritVelocityMode inheritVelocityMode = ParticleSystemInheritVelocityMode.Initial;
-        internal ParticleSystem.MinMaxCurve inheritVelocityCurve = 0f;
-        // random
-        internal uint randomSeed;
-        internal bool useAutoRandomSeed = true;
 
         // run state
         internal bool playing;       // simulating (emitting, or letting the last particles die)
@@ -124,15 +107,8 @@ namespace UnityEngine
 
         // ---- state ----
 
-        public bool isPlaying => m_data.playing && !m_data.paused;
         public bool isEmitting => m_data.playing && !m_data.paused && m_data.emitting;
-        public bool isStopped => !m_data.playing && !m_data.paused;
-        public bool isPaused => m_data.paused;
         public int particleCount => m_data.deaths.Count;
-        public float time { get => m_data.time; set => m_data.time = Math.Max(0f, value); }
-        public float totalTime => (float)m_data.clock;
-        public uint randomSeed { get => m_data.randomSeed; set { m_data.randomSeed = value; m_random = null; } }
-        public bool useAutoRandomSeed { get => m_data.useAutoRandomSeed; set => m_data.useAutoRandomSeed = value; }
 
         internal override void AfterClone(Object source)
         {
@@ -164,8 +140,7 @@ namespace UnityEngine
                 foreach (ParticleSystem ps in s_live.ToArray())
                 {
                     if (!ps || ps.gameObject == null || !ps.gameObject.activeInHierarchy || ps.gameObject.IsPrefabAsset) continue;
-                    float step = ps.m_data.useUnscaledTime ? Time.unscaledDeltaTime : dt;
-                    ps.Advance(step * ps.m_data.simulationSpeed);
+                    ps.Advance(dt);
                 }
             };
         }
@@ -198,9 +173,6 @@ namespace UnityEngine
             d.hasLastPosition = false;
         }
 
-        public void Stop() => Stop(true, ParticleSystemStopBehavior.StopEmitting);
-        public void Stop(bool withChildren) => Stop(withChildren, ParticleSystemStopBehavior.StopEmitting);
-
         public void Stop(bool withChildren, ParticleSystemStopBehavior stopBehavior)
         {
             foreach (ParticleSystem ps in Systems(withChildren))
@@ -215,42 +187,7 @@ namespace UnityEngine
             }
         }
 
-        public void Pause() => Pause(true);
-        public void Pause(bool withChildren)
-        {
-            foreach (ParticleSystem ps in Systems(withChildren))
-                if (ps.m_data.playing) ps.m_data.paused = true;
-        }
-
-        public void Clear() => Clear(true);
-        public void Clear(bool withChildren)
-        {
-            foreach (ParticleSystem ps in Systems(withChildren))
-            {
-                ps.m_data.deaths.Clear();
-                if (!ps.m_data.emitting && !ps.m_data.paused) ps.m_data.playing = false;
-            }
-        }
-
-        public bool IsAlive() => IsAlive(true);
-        public bool IsAlive(bool withChildren)
-        {
-            foreach (ParticleSystem ps in Systems(withChildren))
-                if (ps.m_data.emitting && ps.m_data.playing || ps.m_data.deaths.Count > 0) return true;
-            return false;
-        }
-
-        public void Emit(int count)
-        {
-            ParticleSystemData d = m_data;
-            for (int i = 0; i < count && d.deaths.Count < d.maxParticles; i++)
-                d.deaths.Add(d.clock + Math.Max(0f, d.startLifetime.Evaluate(0f, Rand())));
-            if (count > 0 && !d.playing) { d.playing = true; d.emitting = false; }
-        }
-
         // Fast-forwards the system by t seconds (in fixed steps) and leaves it paused, as the engine does.
-        public void Simulate(float t) => Simulate(t, true, true, true);
-        public void Simulate(float t, bool withChildren) => Simulate(t, withChildren, true, true);
         public void Simulate(float t, bool withChildren, bool restart) => Simulate(t, withChildren, restart, true);
 
         public void Simulate(float t, bool withChildren, bool restart, bool fixedTimeStep)
@@ -284,7 +221,7 @@ namespace UnityEngine
         private float Rand()
         {
             if (m_random == null)
-                m_random = new System.Random(m_data.useAutoRandomSeed ? GetInstanceID() : (int)m_data.randomSeed);
+                m_random = new System.Random(GetInstanceID());
             return (float)m_random.NextDouble();
         }
 
@@ -383,7 +320,6 @@ namespace UnityEngine
             public float constant { get => m_ConstantMax; set => m_ConstantMax = value; }
             public float constantMin { get => m_ConstantMin; set => m_ConstantMin = value; }
             public float constantMax { get => m_ConstantMax; set => m_ConstantMax = value; }
-            public float curveMultiplier { get => m_CurveMultiplier; set => m_CurveMultiplier = value; }
 
             // The engine's "multiplier": the (max) constant in constant modes, the curve multiplier otherwise.
             internal float Multiplier
@@ -395,8 +331,6 @@ namespace UnityEngine
                     else m_CurveMultiplier = value;
                 }
             }
-
-            public float Evaluate(float time) => Evaluate(time, 1f);
 
             public float Evaluate(float time, float lerpFactor)
             {
@@ -415,32 +349,19 @@ namespace UnityEngine
 
         public struct MinMaxGradient
         {
-            private ParticleSystemGradientMode m_Mode;
-            private Color m_ColorMin;
             private Color m_ColorMax;
 
             public MinMaxGradient(Color color)
             {
-                m_Mode = ParticleSystemGradientMode.Color;
-                m_ColorMin = Color.black;
                 m_ColorMax = color;
             }
 
             public MinMaxGradient(Color min, Color max)
             {
-                m_Mode = ParticleSystemGradientMode.TwoColors;
-                m_ColorMin = min;
                 m_ColorMax = max;
             }
 
-            public ParticleSystemGradientMode mode { get => m_Mode; set => m_Mode = value; }
             public Color color { get => m_ColorMax; set => m_ColorMax = value; }
-            public Color colorMin { get => m_ColorMin; set => m_ColorMin = value; }
-            public Color colorMax { get => m_ColorMax; set => m_ColorMax = value; }
-
-            public Color Evaluate(float time) => Evaluate(time, 1f);
-            public Color Evaluate(float time, float lerpFactor) =>
-                m_Mode == ParticleSystemGradientMode.TwoColors ? Color.Lerp(m_ColorMin, m_ColorMax, lerpFactor) : m_ColorMax;
 
             public static implicit operator MinMaxGradient(Color color) => new MinMaxGradient(color);
         }
@@ -454,10 +375,6 @@ namespace UnityEngine
             private float m_InvProbability;
 
             public Burst(float _time, short _count) : this(_time, new MinMaxCurve(_count), 1, 0.01f) { }
-            public Burst(float _time, short _minCount, short _maxCount) : this(_time, new MinMaxCurve(_minCount, _maxCount), 1, 0.01f) { }
-            public Burst(float _time, short _minCount, short _maxCount, int _cycleCount, float _repeatInterval)
-                : this(_time, new MinMaxCurve(_minCount, _maxCount), _cycleCount, _repeatInterval) { }
-            public Burst(float _time, MinMaxCurve _count) : this(_time, _count, 1, 0.01f) { }
 
             public Burst(float _time, MinMaxCurve _count, int _cycleCount, float _repeatInterval)
             {
@@ -470,8 +387,6 @@ namespace UnityEngine
 
             public float time { get => m_Time; set => m_Time = value; }
             public MinMaxCurve count { get => m_Count; set => m_Count = value; }
-            public short minCount { get => (short)m_Count.constantMin; set => m_Count.constantMin = value; }
-            public short maxCount { get => (short)m_Count.constantMax; set => m_Count.constantMax = value; }
             public int cycleCount { get => m_RepeatCount + 1; set => m_RepeatCount = value - 1; }
             public float repeatInterval { get => m_RepeatInterval; set => m_RepeatInterval = value; }
             public float probability { get => 1f - m_InvProbability; set => m_InvProbability = 1f - Math.Clamp(value, 0f, 1f); }
@@ -485,29 +400,19 @@ namespace UnityEngine
             internal MainModule(ParticleSystem particleSystem) { m_ParticleSystem = particleSystem; }
             private ParticleSystemData D => m_ParticleSystem.m_data;
 
-            public float duration { get => D.duration; set => D.duration = Math.Max(0.05f, value); }
             public bool loop { get => D.loop; set => D.loop = value; }
-            public bool prewarm { get => D.prewarm; set => D.prewarm = value; }
-            public MinMaxCurve startDelay { get => D.startDelay; set => D.startDelay = value; }
-            public float startDelayMultiplier { get => D.startDelay.Multiplier; set => D.startDelay.Multiplier = value; }
             public MinMaxCurve startLifetime { get => D.startLifetime; set => D.startLifetime = value; }
             public float startLifetimeMultiplier { get => D.startLifetime.Multiplier; set => D.startLifetime.Multiplier = value; }
             public MinMaxCurve startSpeed { get => D.startSpeed; set => D.startSpeed = value; }
             public float startSpeedMultiplier { get => D.startSpeed.Multiplier; set => D.startSpeed.Multiplier = value; }
             public MinMaxCurve startSize { get => D.startSize; set => D.startSize = value; }
             public float startSizeMultiplier { get => D.startSize.Multiplier; set => D.startSize.Multiplier = value; }
-            public MinMaxCurve startRotation { get => D.startRotation; set => D.startRotation = value; }
-            public float startRotationMultiplier { get => D.startRotation.Multiplier; set => D.startRotation.Multiplier = value; }
             public MinMaxGradient startColor { get => D.startColor; set => D.startColor = value; }
             public MinMaxCurve gravityModifier { get => D.gravityModifier; set => D.gravityModifier = value; }
             public float gravityModifierMultiplier { get => D.gravityModifier.Multiplier; set => D.gravityModifier.Multiplier = value; }
             public ParticleSystemSimulationSpace simulationSpace { get => D.simulationSpace; set => D.simulationSpace = value; }
-            public Transform customSimulationSpace { get => D.customSimulationSpace; set => D.customSimulationSpace = value; }
-            public float simulationSpeed { get => D.simulationSpeed; set => D.simulationSpeed = value; }
-            public bool useUnscaledTime { get => D.useUnscaledTime; set => D.useUnscaledTime = value; }
             public ParticleSystemScalingMode scalingMode { get => D.scalingMode; set => D.scalingMode = value; }
             public bool playOnAwake { get => D.playOnAwake; set => D.playOnAwake = value; }
-            public int maxParticles { get => D.maxParticles; set => D.maxParticles = Math.Max(0, value); }
         }
 
         public struct EmissionModule
@@ -518,10 +423,7 @@ namespace UnityEngine
 
             public bool enabled { get => D.emissionEnabled; set => D.emissionEnabled = value; }
             public MinMaxCurve rateOverTime { get => D.rateOverTime; set => D.rateOverTime = value; }
-            public float rateOverTimeMultiplier { get => D.rateOverTime.Multiplier; set => D.rateOverTime.Multiplier = value; }
             public MinMaxCurve rateOverDistance { get => D.rateOverDistance; set => D.rateOverDistance = value; }
-            public float rateOverDistanceMultiplier { get => D.rateOverDistance.Multiplier; set => D.rateOverDistance.Multiplier = value; }
-            public int burstCount { get => D.bursts.Length; set => Array.Resize(ref D.bursts, Math.Max(0, value)); }
 
             public void SetBursts(Burst[] bursts) => SetBursts(bursts, bursts?.Length ?? 0);
 
@@ -532,16 +434,6 @@ namespace UnityEngine
                 D.bursts = copy;
                 D.burstCycles = new int[copy.Length];
             }
-
-            public int GetBursts(Burst[] bursts)
-            {
-                int n = Math.Min(bursts?.Length ?? 0, D.bursts.Length);
-                if (n > 0) Array.Copy(D.bursts, bursts, n);
-                return n;
-            }
-
-            public void SetBurst(int index, Burst burst) => D.bursts[index] = burst;
-            public Burst GetBurst(int index) => D.bursts[index];
         }
 
         public struct ShapeModule
@@ -554,12 +446,8 @@ namespace UnityEngine
             public ParticleSystemShapeType shapeType { get => D.shapeType; set => D.shapeType = value; }
             public float angle { get => D.angle; set => D.angle = value; }
             public float radius { get => D.radius; set => D.radius = value; }
-            public float radiusThickness { get => D.radiusThickness; set => D.radiusThickness = value; }
-            public float arc { get => D.arc; set => D.arc = value; }
-            public float length { get => D.length; set => D.length = value; }
             public Vector3 position { get => D.shapePosition; set => D.shapePosition = value; }
             public Vector3 rotation { get => D.shapeRotation; set => D.shapeRotation = value; }
-            public Vector3 scale { get => D.shapeScale; set => D.shapeScale = value; }
             public Mesh mesh { get => D.shapeMesh; set => D.shapeMesh = value; }
             public MeshRenderer meshRenderer { get => D.shapeMeshRenderer; set => D.shapeMeshRenderer = value; }
             public SkinnedMeshRenderer skinnedMeshRenderer { get => D.shapeSkinnedMeshRenderer; set => D.shapeSkinnedMeshRenderer = value; }
@@ -606,9 +494,6 @@ namespace UnityEngine
             private ParticleSystemData D => m_ParticleSystem.m_data;
 
             public bool enabled { get => D.inheritVelocityEnabled; set => D.inheritVelocityEnabled = value; }
-            public ParticleSystemInheritVelocityMode mode { get => D.inheritVelocityMode; set => D.inheritVelocityMode = value; }
-            public MinMaxCurve curve { get => D.inheritVelocityCurve; set => D.inheritVelocityCurve = value; }
-            public float curveMultiplier { get => D.inheritVelocityCurve.Multiplier; set => D.inheritVelocityCurve.Multiplier = value; }
         }
     }
 
@@ -619,24 +504,12 @@ namespace UnityEngine
         internal float m_lengthScale = 2f;
         internal float m_velocityScale;
         internal float m_cameraVelocityScale;
-        internal float m_minParticleSize;
-        internal float m_maxParticleSize = 0.5f;
-        internal float m_sortingFudge;
-        internal Vector3 m_pivot;
-        internal Mesh m_mesh;
-        internal Material m_trailMaterial;
 
         public ParticleSystemRenderMode renderMode { get => m_renderMode; set => m_renderMode = value; }
         public ParticleSystemRenderSpace alignment { get => m_alignment; set => m_alignment = value; }
         public float lengthScale { get => m_lengthScale; set => m_lengthScale = value; }
         public float velocityScale { get => m_velocityScale; set => m_velocityScale = value; }
         public float cameraVelocityScale { get => m_cameraVelocityScale; set => m_cameraVelocityScale = value; }
-        public float minParticleSize { get => m_minParticleSize; set => m_minParticleSize = value; }
-        public float maxParticleSize { get => m_maxParticleSize; set => m_maxParticleSize = value; }
-        public float sortingFudge { get => m_sortingFudge; set => m_sortingFudge = value; }
-        public Vector3 pivot { get => m_pivot; set => m_pivot = value; }
-        public Mesh mesh { get => m_mesh; set => m_mesh = value; }
-        public Material trailMaterial { get => m_trailMaterial; set => m_trailMaterial = value; }
 
         internal override Mesh BoundsMesh => null;
     }

@@ -4,8 +4,6 @@ using System.Collections.Generic;
 
 namespace UnityEngine;
 
-public enum Space { World = 0, Self = 1 }
-
 public class Transform : Component, IEnumerable
 {
     internal Transform m_parent;
@@ -21,7 +19,6 @@ public class Transform : Component, IEnumerable
     public Transform parent
     {
         get => m_parent;
-        set => SetParent(value, true);
     }
 
     public Transform root
@@ -43,8 +40,6 @@ public class Transform : Component, IEnumerable
     }
 
     public IEnumerator GetEnumerator() => m_children.ToArray().GetEnumerator();
-
-    public void SetParent(Transform p) => SetParent(p, true);
 
     public void SetParent(Transform parent, bool worldPositionStays)
     {
@@ -91,24 +86,6 @@ public class Transform : Component, IEnumerable
         m_localScale = localScl;
     }
 
-    public void DetachChildren()
-    {
-        foreach (Transform c in m_children.ToArray()) c.SetParent(null, true);
-    }
-
-    public int GetSiblingIndex() => m_parent != null ? m_parent.m_children.IndexOf(this) : 0;
-
-    public void SetSiblingIndex(int index)
-    {
-        if (m_parent == null) return;
-        List<Transform> list = m_parent.m_children;
-        list.Remove(this);
-        list.Insert(Mathf.Clamp(index, 0, list.Count), this);
-    }
-
-    public void SetAsFirstSibling() => SetSiblingIndex(0);
-    public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
-
     public Transform Find(string n)
     {
         if (n == null) throw new System.ArgumentNullException(nameof(n));
@@ -138,7 +115,6 @@ public class Transform : Component, IEnumerable
     public Vector3 localPosition { get => m_localPosition; set => m_localPosition = value; }
     public Quaternion localRotation { get => m_localRotation; set => m_localRotation = Quaternion.Normalize(value); }
     public Vector3 localScale { get => m_localScale; set => m_localScale = value; }
-    public Vector3 localEulerAngles { get => m_localRotation.eulerAngles; set => m_localRotation = Quaternion.Euler(value); }
 
     // ---- world values ----
 
@@ -154,26 +130,23 @@ public class Transform : Component, IEnumerable
         set => m_localRotation = Quaternion.Normalize(m_parent != null ? Quaternion.Inverse(m_parent.rotation) * value : value);
     }
 
-    public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
+    public Vector3 eulerAngles { get => rotation.eulerAngles; }
 
     public Vector3 lossyScale => m_parent != null ? Vector3.Scale(m_parent.lossyScale, m_localScale) : m_localScale;
 
     public Vector3 forward
     {
         get => rotation * Vector3.forward;
-        set => rotation = Quaternion.LookRotation(value);
     }
 
     public Vector3 right
     {
         get => rotation * Vector3.right;
-        set => rotation = Quaternion.FromToRotation(Vector3.right, value);
     }
 
     public Vector3 up
     {
         get => rotation * Vector3.up;
-        set => rotation = Quaternion.FromToRotation(Vector3.up, value);
     }
 
     public Matrix4x4 localToWorldMatrix
@@ -193,12 +166,6 @@ public class Transform : Component, IEnumerable
         this.rotation = rotation;
     }
 
-    public void SetLocalPositionAndRotation(Vector3 localPosition, Quaternion localRotation)
-    {
-        m_localPosition = localPosition;
-        this.localRotation = localRotation;
-    }
-
     // ---- conversions (TRS composed level by level) ----
 
     public Vector3 TransformPoint(Vector3 position)
@@ -207,28 +174,14 @@ public class Transform : Component, IEnumerable
         return m_parent != null ? m_parent.TransformPoint(p) : p;
     }
 
-    public Vector3 TransformPoint(float x, float y, float z) => TransformPoint(new Vector3(x, y, z));
-
     public Vector3 InverseTransformPoint(Vector3 position)
     {
         Vector3 p = m_parent != null ? m_parent.InverseTransformPoint(position) : position;
         return InvScale(Quaternion.Inverse(m_localRotation) * (p - m_localPosition), m_localScale);
     }
 
-    public Vector3 InverseTransformPoint(float x, float y, float z) => InverseTransformPoint(new Vector3(x, y, z));
-
     public Vector3 TransformDirection(Vector3 direction) => rotation * direction;
-    public Vector3 TransformDirection(float x, float y, float z) => TransformDirection(new Vector3(x, y, z));
     public Vector3 InverseTransformDirection(Vector3 direction) => Quaternion.Inverse(rotation) * direction;
-    public Vector3 InverseTransformDirection(float x, float y, float z) => InverseTransformDirection(new Vector3(x, y, z));
-
-    public Vector3 TransformVector(Vector3 vector)
-    {
-        Vector3 v = m_localRotation * Vector3.Scale(m_localScale, vector);
-        return m_parent != null ? m_parent.TransformVector(v) : v;
-    }
-
-    public Vector3 TransformVector(float x, float y, float z) => TransformVector(new Vector3(x, y, z));
 
     public Vector3 InverseTransformVector(Vector3 vector)
     {
@@ -236,12 +189,8 @@ public class Transform : Component, IEnumerable
         return InvScale(Quaternion.Inverse(m_localRotation) * v, m_localScale);
     }
 
-    public Vector3 InverseTransformVector(float x, float y, float z) => InverseTransformVector(new Vector3(x, y, z));
-
     // ---- movement ----
 
-    public void LookAt(Transform target) => LookAt(target, Vector3.up);
-    public void LookAt(Transform target, Vector3 worldUp) { if (target != null) LookAt(target.position, worldUp); }
     public void LookAt(Vector3 worldPosition) => LookAt(worldPosition, Vector3.up);
 
     public void LookAt(Vector3 worldPosition, Vector3 worldUp)
@@ -251,63 +200,12 @@ public class Transform : Component, IEnumerable
         rotation = Quaternion.LookRotation(dir, worldUp);
     }
 
-    public void Translate(Vector3 translation) => Translate(translation, Space.Self);
-
-    public void Translate(Vector3 translation, Space relativeTo)
-    {
-        position += relativeTo == Space.World ? translation : TransformDirection(translation);
-    }
-
-    public void Rotate(Vector3 eulers) => Rotate(eulers, Space.Self);
-    public void Rotate(float xAngle, float yAngle, float zAngle) => Rotate(new Vector3(xAngle, yAngle, zAngle), Space.Self);
-
-    public void Rotate(Vector3 eulers, Space relativeTo)
-    {
-        Quaternion q = Quaternion.Euler(eulers);
-        if (relativeTo == Space.Self) localRotation = m_localRotation * q;
-        else rotation = q * rotation;
-    }
-
-    public void Rotate(Vector3 axis, float angle, Space relativeTo = Space.Self)
-    {
-        if (relativeTo == Space.Self) rotation = rotation * Quaternion.AngleAxis(angle, axis);
-        else rotation = Quaternion.AngleAxis(angle, axis) * rotation;
-    }
-
-    public void RotateAround(Vector3 point, Vector3 axis, float angle)
-    {
-        Quaternion q = Quaternion.AngleAxis(angle, axis);
-        position = point + q * (position - point);
-        rotation = q * rotation;
-    }
-
     private static float Div(float a, float b) => b == 0f ? a : a / b;
     private static Vector3 InvScale(Vector3 v, Vector3 s) => new Vector3(Div(v.x, s.x), Div(v.y, s.y), Div(v.z, s.z));
 }
 
 public sealed class RectTransform : Transform
 {
-    public Vector2 anchorMin = new Vector2(0.5f, 0.5f);
-    public Vector2 anchorMax = new Vector2(0.5f, 0.5f);
-    public Vector2 pivot = new Vector2(0.5f, 0.5f);
-    public Vector2 sizeDelta = new Vector2(100f, 100f);
-
-    public Vector2 anchoredPosition
-    {
-        get => new Vector2(m_localPosition.x, m_localPosition.y);
-        set => m_localPosition = new Vector3(value.x, value.y, m_localPosition.z);
-    }
-
-    public Rect rect => new Rect(-pivot.x * sizeDelta.x, -pivot.y * sizeDelta.y, sizeDelta.x, sizeDelta.y);
-
-    public void SetSizeWithCurrentAnchors(RectTransform.Axis axis, float size)
-    {
-        if (axis == Axis.Horizontal) sizeDelta = new Vector2(size, sizeDelta.y);
-        else sizeDelta = new Vector2(sizeDelta.x, size);
-    }
-
-    public enum Axis { Horizontal = 0, Vertical = 1 }
-
     // Replaces a plain Transform on the same GameObject (AddComponent<RectTransform>).
     internal void TakeOver(Transform old)
     {
@@ -329,6 +227,5 @@ public sealed class RectTransform : Transform
 
 public class UnityException : System.Exception
 {
-    public UnityException() { }
     public UnityException(string message) : base(message) { }
 }

@@ -35,21 +35,16 @@ public static class Utils
         s_saveDataPath ?? Path.Combine(AppContext.BaseDirectory, "save");
 
     public static void SetSaveDataPath(string path) => s_saveDataPath = path;
-
-    public static void ResetSaveDataPath() => s_saveDataPath = null;
 }
 
 public class SaveFile
 {
     public string PathPrimary;
     public FileHelpers.FileSource m_source = FileHelpers.FileSource.Local;
-
-    public string FileName => Path.GetFileName(PathPrimary);
 }
 
 public class SaveWithBackups
 {
-    public SaveDataType m_dataType;
     public string m_name;
     public SaveFile PrimaryFile;
 
@@ -59,8 +54,6 @@ public class SaveWithBackups
 public static class SaveSystem
 {
     private static uint s_saveNumber;
-
-    public static uint GetSaveNumber() => s_saveNumber;
 
     public static void SetSaveNumber(uint number) => s_saveNumber = number;
 
@@ -79,7 +72,6 @@ public static class SaveSystem
         if (path == null) return false;
         save = new SaveWithBackups
         {
-            m_dataType = dataType,
             m_name = Path.GetFileNameWithoutExtension(path),
             PrimaryFile = new SaveFile { PathPrimary = path, m_source = FileHelpers.FileSource.Local }
         };
@@ -104,9 +96,7 @@ public class World
 
     public string m_name = "";
     public string m_seedName = "";
-    public int m_seed;
     public long m_uid;
-    public int m_worldGenVersion = 2;
     public FileHelpers.FileSource m_fileSource = FileHelpers.FileSource.Local;
     public SaveDataError m_dataError;
 
@@ -118,7 +108,6 @@ public class World
     {
         m_name = name;
         m_seedName = seed;
-        m_seed = seed.GetStableHashCode();
         m_uid = name.GetStableHashCode() + DateTime.UtcNow.Ticks;
     }
 
@@ -136,7 +125,6 @@ public class World
             "name=" + m_name,
             "seed=" + m_seedName,
             "uid=" + m_uid.ToString(CultureInfo.InvariantCulture),
-            "worldgen=" + m_worldGenVersion.ToString(CultureInfo.InvariantCulture),
             "saved=" + backupTimestamp.ToString("o", CultureInfo.InvariantCulture),
         });
         m_fileSource = FileHelpers.FileSource.Local;
@@ -171,8 +159,6 @@ public class World
         World world = new World(worldName, seed) { m_fileSource = save.PrimaryFile.m_source };
         if (values.TryGetValue("uid", out string uid) && long.TryParse(uid, NumberStyles.Integer, CultureInfo.InvariantCulture, out long id))
             world.m_uid = id;
-        if (values.TryGetValue("worldgen", out string gen) && int.TryParse(gen, NumberStyles.Integer, CultureInfo.InvariantCulture, out int g))
-            world.m_worldGenVersion = g;
         return world;
     }
 }
@@ -181,14 +167,12 @@ public class World
 public class PlayerProfile
 {
     private readonly string m_filename;
-    private readonly FileHelpers.FileSource m_fileSource;
     private string m_playerName;
     private long m_playerID;
 
     public PlayerProfile(string filename = null, FileHelpers.FileSource fileSource = FileHelpers.FileSource.Auto)
     {
         m_filename = filename ?? "";
-        m_fileSource = fileSource;
         m_playerName = m_filename.Length > 0 ? m_filename : "Stranger";
         m_playerID = NewID();
     }
@@ -213,21 +197,7 @@ public class PlayerProfile
         return true;
     }
 
-    public bool Save()
-    {
-        if (m_filename.Length == 0) return false;
-        Directory.CreateDirectory(Path.GetDirectoryName(GetPath()));
-        File.WriteAllLines(GetPath(), new[] { "name=" + m_playerName, "id=" + m_playerID.ToString(CultureInfo.InvariantCulture) });
-        return true;
-    }
-
-    public string GetFilename() => m_filename;
-
-    public FileHelpers.FileSource GetFileSource() => m_fileSource;
-
     public string GetName() => m_playerName;
-
-    public void SetName(string name) => m_playerName = name;
 
     public long GetPlayerID() => m_playerID;
 }
@@ -265,10 +235,6 @@ public class Game : MonoBehaviour
     public PlayerProfile GetPlayerProfile() => m_playerProfile;
 
     public static bool IsPaused() => s_paused;
-
-    public static void Pause() => s_paused = true;
-
-    public static void Unpause() => s_paused = false;
 
     // The world's spawn point: the origin, on whatever is there (the ground or a collider).
     private static Vector3 FindSpawnPoint()

@@ -65,12 +65,6 @@ public class HitData
         public float m_poison;
         public float m_spirit;
 
-        public bool HaveDamage() => GetTotalDamage() > 0f;
-
-        public float GetTotalPhysicalDamage() => m_blunt + m_slash + m_pierce;
-
-        public float GetTotalElementalDamage() => m_fire + m_frost + m_lightning;
-
         public float GetTotalDamage() => m_damage + m_blunt + m_slash + m_pierce + m_chop + m_pickaxe + m_fire + m_frost
             + m_lightning + m_poison + m_spirit;
 
@@ -93,19 +87,11 @@ public class HitData
     }
 
     public DamageTypes m_damage;
-    public bool m_dodgeable;
-    public bool m_blockable;
-    public int m_toolTier;
     public float m_pushForce;
-    public float m_backstabBonus = 1f;
-    public float m_staggerMultiplier = 1f;
     public Vector3 m_point = Vector3.zero;
     public Vector3 m_dir = Vector3.zero;
-    public string m_statusEffect = "";
     public ZDOID m_attacker = ZDOID.None;
     public HitType m_hitType;
-    public bool m_ranged;
-    public float m_healthReturn;
 
     public HitData() { }
 
@@ -117,16 +103,6 @@ public class HitData
     public HitData Clone() => (HitData)MemberwiseClone();
 
     public float GetTotalDamage() => m_damage.GetTotalDamage();
-
-    // The character behind the attacker's ZDO, when it is here.
-    public Character GetAttacker()
-    {
-        if (m_attacker.IsNone() || ZNetScene.instance == null) return null;
-        GameObject go = ZNetScene.instance.FindInstance(m_attacker);
-        return go != null ? go.GetComponent<Character>() : null;
-    }
-
-    public void SetAttacker(Character attacker) => m_attacker = attacker != null ? attacker.GetZDOID() : ZDOID.None;
 
     public override string ToString() => $"{m_hitType} {GetTotalDamage():0.#} at {m_point}";
 }
@@ -142,24 +118,14 @@ public class EffectList
         public bool m_enabled = true;
         public int m_variant = -1;
         public bool m_attach;
-        public bool m_follow;
         public bool m_inheritParentRotation;
         public bool m_inheritParentScale;
-        public bool m_multiplyParentVisualScale;
         public bool m_randomRotation;
         public bool m_scale;
         public string m_childTransform = "";
     }
 
     public EffectData[] m_effectPrefabs = new EffectData[0];
-
-    public bool HasEffects()
-    {
-        if (m_effectPrefabs == null) return false;
-        foreach (EffectData e in m_effectPrefabs)
-            if (e != null && e.m_enabled && e.m_prefab != null) return true;
-        return false;
-    }
 
     public GameObject[] Create(Vector3 basePos, Quaternion baseRot, Transform baseParent = null, float scale = 1f, int variant = -1)
     {
@@ -212,8 +178,6 @@ public class TimedDestruction : MonoBehaviour
 
     public void Trigger() => m_left = m_timeout;
 
-    public void Trigger(float timeout) => m_left = timeout;
-
     private void Update()
     {
         if (m_left < 0f) return;
@@ -244,63 +208,25 @@ public class Piece : MonoBehaviour
         All = 100
     }
 
-    public enum ComfortGroup
-    {
-        None,
-        Fire,
-        Bed,
-        Banner,
-        Chair,
-        Table,
-        Carpet
-    }
-
     [Serializable]
     public class Requirement
     {
         public ItemDrop m_resItem;
         public int m_amount = 1;
-        public int m_extraAmountOnlyOneIngredient;
         public int m_amountPerLevel = 1;
         public bool m_recover = true;
-
-        public int GetAmount(int qualityLevel) => qualityLevel <= 1 ? m_amount : (qualityLevel - 1) * m_amountPerLevel;
     }
 
-    public bool m_targetNonPlayerBuilt = true;
     public Sprite m_icon;
     public string m_name = "";
     public string m_description = "";
-    public bool m_enabled = true;
     public PieceCategory m_category;
-    public bool m_isUpgrade;
-    public int m_comfort;
-    public ComfortGroup m_comfortGroup;
-    public GameObject m_comfortObject;
-    public bool m_groundPiece;
-    public bool m_allowAltGroundPlacement;
     public bool m_groundOnly;
-    public bool m_cultivatedGroundOnly;
-    public bool m_waterPiece;
     public bool m_clipGround;
-    public bool m_clipEverything;
     public bool m_noInWater;
-    public bool m_notOnWood;
-    public bool m_notOnTiltingSurface;
-    public bool m_inCeilingOnly;
-    public bool m_notOnFloor;
-    public bool m_noClipping;
-    public bool m_onlyInTeleportArea;
     public bool m_allowedInDungeons;
-    public float m_spaceRequirement;
-    public bool m_repairPiece;
-    public bool m_canRotate = true;
     public bool m_canBeRemoved = true;
-    public bool m_allowRotatedOverlap;
-    public bool m_vegetationGroundOnly;
     public CraftingStation m_craftingStation;
-    public EffectList m_placeEffect = new EffectList();
-    public string m_dlc = "";
     public Requirement[] m_resources = new Requirement[0];
 
     private ZNetView m_nview;
@@ -313,22 +239,6 @@ public class Piece : MonoBehaviour
     }
 
     public long GetCreator() => m_creator;
-
-    public void SetCreator(long uid)
-    {
-        if (m_nview != null && m_nview.IsValid())
-        {
-            if (!m_nview.IsOwner()) return;
-            m_nview.GetZDO().Set(ZDOVars.s_creator, uid);
-        }
-        m_creator = uid;
-    }
-
-    public bool IsCreator()
-    {
-        long id = Game.instance != null && Game.instance.GetPlayerProfile() != null ? Game.instance.GetPlayerProfile().GetPlayerID() : 0L;
-        return m_creator != 0L && m_creator == id;
-    }
 
     public bool IsPlacedByPlayer() => GetCreator() != 0L;
 
@@ -395,15 +305,12 @@ public class WearNTear : MonoBehaviour, IDestructible
     public bool m_noSupportWear = true;
     public MaterialType m_materialType;
     public bool m_supports = true;
-    public Vector3 m_comOffset = Vector3.zero;
     public bool m_staticPosition;
-    public bool m_ashDamageImmune;
     public bool m_ashDamageResist;
     public bool m_burnable = true;
     public bool m_snowDamageImmune;
     public float m_health = 100f;
     public float m_minDamageTreshold;
-    public int m_minToolTier;
     public float m_hitNoise;
     public float m_destroyNoise;
     public bool m_triggerPrivateArea = true;
@@ -411,7 +318,6 @@ public class WearNTear : MonoBehaviour, IDestructible
     public EffectList m_hitEffect = new EffectList();
     public EffectList m_switchEffect = new EffectList();
     public bool m_autoCreateFragments = true;
-    public GameObject[] m_fragmentRoots;
 
     private ZNetView m_nview;
     private Piece m_piece;
@@ -434,15 +340,11 @@ public class WearNTear : MonoBehaviour, IDestructible
 
     private void OnDestroy() => s_allInstances.Remove(this);
 
-    public static List<WearNTear> GetAllInstances() => s_allInstances;
-
     public float GetHealthPercentage()
     {
         if (m_nview == null || !m_nview.IsValid() || m_health <= 0f) return 1f;
         return Mathf.Clamp01(m_nview.GetZDO().GetFloat(ZDOVars.s_health, m_health) / m_health);
     }
-
-    public bool IsBlockedByPrivateArea() => false;
 
     // A hit goes to the owner, whose RPC_Damage takes it off the health.
     public void Damage(HitData hit)
@@ -536,7 +438,6 @@ public class WearNTear : MonoBehaviour, IDestructible
 public class Destructible : MonoBehaviour, IDestructible
 {
     public float m_health = 10f;
-    public int m_minToolTier;
     public EffectList m_hitEffect = new EffectList();
     public EffectList m_destroyedEffect = new EffectList();
     public GameObject m_spawnWhenDestroyed;
@@ -565,33 +466,13 @@ public class TreeBase : Destructible { }
 
 public class TreeLog : Destructible { }
 
-public class Pickable : MonoBehaviour
-{
-    public GameObject m_itemPrefab;
-    public int m_amount = 1;
-    public string m_overrideName = "";
-}
+public class Pickable : MonoBehaviour { }
 
-public class Fireplace : MonoBehaviour
-{
-    public string m_name = "Fire";
-    public float m_startFuel = 3f;
-    public float m_maxFuel = 10f;
-    public float m_secPerFuel = 3f;
-    public GameObject m_enabledObject;
-}
+public class Fireplace : MonoBehaviour { }
 
-public class SmokeSpawner : MonoBehaviour
-{
-    public GameObject m_smokePrefab;
-    public float m_interval = 0.5f;
-}
+public class SmokeSpawner : MonoBehaviour { }
 
-public class StaticTarget : MonoBehaviour
-{
-    public bool m_primaryTarget;
-    public bool m_randomTarget = true;
-}
+public class StaticTarget : MonoBehaviour { }
 
 public class TerrainModifier : MonoBehaviour
 {
@@ -603,16 +484,6 @@ public class TerrainModifier : MonoBehaviour
         Reset,
         ClearVegetation
     }
-
-    public int m_sortOrder;
-    public bool m_level;
-    public float m_levelRadius = 2f;
-    public bool m_smooth;
-    public float m_smoothRadius = 2f;
-    public float m_smoothPower = 3f;
-    public bool m_paintCleared = true;
-    public PaintType m_paintType;
-    public float m_paintRadius = 2f;
 }
 
 // One change to the terrain, applied once when it starts; the ground here is a flat plane that every level, smooth
@@ -626,15 +497,10 @@ public class TerrainOp : MonoBehaviour
         public bool m_level;
         public float m_levelRadius = 2f;
         public bool m_square = true;
-        public bool m_raise;
-        public float m_raiseRadius = 2f;
-        public float m_raisePower;
-        public float m_raiseDelta;
         public bool m_smooth;
         public float m_smoothRadius = 2f;
         public float m_smoothPower = 3f;
         public bool m_paintCleared = true;
-        public bool m_paintHeightCheck;
         public TerrainModifier.PaintType m_paintType;
         public float m_paintRadius = 2f;
     }
@@ -642,8 +508,6 @@ public class TerrainOp : MonoBehaviour
     public Settings m_settings = new Settings();
 
     private void Start() => Object.Destroy(gameObject);
-
-    public float GetRadius() => Mathf.Max(m_settings.m_levelRadius, m_settings.m_smoothRadius, m_settings.m_paintRadius);
 }
 
 public class Heightmap : MonoBehaviour
@@ -663,8 +527,6 @@ public class Heightmap : MonoBehaviour
         Mistlands = 512,
         All = 895
     }
-
-    public static Biome FindBiome(Vector3 point) => WorldGenerator.instance.GetBiome(point);
 }
 
 // The world's shape: flat ground at Physics.GroundHeight, meadows everywhere except under the stand-in's water.
@@ -677,14 +539,6 @@ public class WorldGenerator
     public static void Initialize(World world) => s_instance = new WorldGenerator();
 
     public float GetHeight(float wx, float wy) => Physics.GroundHeight;
-
-    public float GetHeight(float wx, float wy, out Color mask)
-    {
-        mask = Color.black;
-        return GetHeight(wx, wy);
-    }
-
-    public Heightmap.Biome GetBiome(Vector3 point) => GetBiome(point.x, point.z);
 
     public Heightmap.Biome GetBiome(float wx, float wy, float oceanLevel = 0.02f, bool waterAlwaysOcean = false)
     {
@@ -700,8 +554,6 @@ public class ZoneSystem : MonoBehaviour
     public static ZoneSystem instance;
 
     public float m_waterLevel = -100f;
-    public float m_zoneSize = 64f;
-    public int m_activeArea = 2;
 
     private void Awake() => instance = this;
 
@@ -717,24 +569,6 @@ public class ZoneSystem : MonoBehaviour
         height = GetGroundHeight(p);
         return true;
     }
-
-    // The top of whatever is solid under p: colliders or the ground.
-    public bool GetSolidHeight(Vector3 p, out float height, int heightMargin = 1000)
-    {
-        Vector3 from = p + Vector3.up * heightMargin;
-        if (Physics.Raycast(from, Vector3.down, out RaycastHit hit, heightMargin + 1000f))
-        {
-            height = hit.point.y;
-            return true;
-        }
-        height = GetGroundHeight(p);
-        return true;
-    }
-
-    public bool IsZoneLoaded(Vector3 point) => true;
-
-    public Vector2i GetZone(Vector3 point) =>
-        new Vector2i(Mathf.FloorToInt((point.x + m_zoneSize / 2f) / m_zoneSize), Mathf.FloorToInt((point.z + m_zoneSize / 2f) / m_zoneSize));
 }
 
 public enum LiquidType
@@ -760,8 +594,6 @@ public class Floating : MonoBehaviour
 
     public float m_waterLevelOffset;
     public float m_forceDistance = 1f;
-    public float m_force = 0.5f;
-    public float m_balanceForceFraction = 0.02f;
     public float m_damping = 0.05f;
 
     private Rigidbody m_body;
@@ -798,10 +630,6 @@ public class Floating : MonoBehaviour
     }
 
     private void Awake() => m_body = GetComponent<Rigidbody>();
-
-    public bool HaveLiquidLevel() => GetLiquidLevel(transform.position) > -9000f;
-
-    public bool IsInWater() => GetLiquidLevel(transform.position) > transform.position.y + m_waterLevelOffset;
 
     private void FixedUpdate()
     {

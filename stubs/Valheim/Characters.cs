@@ -19,10 +19,8 @@ public interface IDoodadController
 
 public class StatusEffect : ScriptableObject
 {
-    public string m_name = "";
     public float m_ttl;
     public float m_time;
-    public Character m_character;
 
     public virtual bool IsDone() => m_ttl > 0f && m_time > m_ttl;
 
@@ -34,12 +32,10 @@ public class StatusEffect : ScriptableObject
 // The status effects on one character. Fire damage sets "Burning" for a few seconds; nothing else adds any.
 public class SEMan
 {
-    private readonly Character m_character;
     private readonly List<StatusEffect> m_statusEffects = new List<StatusEffect>();
 
     public SEMan(Character character, ZNetView nview)
     {
-        m_character = character;
     }
 
     public List<StatusEffect> GetStatusEffects() => m_statusEffects;
@@ -53,15 +49,12 @@ public class SEMan
             return have;
         }
         StatusEffect se = statusEffect;
-        se.m_character = m_character;
         se.ResetTime();
         m_statusEffects.Add(se);
         return se;
     }
 
     public bool HaveStatusEffect(string name) => m_statusEffects.Any(s => s != null && s.name == name);
-
-    public void RemoveAllStatusEffects() => m_statusEffects.Clear();
 
     public void Update(float dt)
     {
@@ -101,8 +94,6 @@ public class Character : MonoBehaviour, IDestructible
     protected SEMan m_seman;
     protected Collider m_collider;
     protected Vector3 m_lookDir = Vector3.forward;
-    protected Vector3 m_moveDir;
-    protected bool m_run;
     private float m_localHealth = float.NaN;
     private float m_maxHealthOverride = float.NaN;
     private bool m_dead;
@@ -125,11 +116,7 @@ public class Character : MonoBehaviour, IDestructible
         m_seman?.Update(Time.deltaTime);
     }
 
-    public ZNetView GetNView() => m_nview;
-
     public ZDOID GetZDOID() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().m_uid : default(ZDOID);
-
-    public bool IsOwner() => m_nview != null && m_nview.IsValid() && m_nview.IsOwner();
 
     public virtual bool IsPlayer() => false;
 
@@ -195,7 +182,6 @@ public class Character : MonoBehaviour, IDestructible
         if (m_seman == null || m_seman.HaveStatusEffect("Burning")) return;
         StatusEffect burning = ScriptableObject.CreateInstance<StatusEffect>();
         burning.name = "Burning";
-        burning.m_name = "$se_burning_name";
         burning.m_ttl = 5f;
         m_seman.AddStatusEffect(burning);
     }
@@ -246,9 +232,6 @@ public class Character : MonoBehaviour, IDestructible
     }
 
     public Vector3 GetLookDir() => m_lookDir;
-
-    public Vector3 GetMoveDir() => m_moveDir;
-
     // Only the local player's messages reach the screen.
     public virtual void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null)
     {
@@ -280,10 +263,6 @@ public class Humanoid : Character
     }
 
     public Inventory GetInventory() => m_inventory;
-
-    public ItemDrop.ItemData GetRightItem() => m_rightItem;
-
-    public ItemDrop.ItemData GetLeftItem() => m_leftItem;
 
     public bool IsItemEquiped(ItemDrop.ItemData item) =>
         item != null && (item == m_rightItem || item == m_leftItem || item == m_chestItem || item == m_legItem
@@ -357,12 +336,6 @@ public class Humanoid : Character
         SetupVisEquipment();
     }
 
-    public void UnequipAllItems()
-    {
-        foreach (ItemDrop.ItemData item in new[] { m_rightItem, m_leftItem, m_chestItem, m_legItem, m_helmetItem, m_shoulderItem, m_utilityItem, m_ammoItem })
-            UnequipItem(item, false);
-    }
-
     // Sheathes what the hands hold: the items go to the hidden slots and are no longer equipped.
     public void HideHandItems(bool onlyRightHand = false, bool animateHandFade = true)
     {
@@ -374,16 +347,6 @@ public class Humanoid : Character
         m_hiddenRightItem = right;
         if (!onlyRightHand) m_hiddenLeftItem = left;
         SetupVisEquipment();
-    }
-
-    public void ShowHandItems(bool onlyRightHand = false, bool animateHandFade = true)
-    {
-        ItemDrop.ItemData right = m_hiddenRightItem;
-        ItemDrop.ItemData left = onlyRightHand ? null : m_hiddenLeftItem;
-        m_hiddenRightItem = null;
-        if (!onlyRightHand) m_hiddenLeftItem = null;
-        if (right != null) EquipItem(right, false);
-        if (left != null) EquipItem(left, false);
     }
 
     public void ToggleEquipped(ItemDrop.ItemData item)
@@ -450,9 +413,6 @@ public class VisEquipment : MonoBehaviour
     private string m_rightItem = "", m_leftItem = "", m_helmetItem = "", m_backRight = "", m_backLeft = "", m_hair = "", m_beard = "";
     private GameObject m_rightInstance, m_leftInstance, m_helmetInstance, m_backRightInstance, m_backLeftInstance, m_hairInstance, m_beardInstance;
 
-    public string GetRightItem() => m_rightItem;
-    public string GetLeftItem() => m_leftItem;
-    public string GetHelmetItem() => m_helmetItem;
     public GameObject GetHelmetInstance() => m_helmetInstance;
 
     public void SetRightItem(string name) => Swap(ref m_rightItem, ref m_rightInstance, name, m_rightHand);
@@ -506,11 +466,8 @@ public class Player : Humanoid
     private Vector3 m_teleportTargetPos;
     private Quaternion m_teleportTargetRot = Quaternion.identity;
     private bool m_attached;
-    private bool m_attachedToShip;
-    private bool m_sleeping;
     private string m_attachAnimation = "";
     private Transform m_attachPoint;
-    private GameObject m_attachColliderRoot;
     private Vector3 m_detachOffset;
     private IDoodadController m_doodadController;
     private GameObject m_hovering;
@@ -519,7 +476,6 @@ public class Player : Humanoid
     private float m_lastHoverInteractTime;
     private float m_fallSpeed;
     private string m_playerName = "";
-    private long m_playerID;
     private readonly Dictionary<ItemDrop, float> m_seenDrops = new Dictionary<ItemDrop, float>();
 
     public static List<Player> GetAllPlayers() => s_players;
@@ -542,15 +498,12 @@ public class Player : Humanoid
 
     public void SetPlayerID(long playerID, string name)
     {
-        m_playerID = playerID;
         m_playerName = name;
     }
 
     public override bool IsPlayer() => true;
 
     public string GetPlayerName() => m_playerName;
-
-    public long GetPlayerID() => m_playerID;
 
     public bool InIntro() => m_intro;
 
@@ -561,8 +514,6 @@ public class Player : Humanoid
     public override bool InGodMode() => m_godMode;
 
     public void SetGhostMode(bool ghostmode) => m_ghostMode = ghostmode;
-
-    public bool InGhostMode() => m_ghostMode;
 
     public bool IsCrouching() => m_crouchToggled;
 
@@ -616,8 +567,6 @@ public class Player : Humanoid
 
     public bool IsAttached() => m_attached;
 
-    public bool IsAttachedToShip() => m_attached && m_attachedToShip;
-
     public string GetAttachAnimation() => m_attachAnimation;
 
     public Transform GetAttachPoint() => m_attachPoint;
@@ -628,11 +577,8 @@ public class Player : Humanoid
         if (m_attached) return;
         m_attached = true;
         m_attachPoint = attachPoint;
-        m_attachColliderRoot = colliderRoot;
         m_detachOffset = detachOffset;
         m_attachAnimation = attachAnimation ?? "";
-        m_attachedToShip = onShip;
-        m_sleeping = isBed;
         m_fallSpeed = 0f;
         if (hideWeapons) HideHandItems();
         if (attachPoint != null) transform.SetPositionAndRotation(attachPoint.position, attachPoint.rotation);
@@ -644,10 +590,7 @@ public class Player : Humanoid
         if (m_attachPoint != null) transform.position = m_attachPoint.TransformPoint(m_detachOffset);
         m_attached = false;
         m_attachPoint = null;
-        m_attachColliderRoot = null;
         m_attachAnimation = "";
-        m_attachedToShip = false;
-        m_sleeping = false;
         m_fallSpeed = 0f;
     }
 
@@ -684,10 +627,8 @@ public class Player : Humanoid
     {
         if (crouch) m_crouchToggled = !m_crouchToggled;
         if (movedir.magnitude > 1f) movedir = movedir.normalized;
-        m_run = run;
         if (m_doodadController != null)
         {
-            m_moveDir = Vector3.zero;
             if (m_doodadController.IsValid()) m_doodadController.ApplyControlls(movedir, m_lookDir, run, autoRun, blockHold);
             return;
         }
@@ -697,7 +638,6 @@ public class Player : Humanoid
             AttachStop();
         }
         Vector3 world = m_lookYaw * new Vector3(movedir.x, 0f, movedir.z);
-        m_moveDir = world;
         if (world.sqrMagnitude < 1e-6f) return;
         float speed = m_crouchToggled ? m_crouchSpeed : run ? m_runSpeed : m_speed;
         transform.position += world * speed * Time.deltaTime;
@@ -904,15 +844,11 @@ public static class ZInput
     private static readonly HashSet<KeyCode> s_pendingDown = new HashSet<KeyCode>();
     private static readonly HashSet<KeyCode> s_pendingUp = new HashSet<KeyCode>();
     private static readonly Dictionary<KeyCode, int> s_downFrame = new Dictionary<KeyCode, int>();
-    private static readonly Dictionary<KeyCode, int> s_upFrame = new Dictionary<KeyCode, int>();
     private static readonly Dictionary<string, KeyCode> s_buttons = new Dictionary<string, KeyCode>(StringComparer.OrdinalIgnoreCase)
     {
         { "Use", KeyCode.E }, { "Block", KeyCode.Mouse1 }, { "Attack", KeyCode.Mouse0 }, { "SecondaryAttack", KeyCode.Mouse2 },
         { "Crouch", KeyCode.LeftControl }, { "Run", KeyCode.LeftShift }, { "AltPlace", KeyCode.LeftShift }, { "Jump", KeyCode.Space },
         { "Forward", KeyCode.W }, { "Backward", KeyCode.S }, { "Left", KeyCode.A }, { "Right", KeyCode.D },
-        { "Hide", KeyCode.R }, { "Inventory", KeyCode.Tab }, { "Map", KeyCode.M }, { "AutoRun", KeyCode.Q },
-        { "Hotbar1", KeyCode.Alpha1 }, { "Hotbar2", KeyCode.Alpha2 }, { "Hotbar3", KeyCode.Alpha3 }, { "Hotbar4", KeyCode.Alpha4 },
-        { "Hotbar5", KeyCode.Alpha5 }, { "Hotbar6", KeyCode.Alpha6 }, { "Hotbar7", KeyCode.Alpha7 }, { "Hotbar8", KeyCode.Alpha8 },
     };
 
     static ZInput()
@@ -923,9 +859,7 @@ public static class ZInput
     private static void OnFrameStart()
     {
         s_downFrame.Clear();
-        s_upFrame.Clear();
         foreach (KeyCode key in s_pendingDown) s_downFrame[key] = Time.frameCount;
-        foreach (KeyCode key in s_pendingUp) s_upFrame[key] = Time.frameCount;
         s_pendingDown.Clear();
         s_pendingUp.Clear();
     }
@@ -943,12 +877,6 @@ public static class ZInput
         }
     }
 
-    // Stand-in only: presses or releases the key behind a named button ("Use", "Block", "Jump", ...).
-    public static void SetButton(string name, bool down)
-    {
-        if (s_buttons.TryGetValue(name, out KeyCode key)) SetKey(key, down);
-    }
-
     // Stand-in only: lets every key go.
     public static void ReleaseAll()
     {
@@ -960,15 +888,9 @@ public static class ZInput
     public static bool GetKeyDown(KeyCode key, bool logWarning = true) =>
         s_downFrame.TryGetValue(key, out int frame) && frame == Time.frameCount;
 
-    public static bool GetKeyUp(KeyCode key, bool logWarning = true) =>
-        s_upFrame.TryGetValue(key, out int frame) && frame == Time.frameCount;
-
     public static bool GetButton(string name) => s_buttons.TryGetValue(name, out KeyCode key) && GetKey(key);
 
-    public static bool GetButtonDown(string name) => s_buttons.TryGetValue(name, out KeyCode key) && GetKeyDown(key);
-
-    public static bool GetButtonUp(string name) => s_buttons.TryGetValue(name, out KeyCode key) && GetKeyUp(key);
-}
+    public static bool GetButtonDown(string name) => s_buttons.TryGetValue(name, out KeyCode key) && GetKeyDown(key);}
 
 // Stand-in only: the placeholder body of a player. A child "Visual" carries a humanoid Animator whose 55 bones are
 // blank transforms in a T-pose (hips 1 m up, head about 1.7 m), with the attach points that VisEquipment fills.

@@ -8,8 +8,6 @@ using Object = UnityEngine.Object;
 
 public struct Vector2i : IEquatable<Vector2i>
 {
-    public static readonly Vector2i zero = new Vector2i(0, 0);
-
     public int x;
     public int y;
 
@@ -32,7 +30,6 @@ public class ObjectDB : MonoBehaviour
 {
     public static ObjectDB instance;
 
-    public List<StatusEffect> m_StatusEffects = new List<StatusEffect>();
     public List<GameObject> m_items = new List<GameObject>();
     public List<Recipe> m_recipes = new List<Recipe>();
 
@@ -69,41 +66,6 @@ public class ObjectDB : MonoBehaviour
             if (i != null && i.name == name) return i;
         return null;
     }
-
-    public GameObject GetItemPrefab(int hash)
-    {
-        if (m_itemByHash.TryGetValue(hash, out GameObject item) && item != null && m_items.Contains(item)) return item;
-        foreach (GameObject i in m_items)
-            if (i != null && i.name.GetStableHashCode() == hash) return i;
-        return null;
-    }
-
-    public Recipe GetRecipe(ItemDrop.ItemData item)
-    {
-        if (item == null) return null;
-        foreach (Recipe recipe in m_recipes)
-            if (recipe != null && recipe.m_item != null && recipe.m_item.m_itemData.m_shared.m_name == item.m_shared.m_name) return recipe;
-        return null;
-    }
-
-    public List<ItemDrop> GetAllItems(ItemDrop.ItemData.ItemType type, string startWith)
-    {
-        var list = new List<ItemDrop>();
-        foreach (GameObject i in m_items)
-        {
-            ItemDrop drop = i != null ? i.GetComponent<ItemDrop>() : null;
-            if (drop != null && drop.m_itemData.m_shared.m_itemType == type && i.name.StartsWith(startWith ?? "", StringComparison.Ordinal))
-                list.Add(drop);
-        }
-        return list;
-    }
-
-    public StatusEffect GetStatusEffect(int nameHash)
-    {
-        foreach (StatusEffect se in m_StatusEffects)
-            if (se != null && se.name.GetStableHashCode() == nameHash) return se;
-        return null;
-    }
 }
 
 public class Recipe : ScriptableObject
@@ -111,37 +73,21 @@ public class Recipe : ScriptableObject
     public ItemDrop m_item;
     public int m_amount = 1;
     public bool m_enabled = true;
-    public float m_qualityResultAmountMultiplier = 1f;
-    public int m_listSortWeight = 100;
     public CraftingStation m_craftingStation;
     public CraftingStation m_repairStation;
     public int m_minStationLevel = 1;
-    public bool m_requireOnlyOneIngredient;
     public Piece.Requirement[] m_resources = new Piece.Requirement[0];
-
-    public int GetRequiredStationLevel(int quality) => Mathf.Max(1, m_minStationLevel) + (quality - 1);
 }
 
 public class CraftingStation : MonoBehaviour
 {
     public string m_name = "";
-    public Sprite m_icon;
-    public float m_discoverRange = 4f;
-    public float m_rangeBuild = 10f;
-    public bool m_craftRequireRoof = true;
-    public bool m_craftRequireFire = true;
-    public float m_useDistance = 2f;
-    public int m_useAnimation;
-
-    public int GetLevel() => 1;
 }
 
 // The pieces a building tool offers (the hammer's is "_HammerPieceTable").
 public class PieceTable : MonoBehaviour
 {
     public List<GameObject> m_pieces = new List<GameObject>();
-    public bool m_useCategories = true;
-    public bool m_canRemovePieces = true;
 }
 
 public class ItemDrop : MonoBehaviour, Hoverable, Interactable
@@ -191,24 +137,13 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
         public class SharedData
         {
             public string m_name = "";
-            public string m_dlc = "";
             public ItemType m_itemType = ItemType.Misc;
             public Sprite[] m_icons = new Sprite[0];
-            public ItemType m_attachOverride;
             public string m_description = "";
             public int m_maxStackSize = 1;
-            public bool m_autoStack = true;
             public int m_maxQuality = 1;
-            public bool m_scaleByQuality;
             public float m_weight = 1f;
-            public bool m_scaleWeightByQuality;
-            public int m_value;
-            public bool m_teleportable = true;
-            public bool m_questItem;
-            public float m_equipDuration = 1f;
-            public int m_variants;
             public PieceTable m_buildPieces;
-            public bool m_centerCamera;
             public string m_setName = "";
             public int m_setSize;
             public StatusEffect m_setStatusEffect;
@@ -217,67 +152,25 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
             public float m_armor;
             public float m_armorPerLevel = 1f;
             public bool m_useDurability;
-            public float m_maxDurability = 100f;
-            public float m_durabilityPerLevel = 50f;
-            public bool m_canBeReparied = true;
-            public bool m_destroyBroken = true;
             public HelmetHairType m_helmetHideHair;
             public HelmetHairType m_helmetHideBeard;
-            public float m_food;
-            public float m_foodStamina;
-            public float m_foodBurnTime;
-            public int m_toolTier;
         }
 
         public int m_stack = 1;
-        public float m_durability = 100f;
         public int m_quality = 1;
-        public int m_variant;
-        public int m_worldLevel;
         public SharedData m_shared = new SharedData();
 
-        [NonSerialized] public long m_crafterID;
-        [NonSerialized] public string m_crafterName = "";
         [NonSerialized] public Vector2i m_gridPos;
         [NonSerialized] public bool m_equipped;
         [NonSerialized] public GameObject m_dropPrefab;
-        [NonSerialized] public bool m_pickedUp;
-        [NonSerialized] public float m_lastAttackTime;
 
         // A copy that shares the shared data, as every stack of one item does.
         public ItemData Clone() => (ItemData)MemberwiseClone();
-
-        public bool IsEquipable()
-        {
-            switch (m_shared.m_itemType)
-            {
-                case ItemType.Helmet: case ItemType.Chest: case ItemType.Legs: case ItemType.Shoulder: case ItemType.Utility:
-                case ItemType.Ammo: case ItemType.OneHandedWeapon: case ItemType.Torch: case ItemType.Tool: case ItemType.Shield:
-                case ItemType.Bow: case ItemType.TwoHandedWeapon: case ItemType.TwoHandedWeaponLeft: case ItemType.Trinket:
-                    return true;
-                default:
-                    return false;
-            }
-        }
-
-        public bool IsWeapon() => m_shared.m_itemType == ItemType.OneHandedWeapon || m_shared.m_itemType == ItemType.Bow
-            || m_shared.m_itemType == ItemType.TwoHandedWeapon || m_shared.m_itemType == ItemType.TwoHandedWeaponLeft
-            || m_shared.m_itemType == ItemType.Torch;
-
-        public Sprite GetIcon() => m_shared.m_icons != null && m_shared.m_icons.Length > 0
-            ? m_shared.m_icons[Mathf.Clamp(m_variant, 0, m_shared.m_icons.Length - 1)] : null;
-
-        public float GetWeight() => m_shared.m_weight * m_stack;
-
-        public float GetMaxDurability() => m_shared.m_maxDurability + Mathf.Max(0, m_quality - 1) * m_shared.m_durabilityPerLevel;
-
-        public float GetArmor() => m_shared.m_armor + Mathf.Max(0, m_quality - 1) * m_shared.m_armorPerLevel;
 
         public override string ToString() => m_shared.m_name + " x" + m_stack;
     }
 
     public bool m_autoPickup = true;
-    public bool m_autoDestroy = true;
     public ItemData m_itemData = new ItemData();
 
     private ZNetView m_nview;
@@ -316,12 +209,6 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
         return drop;
     }
 
-    public void SetStack(int stack)
-    {
-        m_itemData.m_stack = Mathf.Clamp(stack, 1, Mathf.Max(1, m_itemData.m_shared.m_maxStackSize));
-        Save();
-    }
-
     // The stack and quality go into the ZDO, so other readers of the object see them.
     public void Save()
     {
@@ -350,7 +237,6 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
         if (inventory == null || !inventory.CanAddItem(m_itemData)) return false;
         ItemData item = m_itemData.Clone();
         if (item.m_dropPrefab == null) item.m_dropPrefab = ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab(GetPrefabName(gameObject.name)) : null;
-        item.m_pickedUp = true;
         if (!inventory.AddItem(item)) return false;
         if (m_nview != null && m_nview.IsValid() && ZNetScene.instance != null)
         {
@@ -367,8 +253,6 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
 // Slots of w x h; items stack up to their shared data's stack size, and are counted and removed by shared name.
 public class Inventory
 {
-    private readonly string m_name;
-    private readonly Sprite m_bkg;
     private readonly int m_width;
     private readonly int m_height;
     private readonly List<ItemDrop.ItemData> m_inventory = new List<ItemDrop.ItemData>();
@@ -377,14 +261,10 @@ public class Inventory
 
     public Inventory(string name, Sprite bkg, int w, int h)
     {
-        m_name = name ?? "";
-        m_bkg = bkg;
         m_width = Math.Max(0, w);
         m_height = Math.Max(0, h);
     }
 
-    public string GetName() => m_name;
-    public Sprite GetBkg() => m_bkg;
     public int GetWidth() => m_width;
     public int GetHeight() => m_height;
 
@@ -396,27 +276,7 @@ public class Inventory
 
     public int GetEmptySlots() => m_width * m_height - m_inventory.Count;
 
-    public bool HaveEmptySlot() => GetEmptySlots() > 0;
-
-    public bool ContainsItem(ItemDrop.ItemData item) => m_inventory.Contains(item);
-
-    public float GetTotalWeight() => m_inventory.Sum(i => i.GetWeight());
-
     public ItemDrop.ItemData GetItemAt(int x, int y) => m_inventory.FirstOrDefault(i => i.m_gridPos.x == x && i.m_gridPos.y == y);
-
-    public ItemDrop.ItemData GetItem(int index) => index >= 0 && index < m_inventory.Count ? m_inventory[index] : null;
-
-    public ItemDrop.ItemData GetItem(string name, int quality = -1, bool isPrefabName = false)
-    {
-        foreach (ItemDrop.ItemData item in m_inventory)
-        {
-            bool named = isPrefabName ? item.m_dropPrefab != null && item.m_dropPrefab.name == name : item.m_shared.m_name == name;
-            if (named && (quality < 0 || item.m_quality == quality)) return item;
-        }
-        return null;
-    }
-
-    public bool HaveItem(string name, bool matchWorldLevel = true) => m_inventory.Any(i => i.m_shared.m_name == name);
 
     public int CountItems(string name, int quality = -1, bool matchWorldLevel = true)
     {
@@ -433,7 +293,6 @@ public class Inventory
         if (drop == null || amount <= 0) return false;
         ItemDrop.ItemData item = drop.m_itemData.Clone();
         item.m_dropPrefab = prefab;
-        item.m_durability = item.GetMaxDurability();
         item.m_stack = amount;
         return AddItem(item);
     }
@@ -446,19 +305,8 @@ public class Inventory
         ItemDrop.ItemData item = drop.m_itemData.Clone();
         item.m_dropPrefab = prefab;
         item.m_quality = Mathf.Max(1, quality);
-        item.m_variant = variant;
-        item.m_crafterID = crafterID;
-        item.m_crafterName = crafterName ?? "";
-        item.m_pickedUp = pickedUp;
-        item.m_durability = item.GetMaxDurability();
         item.m_stack = Mathf.Max(1, stack);
         return AddItem(item) ? item : null;
-    }
-
-    public bool CanAddItem(GameObject prefab, int stack = -1)
-    {
-        ItemDrop drop = prefab != null ? prefab.GetComponent<ItemDrop>() : null;
-        return drop != null && CanAddItem(drop.m_itemData, stack);
     }
 
     public bool CanAddItem(ItemDrop.ItemData item, int stack = -1)
@@ -506,17 +354,6 @@ public class Inventory
         Changed();
         return true;
     }
-
-    public bool RemoveItem(ItemDrop.ItemData item, int amount)
-    {
-        if (item == null || !m_inventory.Contains(item) || amount <= 0) return false;
-        item.m_stack -= amount;
-        if (item.m_stack <= 0) m_inventory.Remove(item);
-        Changed();
-        return true;
-    }
-
-    public bool RemoveOneItem(ItemDrop.ItemData item) => RemoveItem(item, 1);
 
     // Takes that many of the items with this shared name, smallest stacks first.
     public void RemoveItem(string name, int amount, int itemQuality = -1, bool worldLevelBased = true)
@@ -637,8 +474,6 @@ public class Container : MonoBehaviour, Hoverable, Interactable
         if (inUse) m_openEffects.Create(transform.position, transform.rotation);
         else m_closeEffects.Create(transform.position, transform.rotation);
     }
-
-    public bool IsOwner() => m_nview != null && m_nview.IsOwner();
 
     // Whether the player may open it: public ones always, private ones only for whoever built them.
     public bool CheckAccess(long playerID)

@@ -62,12 +62,11 @@ public static class ZDOVars
     public static readonly int s_inUse = "InUse".GetStableHashCode();
     public static readonly int s_user = "user".GetStableHashCode();
     public static readonly int s_creator = "creator".GetStableHashCode();
-    public static readonly int s_items = "items".GetStableHashCode();
     public static readonly int s_stack = "stack".GetStableHashCode();
     public static readonly int s_quality = "quality".GetStableHashCode();
 }
 
-// One networked object's data: typed values by hash, owner, position and rotation.
+// One networked object's data: typed values by hash, owner and position.
 public class ZDO
 {
     public enum ObjectType
@@ -81,25 +80,11 @@ public class ZDO
     public ZDOID m_uid;
 
     private long m_owner;
-    private int m_prefab;
     private Vector3 m_position;
-    private Quaternion m_rotation = Quaternion.identity;
-    private ObjectType m_type;
-    private bool m_persistent;
-    private bool m_distant;
     private bool m_valid = true;
     private readonly Dictionary<int, float> m_floats = new Dictionary<int, float>();
     private readonly Dictionary<int, int> m_ints = new Dictionary<int, int>();
     private readonly Dictionary<int, long> m_longs = new Dictionary<int, long>();
-    private readonly Dictionary<int, string> m_strings = new Dictionary<int, string>();
-    private readonly Dictionary<int, Vector3> m_vecs = new Dictionary<int, Vector3>();
-    private readonly Dictionary<int, Quaternion> m_quats = new Dictionary<int, Quaternion>();
-    private readonly Dictionary<int, byte[]> m_bytes = new Dictionary<int, byte[]>();
-
-    public uint DataRevision { get; private set; }
-    public uint OwnerRevision { get; private set; }
-
-    public ZDO() { }
 
     public ZDO(ZDOID id, Vector3 position)
     {
@@ -110,82 +95,28 @@ public class ZDO
     public bool IsValid() => m_valid;
     internal void Invalidate() => m_valid = false;
 
-    public void Set(string name, float value) => Set(name.GetStableHashCode(), value);
-    public void Set(string name, int value) => Set(name.GetStableHashCode(), value);
-    public void Set(string name, long value) => Set(name.GetStableHashCode(), value);
-    public void Set(string name, bool value) => Set(name.GetStableHashCode(), value);
-    public void Set(string name, string value) => Set(name.GetStableHashCode(), value);
-    public void Set(string name, Vector3 value) => Set(name.GetStableHashCode(), value);
-    public void Set(string name, Quaternion value) => Set(name.GetStableHashCode(), value);
-    public void Set(string name, byte[] value) => Set(name.GetStableHashCode(), value);
-    public void Set(string name, ZDOID value) => Set(name.GetStableHashCode(), value);
-
-    public void Set(int hash, float value) { m_floats[hash] = value; DataRevision++; }
-    public void Set(int hash, int value, bool okForNotOwner = false) { m_ints[hash] = value; DataRevision++; }
-    public void Set(int hash, long value) { m_longs[hash] = value; DataRevision++; }
+    public void Set(int hash, float value) { m_floats[hash] = value; }
+    public void Set(int hash, int value, bool okForNotOwner = false) { m_ints[hash] = value; }
+    public void Set(int hash, long value) { m_longs[hash] = value; }
     public void Set(int hash, bool value) => Set(hash, value ? 1 : 0);
-    public void Set(int hash, string value) { m_strings[hash] = value ?? ""; DataRevision++; }
-    public void Set(int hash, Vector3 value) { m_vecs[hash] = value; DataRevision++; }
-    public void Set(int hash, Quaternion value) { m_quats[hash] = value; DataRevision++; }
-    public void Set(int hash, byte[] value) { m_bytes[hash] = value; DataRevision++; }
-
-    // A ZDOID is kept as two longs under the hash and the hash + 1, as a pair of values.
-    public void Set(int hash, ZDOID value)
-    {
-        Set(hash, value.UserID);
-        Set(hash + 1, (long)value.ID);
-    }
 
     public float GetFloat(string name, float defaultValue = 0f) => GetFloat(name.GetStableHashCode(), defaultValue);
-    public int GetInt(string name, int defaultValue = 0) => GetInt(name.GetStableHashCode(), defaultValue);
-    public long GetLong(string name, long defaultValue = 0L) => GetLong(name.GetStableHashCode(), defaultValue);
-    public bool GetBool(string name, bool defaultValue = false) => GetBool(name.GetStableHashCode(), defaultValue);
-    public string GetString(string name, string defaultValue = "") => GetString(name.GetStableHashCode(), defaultValue);
-    public Vector3 GetVec3(string name, Vector3 defaultValue) => GetVec3(name.GetStableHashCode(), defaultValue);
-    public Quaternion GetQuaternion(string name, Quaternion defaultValue) => GetQuaternion(name.GetStableHashCode(), defaultValue);
-    public byte[] GetByteArray(string name, byte[] defaultValue = null) => GetByteArray(name.GetStableHashCode(), defaultValue);
 
     public float GetFloat(int hash, float defaultValue = 0f) => m_floats.TryGetValue(hash, out float v) ? v : defaultValue;
     public int GetInt(int hash, int defaultValue = 0) => m_ints.TryGetValue(hash, out int v) ? v : defaultValue;
     public long GetLong(int hash, long defaultValue = 0L) => m_longs.TryGetValue(hash, out long v) ? v : defaultValue;
     public bool GetBool(int hash, bool defaultValue = false) => m_ints.TryGetValue(hash, out int v) ? v != 0 : defaultValue;
-    public string GetString(int hash, string defaultValue = "") => m_strings.TryGetValue(hash, out string v) ? v : defaultValue;
-    public Vector3 GetVec3(int hash, Vector3 defaultValue) => m_vecs.TryGetValue(hash, out Vector3 v) ? v : defaultValue;
-    public Quaternion GetQuaternion(int hash, Quaternion defaultValue) => m_quats.TryGetValue(hash, out Quaternion v) ? v : defaultValue;
-    public byte[] GetByteArray(int hash, byte[] defaultValue = null) => m_bytes.TryGetValue(hash, out byte[] v) ? v : defaultValue;
-
-    public ZDOID GetZDOID(int hash)
-    {
-        long user = GetLong(hash);
-        long id = GetLong(hash + 1);
-        return user == 0L && id == 0L ? ZDOID.None : new ZDOID(user, (uint)id);
-    }
-
-    public bool RemoveFloat(int hash) => m_floats.Remove(hash);
-    public bool RemoveInt(int hash) => m_ints.Remove(hash);
-    public bool RemoveLong(int hash) => m_longs.Remove(hash);
 
     public Vector3 GetPosition() => m_position;
     public void SetPosition(Vector3 pos) => m_position = pos;
-    public Quaternion GetRotation() => m_rotation;
-    public void SetRotation(Quaternion rot) => m_rotation = rot;
-
-    public int GetPrefab() => m_prefab;
-    public void SetPrefab(int prefab) => m_prefab = prefab;
-    public ObjectType Type { get => m_type; set => m_type = value; }
-    public void SetType(ObjectType type) => m_type = type;
-    public bool Persistent { get => m_persistent; set => m_persistent = value; }
-    public bool Distant { get => m_distant; set => m_distant = value; }
 
     public long GetOwner() => m_owner;
     public bool IsOwner() => m_owner == ZNet.GetUID();
-    public bool HasOwner() => m_owner != 0L;
 
     public void SetOwner(long uid)
     {
         if (m_owner == uid) return;
         m_owner = uid;
-        OwnerRevision++;
     }
 
     public override string ToString() => "ZDO " + m_uid;
@@ -210,7 +141,6 @@ public class ZDOMan
     {
         var zdo = new ZDO(new ZDOID(GetSessionID(), m_nextUid++), position);
         zdo.SetOwner(GetSessionID());
-        zdo.SetPrefab(prefabHash);
         m_objectsByID[zdo.m_uid] = zdo;
         return zdo;
     }
@@ -223,10 +153,6 @@ public class ZDOMan
         m_objectsByID.Remove(zdo.m_uid);
         zdo.Invalidate();
     }
-
-    public int NrOfObjects() => m_objectsByID.Count;
-
-    public List<ZDO> GetAllZDOs() => new List<ZDO>(m_objectsByID.Values);
 }
 
 // The session: a local server with one peer, this machine.
@@ -238,9 +164,7 @@ public class ZNet : MonoBehaviour
     private static long s_uid;
     private static bool s_isServer = true;
     private static bool s_openServer;
-    private static bool s_publicServer;
     private static string s_serverName = "";
-    private static string s_password = "";
     private static string s_serverHost = "";
     private static World s_world;
 
@@ -276,21 +200,16 @@ public class ZNet : MonoBehaviour
     public bool IsServer() => s_isServer;
     public bool IsDedicated() => false;
     public static bool IsOpenServer() => s_openServer;
-    public static bool IsPublicServer() => s_publicServer;
-    public static string GetServerName() => s_serverName;
-    public static string GetServerPassword() => s_password;
     public static World GetWorldIfHosting() => s_isServer ? s_world : null;
 
     // This machine plus its peers, of which there are none.
     public int GetNrOfPlayers() => 1;
 
     public double GetTimeSeconds() => m_netTime;
-    public float GetWrappedDayTimeSeconds() => (float)(m_netTime % 1800.0);
 
     public string GetWorldName() => s_world != null ? s_world.m_name : s_serverName;
 
     public void SetCharacterID(ZDOID id) => m_characterID = id;
-    public ZDOID GetCharacterID() => m_characterID;
 
     // The ZDOs of the players' characters: this machine's own, as the only peer.
     public List<ZDO> GetAllCharacterZDOS()
@@ -303,27 +222,15 @@ public class ZNet : MonoBehaviour
         return list;
     }
 
-    public void GetAllCharacterZDOS(List<ZDO> result)
-    {
-        result.Clear();
-        result.AddRange(GetAllCharacterZDOS());
-    }
-
     public static void SetServer(bool server, bool openServer, bool publicServer, string serverName, string password, World world)
     {
         s_isServer = server;
         s_openServer = openServer;
-        s_publicServer = publicServer;
         s_serverName = serverName ?? "";
-        s_password = password ?? "";
         s_world = world;
     }
 
     public static void ResetServerHost() => s_serverHost = "";
-
-    public static void SetServerHost(string host) => s_serverHost = host ?? "";
-
-    public static string GetServerHost() => s_serverHost;
 }
 
 public class ZSteamMatchmaking
@@ -338,12 +245,7 @@ public class ZSteamMatchmaking
         if (s_instance == null) s_instance = new ZSteamMatchmaking();
     }
 
-    public void RegisterServer(string name, bool password, string version, uint networkVersion, bool publicServer, string worldName)
-        => m_listing = publicServer;
-
     public void StopServerListing() => m_listing = false;
-
-    public bool IsListing() => m_listing;
 }
 
 // Hands RPC arguments over in process: what goes over the wire in the game is copied here (packages, hit data),
@@ -390,7 +292,6 @@ public class RpcTable
     private readonly Dictionary<int, Action<long, object[]>> m_functions = new Dictionary<int, Action<long, object[]>>();
 
     public void Add(string name, Action<long, object[]> call) => m_functions[name.GetStableHashCode()] = call;
-    public void Remove(string name) => m_functions.Remove(name.GetStableHashCode());
     public bool TryGet(string name, out Action<long, object[]> call) => m_functions.TryGetValue(name.GetStableHashCode(), out call);
 }
 
@@ -399,31 +300,18 @@ public class ZRoutedRpc
     public const long Everybody = 0L;
 
     private static ZRoutedRpc s_instance;
-    private readonly bool m_server;
     private readonly RpcTable m_functions = new RpcTable();
-
-    public Action<long> m_onNewPeer;
 
     public static ZRoutedRpc instance => s_instance;
 
     public ZRoutedRpc(bool server)
     {
-        m_server = server;
         s_instance = this;
     }
 
     internal static void ClearInstance() => s_instance = null;
 
-    public void Register(string name, Action<long> f) => m_functions.Add(name, (s, a) => f(s));
     public void Register<T>(string name, Action<long, T> f) => m_functions.Add(name, (s, a) => f(s, RpcArgs.Get<T>(a, 0, name)));
-    public void Register<T, U>(string name, Action<long, T, U> f)
-        => m_functions.Add(name, (s, a) => f(s, RpcArgs.Get<T>(a, 0, name), RpcArgs.Get<U>(a, 1, name)));
-    public void Register<T, U, V>(string name, Action<long, T, U, V> f)
-        => m_functions.Add(name, (s, a) => f(s, RpcArgs.Get<T>(a, 0, name), RpcArgs.Get<U>(a, 1, name), RpcArgs.Get<V>(a, 2, name)));
-    public void Register<T, U, V, B>(string name, Action<long, T, U, V, B> f)
-        => m_functions.Add(name, (s, a) => f(s, RpcArgs.Get<T>(a, 0, name), RpcArgs.Get<U>(a, 1, name), RpcArgs.Get<V>(a, 2, name), RpcArgs.Get<B>(a, 3, name)));
-
-    public void Unregister(string name) => m_functions.Remove(name);
 
     // The server is this machine.
     public long GetServerPeerID() => ZNet.GetUID();
@@ -459,7 +347,6 @@ public class ZNetView : MonoBehaviour
     public bool m_persistent;
     public bool m_distant;
     public ZDO.ObjectType m_type;
-    public bool m_syncInitialScale;
 
     private ZDO m_zdo;
     private RpcTable m_functions;
@@ -470,10 +357,6 @@ public class ZNetView : MonoBehaviour
     {
         if (m_forceDisableInit || ZNetScene.instance == null) return;
         m_zdo = ZDOMan.instance.CreateNewZDO(transform.position, GetPrefabName().GetStableHashCode());
-        m_zdo.SetRotation(transform.rotation);
-        m_zdo.SetType(m_type);
-        m_zdo.Persistent = m_persistent;
-        m_zdo.Distant = m_distant;
         ZNetScene.instance.AddInstance(m_zdo, this);
     }
 
@@ -501,25 +384,13 @@ public class ZNetView : MonoBehaviour
 
     public bool IsOwner() => IsValid() && m_zdo.IsOwner();
 
-    public bool HasOwner() => IsValid() && m_zdo.HasOwner();
-
     public void ClaimOwnership()
     {
         if (IsValid() && !m_zdo.IsOwner()) m_zdo.SetOwner(ZNet.GetUID());
     }
 
-    public bool IsPersistent() => m_persistent;
-
     public void Register(string name, Action<long> f) => Functions.Add(name, (s, a) => f(s));
     public void Register<T>(string name, Action<long, T> f) => Functions.Add(name, (s, a) => f(s, RpcArgs.Get<T>(a, 0, name)));
-    public void Register<T, U>(string name, Action<long, T, U> f)
-        => Functions.Add(name, (s, a) => f(s, RpcArgs.Get<T>(a, 0, name), RpcArgs.Get<U>(a, 1, name)));
-    public void Register<T, U, V>(string name, Action<long, T, U, V> f)
-        => Functions.Add(name, (s, a) => f(s, RpcArgs.Get<T>(a, 0, name), RpcArgs.Get<U>(a, 1, name), RpcArgs.Get<V>(a, 2, name)));
-    public void Register<T, U, V, B>(string name, Action<long, T, U, V, B> f)
-        => Functions.Add(name, (s, a) => f(s, RpcArgs.Get<T>(a, 0, name), RpcArgs.Get<U>(a, 1, name), RpcArgs.Get<V>(a, 2, name), RpcArgs.Get<B>(a, 3, name)));
-
-    public void Unregister(string name) => Functions.Remove(name);
 
     // To the object's owner.
     public void InvokeRPC(string method, params object[] parameters)
@@ -575,14 +446,13 @@ public class ZNetScene : MonoBehaviour
         if (instance == this) instance = null;
     }
 
-    // The owner's objects keep their ZDO's position and rotation in step with where they are.
+    // The owner's objects keep their ZDO's position in step with where they are.
     private void LateUpdate()
     {
         foreach (KeyValuePair<ZDO, ZNetView> pair in m_instances)
         {
             if (pair.Value == null || !pair.Key.IsOwner()) continue;
             pair.Key.SetPosition(pair.Value.transform.position);
-            pair.Key.SetRotation(pair.Value.transform.rotation);
         }
     }
 
@@ -595,24 +465,6 @@ public class ZNetScene : MonoBehaviour
         foreach (GameObject p in m_nonNetViewPrefabs)
             if (p != null && p.name == name) return p;
         return null;
-    }
-
-    public GameObject GetPrefab(int hash)
-    {
-        if (m_namedPrefabs.TryGetValue(hash, out GameObject prefab) && prefab != null) return prefab;
-        foreach (GameObject p in m_prefabs)
-            if (p != null && p.name.GetStableHashCode() == hash) return p;
-        foreach (GameObject p in m_nonNetViewPrefabs)
-            if (p != null && p.name.GetStableHashCode() == hash) return p;
-        return null;
-    }
-
-    public List<string> GetPrefabNames()
-    {
-        var names = new List<string>();
-        foreach (GameObject p in m_prefabs) if (p != null) names.Add(p.name);
-        foreach (GameObject p in m_nonNetViewPrefabs) if (p != null) names.Add(p.name);
-        return names;
     }
 
     // The whole world is loaded around every point.
@@ -637,8 +489,6 @@ public class ZNetScene : MonoBehaviour
 
     internal void RemoveInstance(ZDO zdo) => m_instances.Remove(zdo);
 
-    public bool HaveInstance(ZDO zdo) => zdo != null && m_instances.ContainsKey(zdo);
-
     public ZNetView FindInstance(ZDO zdo) => zdo != null && m_instances.TryGetValue(zdo, out ZNetView view) ? view : null;
 
     public GameObject FindInstance(ZDOID id)
@@ -647,8 +497,6 @@ public class ZNetScene : MonoBehaviour
         ZNetView view = FindInstance(zdo);
         return view != null ? view.gameObject : null;
     }
-
-    public int NrOfInstances() => m_instances.Count;
 }
 
 // Marks an object whose transform the game sends to other peers; with one machine nothing is sent.
@@ -656,9 +504,7 @@ public class ZSyncTransform : MonoBehaviour
 {
     public bool m_syncPosition = true;
     public bool m_syncRotation = true;
-    public bool m_syncScale;
     public bool m_syncBodyVelocity;
-    public bool m_characterParentSync;
 }
 
 // A binary message, written and read with BinaryWriter/BinaryReader.
@@ -679,17 +525,6 @@ public class ZPackage
         Load(data);
     }
 
-    public ZPackage(byte[] data, int dataSize) : this()
-    {
-        m_stream.Write(data, 0, dataSize);
-        m_stream.Position = 0L;
-    }
-
-    public ZPackage(string base64String) : this()
-    {
-        if (!string.IsNullOrEmpty(base64String)) Load(System.Convert.FromBase64String(base64String));
-    }
-
     public void Load(byte[] data)
     {
         Clear();
@@ -704,133 +539,23 @@ public class ZPackage
         m_stream.Position = 0L;
     }
 
-    public void Write(ZPackage pkg)
-    {
-        byte[] array = pkg.GetArray();
-        m_writer.Write(array.Length);
-        m_writer.Write(array);
-    }
-
-    public void Write(byte[] array)
-    {
-        m_writer.Write(array.Length);
-        m_writer.Write(array);
-    }
-
-    public void Write(byte data) => m_writer.Write(data);
-    public void Write(sbyte data) => m_writer.Write(data);
-    public void Write(char data) => m_writer.Write(data);
     public void Write(bool data) => m_writer.Write(data);
-    public void Write(short data) => m_writer.Write(data);
-    public void Write(ushort data) => m_writer.Write(data);
     public void Write(int data) => m_writer.Write(data);
-    public void Write(uint data) => m_writer.Write(data);
     public void Write(long data) => m_writer.Write(data);
-    public void Write(ulong data) => m_writer.Write(data);
     public void Write(float data) => m_writer.Write(data);
     public void Write(double data) => m_writer.Write(data);
     public void Write(string data) => m_writer.Write(data ?? "");
 
-    public void Write(ZDOID id)
-    {
-        m_writer.Write(id.UserID);
-        m_writer.Write(id.ID);
-    }
-
-    public void Write(Vector3 v3)
-    {
-        m_writer.Write(v3.x);
-        m_writer.Write(v3.y);
-        m_writer.Write(v3.z);
-    }
-
-    public void Write(Vector2 v2)
-    {
-        m_writer.Write(v2.x);
-        m_writer.Write(v2.y);
-    }
-
-    public void Write(Quaternion q)
-    {
-        m_writer.Write(q.x);
-        m_writer.Write(q.y);
-        m_writer.Write(q.z);
-        m_writer.Write(q.w);
-    }
-
-    public ZPackage ReadPackage() => new ZPackage(m_reader.ReadBytes(m_reader.ReadInt32()));
-
-    public void ReadPackage(ref ZPackage pkg)
-    {
-        pkg ??= new ZPackage();
-        pkg.Load(m_reader.ReadBytes(m_reader.ReadInt32()));
-    }
-
-    public byte[] ReadByteArray() => m_reader.ReadBytes(m_reader.ReadInt32());
-    public byte ReadByte() => m_reader.ReadByte();
-    public sbyte ReadSByte() => m_reader.ReadSByte();
-    public char ReadChar() => m_reader.ReadChar();
     public bool ReadBool() => m_reader.ReadBoolean();
-    public short ReadShort() => m_reader.ReadInt16();
-    public ushort ReadUShort() => m_reader.ReadUInt16();
     public int ReadInt() => m_reader.ReadInt32();
-    public uint ReadUInt() => m_reader.ReadUInt32();
     public long ReadLong() => m_reader.ReadInt64();
-    public ulong ReadULong() => m_reader.ReadUInt64();
     public float ReadSingle() => m_reader.ReadSingle();
     public double ReadDouble() => m_reader.ReadDouble();
     public string ReadString() => m_reader.ReadString();
-
-    public ZDOID ReadZDOID()
-    {
-        long user = m_reader.ReadInt64();
-        uint id = m_reader.ReadUInt32();
-        return new ZDOID(user, id);
-    }
-
-    public Vector3 ReadVector3()
-    {
-        float x = m_reader.ReadSingle();
-        float y = m_reader.ReadSingle();
-        float z = m_reader.ReadSingle();
-        return new Vector3(x, y, z);
-    }
-
-    public Vector2 ReadVector2()
-    {
-        float x = m_reader.ReadSingle();
-        float y = m_reader.ReadSingle();
-        return new Vector2(x, y);
-    }
-
-    public Quaternion ReadQuaternion()
-    {
-        float x = m_reader.ReadSingle();
-        float y = m_reader.ReadSingle();
-        float z = m_reader.ReadSingle();
-        float w = m_reader.ReadSingle();
-        return new Quaternion(x, y, z, w);
-    }
-
-    public string GetBase64() => System.Convert.ToBase64String(GetArray());
 
     public byte[] GetArray()
     {
         m_writer.Flush();
         return m_stream.ToArray();
-    }
-
-    public void SetPos(int pos)
-    {
-        m_writer.Flush();
-        m_stream.Position = pos;
-    }
-
-    public int GetPos() => (int)m_stream.Position;
-
-    public int Size()
-    {
-        m_writer.Flush();
-        return (int)m_stream.Length;
     }
 }

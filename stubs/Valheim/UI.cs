@@ -16,21 +16,13 @@ using Object = UnityEngine.Object;
 public class GuiBar : MonoBehaviour
 {
     public RectTransform m_bar;
-    public float m_width = 100f;
     private float m_value = 1f;
-    private float m_maxValue = 1f;
 
     public void SetValue(float value)
     {
         m_value = Mathf.Clamp01(value);
         if (m_bar != null) m_bar.localScale = new Vector3(m_value, 1f, 1f);
     }
-
-    public float GetValue() => m_value;
-
-    public void SetMaxValue(float value) => m_maxValue = value;
-
-    public float GetMaxValue() => m_maxValue;
 }
 
 public class Hud : MonoBehaviour
@@ -175,7 +167,6 @@ public class MessageHud : MonoBehaviour
 public class Terminal : MonoBehaviour
 {
     public delegate void ConsoleEvent(ConsoleEventArgs args);
-    public delegate object ConsoleEventFailable(ConsoleEventArgs args);
     public delegate List<string> ConsoleOptionsFetcher();
 
     public static bool m_cheat;
@@ -198,34 +189,21 @@ public class Terminal : MonoBehaviour
     public class ConsoleEventArgs
     {
         public string[] Args;
-        public string FullLine;
         public Terminal Context;
 
         public ConsoleEventArgs(string line, Terminal context)
         {
-            FullLine = line;
             Context = context;
             Args = line.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
-        }
-
-        public int Length => Args.Length;
-
-        public string this[int i] => Args[i];
-    }
+        }    }
 
     public class ConsoleCommand
     {
         public string Command;
         public string Description;
         public bool IsCheat;
-        public bool IsNetwork;
-        public bool OnlyServer;
         public bool IsSecret;
-        public bool AllowInDevBuild;
-        public bool RemoteCommand;
-        public bool OnlyAdmin;
         private readonly ConsoleEvent m_action;
-        private readonly ConsoleEventFailable m_actionFailable;
 
         public ConsoleCommand(string command, string description, ConsoleEvent action, bool isCheat = false, bool isNetwork = false,
             bool onlyServer = false, bool isSecret = false, bool allowInDevBuild = false, ConsoleOptionsFetcher optionsFetcher = null,
@@ -235,32 +213,18 @@ public class Terminal : MonoBehaviour
             m_action = action;
         }
 
-        public ConsoleCommand(string command, string description, ConsoleEventFailable action, bool isCheat = false, bool isNetwork = false,
-            bool onlyServer = false, bool isSecret = false, bool allowInDevBuild = false, ConsoleOptionsFetcher optionsFetcher = null,
-            bool alwaysRefreshTabOptions = false, bool remoteCommand = false, bool onlyAdmin = false)
-            : this(command, description, isCheat, isNetwork, onlyServer, isSecret, allowInDevBuild, remoteCommand, onlyAdmin)
-        {
-            m_actionFailable = action;
-        }
-
         private ConsoleCommand(string command, string description, bool isCheat, bool isNetwork, bool onlyServer, bool isSecret,
             bool allowInDevBuild, bool remoteCommand, bool onlyAdmin)
         {
             Command = command.ToLowerInvariant();
             Description = description;
             IsCheat = isCheat;
-            IsNetwork = isNetwork;
-            OnlyServer = onlyServer;
             IsSecret = isSecret;
-            AllowInDevBuild = allowInDevBuild;
-            RemoteCommand = remoteCommand;
-            OnlyAdmin = onlyAdmin;
             commands[Command] = this;
         }
 
         public object RunAction(ConsoleEventArgs args)
         {
-            if (m_actionFailable != null) return m_actionFailable(args);
             m_action?.Invoke(args);
             return true;
         }
@@ -331,9 +295,6 @@ public class Console : Terminal
 
     public static bool IsVisible() => instance != null && instance.m_visible;
 
-    // Stand-in only: opens or closes the console window (while open, the player's keys are ignored).
-    public void SetVisible(bool visible) => m_visible = visible && IsConsoleEnabled();
-
     public void Print(string text) => AddString(text);
 
     public override void AddString(string text)
@@ -363,11 +324,7 @@ public class Chat : Terminal
         if (instance == this) instance = null;
     }
 
-    public bool HasFocus() => m_focused;
-
-    // Stand-in only: gives the chat input the keyboard focus (or takes it away).
-    public void SetFocus(bool focused) => m_focused = focused;
-}
+    public bool HasFocus() => m_focused;}
 
 public class Menu : MonoBehaviour
 {
@@ -391,10 +348,6 @@ public class TextInput : MonoBehaviour
     private void Awake() => instance = this;
 
     public static bool IsVisible() => instance != null && instance.m_visible;
-
-    public void Show() => m_visible = true;
-
-    public void Hide() => m_visible = false;
 }
 
 // The inventory window. Showing a container opens it (marks it in use) until Hide, E, Escape, Tab or walking away.
@@ -481,8 +434,6 @@ public class GameCamera : MonoBehaviour
         if (instance == this) instance = null;
     }
 
-    public bool IsMouseCaptured() => m_mouseCapture;
-
     private void LateUpdate()
     {
         Player player = Player.m_localPlayer;
@@ -543,7 +494,6 @@ public class EnvMan : MonoBehaviour
     public static EnvMan instance;
     public bool m_debugTimeOfDay;
     public float m_debugTime = 0.5f;
-    public long m_dayLengthSec = 1200L;
     private string m_forceEnv = "";
 
     private void Awake() => instance = this;
@@ -553,17 +503,7 @@ public class EnvMan : MonoBehaviour
         if (instance == this) instance = null;
     }
 
-    public void SetForceEnvironment(string env) => m_forceEnv = env ?? "";
-
-    public string GetForceEnvironment() => m_forceEnv;
-
-    public float GetDayFraction()
-    {
-        if (m_debugTimeOfDay) return m_debugTime;
-        double seconds = ZNet.instance != null ? ZNet.instance.GetTimeSeconds() : Time.time;
-        return (float)(seconds % m_dayLengthSec / m_dayLengthSec);
-    }
-}
+    public void SetForceEnvironment(string env) => m_forceEnv = env ?? "";}
 
 // Grass: there is none; the amount scale is kept and ClearAll counts how often the patches were thrown away.
 public class ClutterSystem : MonoBehaviour
@@ -579,12 +519,9 @@ public class ClutterSystem : MonoBehaviour
         if (instance == this) instance = null;
     }
 
-    public void ClearAll() => m_clears++;
+    public void ClearAll() => m_clears++;}
 
-    public int GetClearCount() => m_clears;
-}
-
-// Texts: "$token" words are replaced from a small table (AddWord adds to it); unknown tokens stay as they are.
+// Texts: "$token" words are replaced from a small table; unknown tokens stay as they are.
 public class Localization
 {
     private static Localization s_instance;
@@ -605,8 +542,6 @@ public class Localization
     };
 
     public static Localization instance => s_instance ??= new Localization();
-
-    public void AddWord(string key, string value) => m_words[key.TrimStart('$')] = value;
 
     public string Localize(string text)
     {

@@ -70,7 +70,6 @@ public static class Vanilla
         leather.m_armorPerLevel = 2f;
         leather.m_maxQuality = 4;
         leather.m_useDurability = true;
-        leather.m_maxDurability = 400f;
         leather.m_setName = "leather";
         leather.m_setSize = 3;
         leather.m_movementModifier = 0f;
@@ -81,13 +80,11 @@ public static class Vanilla
         // The hammer: a tool carrying the piece table the modding library adds pieces to.
         GameObject tableGo = Prefab("_HammerPieceTable");
         PieceTable table = tableGo.AddComponent<PieceTable>();
-        table.m_canRemovePieces = true;
         Done(tableGo, false);
         GameObject hammer = Item("Hammer", "$item_hammer", ItemDrop.ItemData.ItemType.Tool, 1, 2f, new Color(0.6f, 0.5f, 0.4f));
         ItemDrop.ItemData.SharedData tool = hammer.GetComponent<ItemDrop>().m_itemData.m_shared;
         tool.m_buildPieces = table;
         tool.m_useDurability = true;
-        tool.m_maxDurability = 100f;
         Renderer(Part(hammer, "attach/model"), new Color(0.6f, 0.5f, 0.4f));
         Done(hammer, true, item: true);
     }
@@ -270,10 +267,8 @@ public static class Vanilla
         // The campfire: its flames (the child "flames (1)") are what the bike's fire trail copies.
         GameObject fire = Building("fire_pit", "$piece_firepit", WearNTear.MaterialType.Stone, 100f, new Vector3(1.5f, 0.4f, 1.5f),
             Req("Stone", 5), Req("Wood", 2));
-        Fireplace place = fire.AddComponent<Fireplace>();
-        place.m_name = "$piece_firepit";
+        fire.AddComponent<Fireplace>();
         GameObject enabled = Part(fire, "_enabled_high");
-        place.m_enabledObject = enabled;
         Particles(Part(enabled, "flames"), new Color(1f, 0.5f, 0.1f), 12f, 0.8f, 0.5f);
         Particles(Part(enabled, "flames (1)"), new Color(1f, 0.65f, 0.2f), 16f, 0.7f, 0.35f);
         Particles(Part(enabled, "sparks"), new Color(1f, 0.8f, 0.4f), 4f, 1.5f, 0.04f);
@@ -349,8 +344,6 @@ public static class Vanilla
     private static void BuildCreatures()
     {
         Creature<Character>("Boar", "$enemy_boar", 10f, 0.5f);
-        Creature<Character>("Deer", "$enemy_deer", 10f, 0.6f);
-        Creature<Humanoid>("Greyling", "$enemy_greyling", 20f, 0.4f);
     }
 
     private static void Creature<T>(string name, string displayName, float health, float radius) where T : Character
