@@ -19,31 +19,26 @@ public struct Bounds : IEquatable<Bounds>, IFormattable
     public Vector3 center
     {
         get => m_Center;
-        set => m_Center = value;
     }
 
     public Vector3 size
     {
         get => m_Extents * 2f;
-        set => m_Extents = value * 0.5f;
     }
 
     public Vector3 extents
     {
         get => m_Extents;
-        set => m_Extents = value;
     }
 
     public Vector3 min
     {
         get => m_Center - m_Extents;
-        set => SetMinMax(value, max);
     }
 
     public Vector3 max
     {
         get => m_Center + m_Extents;
-        set => SetMinMax(min, value);
     }
 
     public void SetMinMax(Vector3 min, Vector3 max)
@@ -60,36 +55,10 @@ public struct Bounds : IEquatable<Bounds>, IFormattable
         Encapsulate(bounds.m_Center + bounds.m_Extents);
     }
 
-    public void Expand(float amount) => m_Extents += new Vector3(amount, amount, amount) * 0.5f;
-    public void Expand(Vector3 amount) => m_Extents += amount * 0.5f;
-
     public bool Contains(Vector3 point)
     {
         Vector3 lo = min, hi = max;
         return point.x >= lo.x && point.x <= hi.x && point.y >= lo.y && point.y <= hi.y && point.z >= lo.z && point.z <= hi.z;
-    }
-
-    public bool Intersects(Bounds bounds)
-    {
-        Vector3 a0 = min, a1 = max, b0 = bounds.min, b1 = bounds.max;
-        return a0.x <= b1.x && a1.x >= b0.x && a0.y <= b1.y && a1.y >= b0.y && a0.z <= b1.z && a1.z >= b0.z;
-    }
-
-    public Vector3 ClosestPoint(Vector3 point)
-    {
-        Vector3 lo = min, hi = max;
-        return new Vector3(Mathf.Clamp(point.x, lo.x, hi.x), Mathf.Clamp(point.y, lo.y, hi.y), Mathf.Clamp(point.z, lo.z, hi.z));
-    }
-
-    public float SqrDistance(Vector3 point) => (ClosestPoint(point) - point).sqrMagnitude;
-
-    public bool IntersectRay(Ray ray) => IntersectRay(ray, out _);
-
-    public bool IntersectRay(Ray ray, out float distance)
-    {
-        bool hit = RayTest(ray.origin, ray.direction, out distance, out _);
-        if (!hit) distance = 0f;
-        return hit;
     }
 
     // Slab test. Gives the distance along dir (a unit vector) to where the ray enters the box (0 when
@@ -177,98 +146,25 @@ public struct Rect : IEquatable<Rect>, IFormattable
         m_Height = height;
     }
 
-    public Rect(Vector2 position, Vector2 size)
-        : this(position.x, position.y, size.x, size.y)
-    {
-    }
-
-    public static Rect zero => new Rect(0f, 0f, 0f, 0f);
-
     public float x
     {
         get => m_XMin;
-        set => m_XMin = value;
     }
 
     public float y
     {
         get => m_YMin;
-        set => m_YMin = value;
     }
 
     public float width
     {
         get => m_Width;
-        set => m_Width = value;
     }
 
     public float height
     {
         get => m_Height;
-        set => m_Height = value;
     }
-
-    public Vector2 position
-    {
-        get => new Vector2(m_XMin, m_YMin);
-        set
-        {
-            m_XMin = value.x;
-            m_YMin = value.y;
-        }
-    }
-
-    public Vector2 size
-    {
-        get => new Vector2(m_Width, m_Height);
-        set
-        {
-            m_Width = value.x;
-            m_Height = value.y;
-        }
-    }
-
-    public Vector2 center => new Vector2(m_XMin + m_Width / 2f, m_YMin + m_Height / 2f);
-
-    public float xMin
-    {
-        get => MathF.Min(m_XMin, m_XMin + m_Width);
-        set
-        {
-            float old = xMax;
-            m_XMin = value;
-            m_Width = old - m_XMin;
-        }
-    }
-
-    public float yMin
-    {
-        get => MathF.Min(m_YMin, m_YMin + m_Height);
-        set
-        {
-            float old = yMax;
-            m_YMin = value;
-            m_Height = old - m_YMin;
-        }
-    }
-
-    public float xMax
-    {
-        get => MathF.Max(m_XMin, m_XMin + m_Width);
-        set => m_Width = value - m_XMin;
-    }
-
-    public float yMax
-    {
-        get => MathF.Max(m_YMin, m_YMin + m_Height);
-        set => m_Height = value - m_YMin;
-    }
-
-    public bool Contains(Vector2 point) => point.x >= xMin && point.x < xMax && point.y >= yMin && point.y < yMax;
-    public bool Contains(Vector3 point) => Contains(new Vector2(point.x, point.y));
-
-    public bool Overlaps(Rect other) =>
-        other.xMax > xMin && other.xMin < xMax && other.yMax > yMin && other.yMin < yMax;
 
     public static bool operator ==(Rect a, Rect b) => a.Equals(b);
     public static bool operator !=(Rect a, Rect b) => !a.Equals(b);
@@ -287,33 +183,4 @@ public struct Rect : IEquatable<Rect>, IFormattable
         formatProvider ??= CultureInfo.InvariantCulture.NumberFormat;
         return $"(x:{x.ToString(format, formatProvider)}, y:{y.ToString(format, formatProvider)}, width:{width.ToString(format, formatProvider)}, height:{height.ToString(format, formatProvider)})";
     }
-}
-
-[Serializable]
-public struct Ray
-{
-    private Vector3 m_Origin;
-    private Vector3 m_Direction;
-
-    public Ray(Vector3 origin, Vector3 direction)
-    {
-        m_Origin = origin;
-        m_Direction = direction.normalized;
-    }
-
-    public Vector3 origin
-    {
-        get => m_Origin;
-        set => m_Origin = value;
-    }
-
-    public Vector3 direction
-    {
-        get => m_Direction;
-        set => m_Direction = value.normalized;
-    }
-
-    public Vector3 GetPoint(float distance) => m_Origin + m_Direction * distance;
-
-    public override string ToString() => $"Origin: {m_Origin}, Dir: {m_Direction}";
 }

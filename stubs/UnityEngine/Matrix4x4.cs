@@ -12,14 +12,6 @@ public struct Matrix4x4 : IEquatable<Matrix4x4>, IFormattable
     public float m02, m12, m22, m32;
     public float m03, m13, m23, m33;
 
-    public Matrix4x4(Vector4 column0, Vector4 column1, Vector4 column2, Vector4 column3)
-    {
-        m00 = column0.x; m10 = column0.y; m20 = column0.z; m30 = column0.w;
-        m01 = column1.x; m11 = column1.y; m21 = column1.z; m31 = column1.w;
-        m02 = column2.x; m12 = column2.y; m22 = column2.z; m32 = column2.w;
-        m03 = column3.x; m13 = column3.y; m23 = column3.z; m33 = column3.w;
-    }
-
     public float this[int row, int column]
     {
         get => this[row + column * 4];
@@ -64,53 +56,6 @@ public struct Matrix4x4 : IEquatable<Matrix4x4>, IFormattable
 
     public static Matrix4x4 zero => default;
 
-    public static Matrix4x4 identity => new Matrix4x4(
-        new Vector4(1f, 0f, 0f, 0f), new Vector4(0f, 1f, 0f, 0f), new Vector4(0f, 0f, 1f, 0f), new Vector4(0f, 0f, 0f, 1f));
-
-    public bool isIdentity => this == identity;
-
-    public Vector4 GetColumn(int index) => new Vector4(this[0, index], this[1, index], this[2, index], this[3, index]);
-    public Vector4 GetRow(int index) => new Vector4(this[index, 0], this[index, 1], this[index, 2], this[index, 3]);
-
-    public void SetColumn(int index, Vector4 column)
-    {
-        this[0, index] = column.x;
-        this[1, index] = column.y;
-        this[2, index] = column.z;
-        this[3, index] = column.w;
-    }
-
-    public void SetRow(int index, Vector4 row)
-    {
-        this[index, 0] = row.x;
-        this[index, 1] = row.y;
-        this[index, 2] = row.z;
-        this[index, 3] = row.w;
-    }
-
-    public Vector3 GetPosition() => new Vector3(m03, m13, m23);
-
-    public Vector3 lossyScale => new Vector3(
-        new Vector3(m00, m10, m20).magnitude, new Vector3(m01, m11, m21).magnitude, new Vector3(m02, m12, m22).magnitude);
-
-    public Quaternion rotation
-    {
-        get
-        {
-            Vector3 f = new Vector3(m02, m12, m22), u = new Vector3(m01, m11, m21);
-            if (f.sqrMagnitude < 1e-12f || u.sqrMagnitude < 1e-12f) return Quaternion.identity;
-            return Quaternion.LookRotation(f, u);
-        }
-    }
-
-    public Vector3 MultiplyPoint(Vector3 p)
-    {
-        Vector3 r = MultiplyPoint3x4(p);
-        float w = m30 * p.x + m31 * p.y + m32 * p.z + m33;
-        if (w == 0f || w == 1f) return r;
-        return r / w;
-    }
-
     public Vector3 MultiplyPoint3x4(Vector3 p) => new Vector3(
         m00 * p.x + m01 * p.y + m02 * p.z + m03,
         m10 * p.x + m11 * p.y + m12 * p.z + m13,
@@ -120,26 +65,6 @@ public struct Matrix4x4 : IEquatable<Matrix4x4>, IFormattable
         m00 * v.x + m01 * v.y + m02 * v.z,
         m10 * v.x + m11 * v.y + m12 * v.z,
         m20 * v.x + m21 * v.y + m22 * v.z);
-
-    public static Matrix4x4 Translate(Vector3 v)
-    {
-        Matrix4x4 m = identity;
-        m.m03 = v.x;
-        m.m13 = v.y;
-        m.m23 = v.z;
-        return m;
-    }
-
-    public static Matrix4x4 Scale(Vector3 v)
-    {
-        Matrix4x4 m = identity;
-        m.m00 = v.x;
-        m.m11 = v.y;
-        m.m22 = v.z;
-        return m;
-    }
-
-    public static Matrix4x4 Rotate(Quaternion q) => TRS(Vector3.zero, q, Vector3.one);
 
     public static Matrix4x4 TRS(Vector3 pos, Quaternion q, Vector3 s)
     {
@@ -165,29 +90,6 @@ public struct Matrix4x4 : IEquatable<Matrix4x4>, IFormattable
         m.m23 = pos.z;
         m.m33 = 1f;
         return m;
-    }
-
-    public void SetTRS(Vector3 pos, Quaternion q, Vector3 s) => this = TRS(pos, q, s);
-
-    public Matrix4x4 transpose
-    {
-        get
-        {
-            Matrix4x4 t = default;
-            for (int r = 0; r < 4; r++)
-                for (int c = 0; c < 4; c++)
-                    t[r, c] = this[c, r];
-            return t;
-        }
-    }
-
-    public float determinant
-    {
-        get
-        {
-            float[] inv = new float[16];
-            return Cofactors(inv);
-        }
     }
 
     public Matrix4x4 inverse => Inverse(this);

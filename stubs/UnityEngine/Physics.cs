@@ -7,8 +7,6 @@ namespace UnityEngine;
 
 public enum QueryTriggerInteraction { UseGlobal = 0, Ignore = 1, Collide = 2 }
 
-public enum ForceMode { Force = 0, Impulse = 1, VelocityChange = 2, Acceleration = 5 }
-
 public enum RigidbodyInterpolation { None = 0, Interpolate = 1, Extrapolate = 2 }
 
 public enum CollisionDetectionMode { Discrete = 0, Continuous = 1, ContinuousDynamic = 2, ContinuousSpeculative = 3 }
@@ -30,7 +28,6 @@ public enum RigidbodyConstraints
 
 public static class Physics
 {
-    public const int IgnoreRaycastLayer = 4;
     public const int DefaultRaycastLayers = -5;
     public const int AllLayers = -1;
 
@@ -41,8 +38,8 @@ public static class Physics
     // That collider itself is not tested as a box: the plane stands for it.
     public static Collider GroundCollider { get; set; }
 
-    public static bool queriesHitTriggers { get; set; } = true;
-    public static Vector3 gravity { get; set; } = new Vector3(0f, -9.81f, 0f);
+    public static bool queriesHitTriggers { get; } = true;
+    public static Vector3 gravity { get; } = new Vector3(0f, -9.81f, 0f);
 
     static Physics()
     {
@@ -67,10 +64,6 @@ public static class Physics
         }
     }
 
-    public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance = float.PositiveInfinity,
-        int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
-        Raycast(origin, direction, out _, maxDistance, layerMask, queryTriggerInteraction);
-
     public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity,
         int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
     {
@@ -87,22 +80,10 @@ public static class Physics
         return any;
     }
 
-    public static bool Raycast(Ray ray, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers,
-        QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
-        Raycast(ray.origin, ray.direction, out _, maxDistance, layerMask, queryTriggerInteraction);
-
-    public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers,
-        QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
-        Raycast(ray.origin, ray.direction, out hitInfo, maxDistance, layerMask, queryTriggerInteraction);
-
     // Like the engine, the hits come in no particular order.
     public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance = float.PositiveInfinity,
         int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
         Cast(origin, direction, maxDistance, layerMask, queryTriggerInteraction).ToArray();
-
-    public static RaycastHit[] RaycastAll(Ray ray, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers,
-        QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
-        RaycastAll(ray.origin, ray.direction, maxDistance, layerMask, queryTriggerInteraction);
 
     public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask = AllLayers,
         QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
@@ -312,24 +293,19 @@ public struct RaycastHit
     public Vector3 point
     {
         get => m_Point;
-        set => m_Point = value;
     }
 
     public Vector3 normal
     {
         get => m_Normal;
-        set => m_Normal = value;
     }
 
     public float distance
     {
         get => m_Distance;
-        set => m_Distance = value;
     }
 
     public Collider collider => m_Collider;
-    public Transform transform => m_Collider != null ? m_Collider.transform : null;
-    public Rigidbody rigidbody => m_Collider != null ? m_Collider.attachedRigidbody : null;
 }
 
 public abstract class Collider : Component
@@ -415,13 +391,6 @@ public class SphereCollider : Collider
     public Vector3 center
     {
         get => m_Center;
-        set => m_Center = value;
-    }
-
-    public float radius
-    {
-        get => m_Radius;
-        set => m_Radius = value;
     }
 
     internal override void GetLocalBox(out Vector3 center, out Vector3 size)
@@ -487,13 +456,6 @@ public class CapsuleCollider : Collider
         set => m_Height = value;
     }
 
-    // 0 = x, 1 = y, 2 = z.
-    public int direction
-    {
-        get => m_Direction;
-        set => m_Direction = value;
-    }
-
     internal override void GetLocalBox(out Vector3 center, out Vector3 size)
     {
         center = m_Center;
@@ -508,24 +470,18 @@ public struct ContactPoint
     private Vector3 m_Point;
     private Vector3 m_Normal;
     private Collider m_OtherCollider;
-    private Collider m_ThisCollider;
-    private float m_Separation;
 
     // Stand-in only: lets a test play the physics' part.
-    public ContactPoint(Vector3 point, Vector3 normal, Collider otherCollider, Collider thisCollider = null, float separation = 0f)
+    public ContactPoint(Vector3 point, Vector3 normal, Collider otherCollider)
     {
         m_Point = point;
         m_Normal = normal;
         m_OtherCollider = otherCollider;
-        m_ThisCollider = thisCollider;
-        m_Separation = separation;
     }
 
     public Vector3 point => m_Point;
     public Vector3 normal => m_Normal;
     public Collider otherCollider => m_OtherCollider;
-    public Collider thisCollider => m_ThisCollider;
-    public float separation => m_Separation;
 }
 
 public class Collision
@@ -542,30 +498,12 @@ public class Collision
 
     public Vector3 relativeVelocity { get; }
     public Collider collider { get; }
-    public Vector3 impulse { get; set; }
-    public Rigidbody rigidbody => collider != null ? collider.attachedRigidbody : null;
-    public Transform transform => rigidbody != null ? rigidbody.transform : collider != null ? collider.transform : null;
-    public GameObject gameObject => transform != null ? transform.gameObject : null;
     public int contactCount => m_Contacts.Length;
 
     // A fresh copy every time, as in the engine.
     public ContactPoint[] contacts => (ContactPoint[])m_Contacts.Clone();
 
     public ContactPoint GetContact(int index) => m_Contacts[index];
-
-    public int GetContacts(ContactPoint[] contacts)
-    {
-        int n = Math.Min(contacts.Length, m_Contacts.Length);
-        Array.Copy(m_Contacts, contacts, n);
-        return n;
-    }
-
-    public int GetContacts(List<ContactPoint> contacts)
-    {
-        contacts.Clear();
-        contacts.AddRange(m_Contacts);
-        return m_Contacts.Length;
-    }
 }
 
 public class Rigidbody : Component
@@ -573,14 +511,12 @@ public class Rigidbody : Component
     private float m_Mass = 1f;
     private float m_LinearDamping;
     private float m_AngularDamping = 0.05f;
-    private bool m_UseGravity = true;
     private bool m_IsKinematic;
     private RigidbodyConstraints m_Constraints;
     private RigidbodyInterpolation m_Interpolation;
     private CollisionDetectionMode m_CollisionDetection;
     private Vector3 m_LinearVelocity;
     private Vector3 m_AngularVelocity;
-    private Vector3? m_MoveTo;
     private Quaternion? m_TurnTo;
 
     public Rigidbody()
@@ -606,16 +542,9 @@ public class Rigidbody : Component
         set => m_AngularDamping = value;
     }
 
-    public bool useGravity
-    {
-        get => m_UseGravity;
-        set => m_UseGravity = value;
-    }
-
     public bool isKinematic
     {
         get => m_IsKinematic;
-        set => m_IsKinematic = value;
     }
 
     public RigidbodyConstraints constraints
@@ -654,7 +583,6 @@ public class Rigidbody : Component
         get => transform.position;
         set
         {
-            m_MoveTo = null;
             transform.position = value;
         }
     }
@@ -669,8 +597,6 @@ public class Rigidbody : Component
         }
     }
 
-    // Taken at the next physics step.
-    public void MovePosition(Vector3 position) => m_MoveTo = position;
     public void MoveRotation(Quaternion rot) => m_TurnTo = rot;
 
     private bool Frozen(RigidbodyConstraints c) => (m_Constraints & c) == c;
@@ -692,14 +618,9 @@ public class Rigidbody : Component
             if (Frozen(RigidbodyConstraints.FreezeRotationZ)) w.z = 0f;
             if (w.sqrMagnitude > 0f) t.rotation = Quaternion.AngleAxis(w.magnitude * dt * Mathf.Rad2Deg, w) * t.rotation;
         }
-        if (m_MoveTo.HasValue)
+        if (!m_IsKinematic)
         {
-            t.position = m_MoveTo.Value;
-            m_MoveTo = null;
-        }
-        else if (!m_IsKinematic)
-        {
-            if (m_UseGravity) m_LinearVelocity += Physics.gravity * dt;
+            m_LinearVelocity += Physics.gravity * dt;
             if (Frozen(RigidbodyConstraints.FreezePositionX)) m_LinearVelocity.x = 0f;
             if (Frozen(RigidbodyConstraints.FreezePositionY)) m_LinearVelocity.y = 0f;
             if (Frozen(RigidbodyConstraints.FreezePositionZ)) m_LinearVelocity.z = 0f;

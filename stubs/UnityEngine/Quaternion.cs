@@ -22,27 +22,7 @@ public struct Quaternion : IEquatable<Quaternion>, IFormattable
         this.w = w;
     }
 
-    public float this[int index]
-    {
-        get => index switch { 0 => x, 1 => y, 2 => z, 3 => w, _ => throw new IndexOutOfRangeException("Invalid Quaternion index!") };
-        set
-        {
-            switch (index)
-            {
-                case 0: x = value; break;
-                case 1: y = value; break;
-                case 2: z = value; break;
-                case 3: w = value; break;
-                default: throw new IndexOutOfRangeException("Invalid Quaternion index!");
-            }
-        }
-    }
-
     public static Quaternion identity => new Quaternion(0f, 0f, 0f, 1f);
-
-    public Quaternion normalized => Normalize(this);
-
-    public void Normalize() => this = Normalize(this);
 
     public static Quaternion Normalize(Quaternion q)
     {
@@ -50,18 +30,9 @@ public struct Quaternion : IEquatable<Quaternion>, IFormattable
         return m < Mathf.Epsilon ? identity : new Quaternion(q.x / m, q.y / m, q.z / m, q.w / m);
     }
 
-    public void Set(float newX, float newY, float newZ, float newW)
-    {
-        x = newX;
-        y = newY;
-        z = newZ;
-        w = newW;
-    }
-
     public Vector3 eulerAngles
     {
         get => ToEuler(this);
-        set => this = Euler(value);
     }
 
     public static float Dot(Quaternion a, Quaternion b) => a.x * b.x + a.y * b.y + a.z * b.z + a.w * b.w;
@@ -75,20 +46,9 @@ public struct Quaternion : IEquatable<Quaternion>, IFormattable
         return new Quaternion(n.x * s, n.y * s, n.z * s, MathF.Cos(half));
     }
 
-    public void ToAngleAxis(out float angle, out Vector3 axis)
-    {
-        Quaternion q = Normalize(this);
-        if (q.w < 0f) q = new Quaternion(-q.x, -q.y, -q.z, -q.w);
-        angle = 2f * MathF.Acos(Mathf.Clamp(q.w, -1f, 1f)) * Mathf.Rad2Deg;
-        float s = MathF.Sqrt(MathF.Max(0f, 1f - q.w * q.w));
-        axis = s < 1e-6f ? Vector3.right : new Vector3(q.x / s, q.y / s, q.z / s);
-    }
-
     // The engine turns about z first, then x, then y (all about the world axes).
     public static Quaternion Euler(float x, float y, float z) =>
         AngleAxis(y, Vector3.up) * AngleAxis(x, Vector3.right) * AngleAxis(z, Vector3.forward);
-
-    public static Quaternion Euler(Vector3 euler) => Euler(euler.x, euler.y, euler.z);
 
     private static Vector3 ToEuler(Quaternion q)
     {
@@ -215,25 +175,10 @@ public struct Quaternion : IEquatable<Quaternion>, IFormattable
         return Normalize(new Quaternion(a.x * wa + b.x * wb, a.y * wa + b.y * wb, a.z * wa + b.z * wb, a.w * wa + b.w * wb));
     }
 
-    public static Quaternion Lerp(Quaternion a, Quaternion b, float t) => LerpUnclamped(a, b, Mathf.Clamp01(t));
-
     public static Quaternion LerpUnclamped(Quaternion a, Quaternion b, float t)
     {
         if (Dot(a, b) < 0f) b = new Quaternion(-b.x, -b.y, -b.z, -b.w);
         return Normalize(new Quaternion(a.x + (b.x - a.x) * t, a.y + (b.y - a.y) * t, a.z + (b.z - a.z) * t, a.w + (b.w - a.w) * t));
-    }
-
-    public static float Angle(Quaternion a, Quaternion b)
-    {
-        float d = MathF.Min(MathF.Abs(Dot(Normalize(a), Normalize(b))), 1f);
-        return d > 1f - kEpsilon ? 0f : MathF.Acos(d) * 2f * Mathf.Rad2Deg;
-    }
-
-    public static Quaternion RotateTowards(Quaternion from, Quaternion to, float maxDegreesDelta)
-    {
-        float angle = Angle(from, to);
-        if (angle == 0f) return to;
-        return SlerpUnclamped(from, to, MathF.Min(1f, maxDegreesDelta / angle));
     }
 
     public static Quaternion operator *(Quaternion a, Quaternion b) => new Quaternion(

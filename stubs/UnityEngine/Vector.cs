@@ -16,66 +16,9 @@ public struct Vector2 : IEquatable<Vector2>, IFormattable
         this.y = y;
     }
 
-    public float this[int index]
-    {
-        get => index switch { 0 => x, 1 => y, _ => throw new IndexOutOfRangeException("Invalid Vector2 index!") };
-        set
-        {
-            switch (index)
-            {
-                case 0: x = value; break;
-                case 1: y = value; break;
-                default: throw new IndexOutOfRangeException("Invalid Vector2 index!");
-            }
-        }
-    }
-
-    public static Vector2 zero => new Vector2(0f, 0f);
-    public static Vector2 one => new Vector2(1f, 1f);
-    public static Vector2 up => new Vector2(0f, 1f);
-    public static Vector2 down => new Vector2(0f, -1f);
-    public static Vector2 left => new Vector2(-1f, 0f);
-    public static Vector2 right => new Vector2(1f, 0f);
-
-    public float magnitude => MathF.Sqrt(x * x + y * y);
     public float sqrMagnitude => x * x + y * y;
 
-    public Vector2 normalized
-    {
-        get
-        {
-            Vector2 v = this;
-            v.Normalize();
-            return v;
-        }
-    }
-
-    public void Normalize()
-    {
-        float m = magnitude;
-        this = m > 1e-5f ? this / m : zero;
-    }
-
-    public void Set(float newX, float newY)
-    {
-        x = newX;
-        y = newY;
-    }
-
     public static float Dot(Vector2 a, Vector2 b) => a.x * b.x + a.y * b.y;
-    public static float Distance(Vector2 a, Vector2 b) => (a - b).magnitude;
-    public static Vector2 Lerp(Vector2 a, Vector2 b, float t) => LerpUnclamped(a, b, Mathf.Clamp01(t));
-    public static Vector2 LerpUnclamped(Vector2 a, Vector2 b, float t) => new Vector2(a.x + (b.x - a.x) * t, a.y + (b.y - a.y) * t);
-    public static Vector2 Scale(Vector2 a, Vector2 b) => new Vector2(a.x * b.x, a.y * b.y);
-    public static Vector2 Min(Vector2 a, Vector2 b) => new Vector2(MathF.Min(a.x, b.x), MathF.Min(a.y, b.y));
-    public static Vector2 Max(Vector2 a, Vector2 b) => new Vector2(MathF.Max(a.x, b.x), MathF.Max(a.y, b.y));
-
-    public static float Angle(Vector2 from, Vector2 to)
-    {
-        float d = MathF.Sqrt(from.sqrMagnitude * to.sqrMagnitude);
-        if (d < 1e-15f) return 0f;
-        return MathF.Acos(Mathf.Clamp(Dot(from, to) / d, -1f, 1f)) * Mathf.Rad2Deg;
-    }
 
     public static Vector2 operator +(Vector2 a, Vector2 b) => new Vector2(a.x + b.x, a.y + b.y);
     public static Vector2 operator -(Vector2 a, Vector2 b) => new Vector2(a.x - b.x, a.y - b.y);
@@ -122,13 +65,6 @@ public struct Vector3 : IEquatable<Vector3>, IFormattable
         this.z = z;
     }
 
-    public Vector3(float x, float y)
-    {
-        this.x = x;
-        this.y = y;
-        z = 0f;
-    }
-
     public float this[int index]
     {
         get => index switch { 0 => x, 1 => y, 2 => z, _ => throw new IndexOutOfRangeException("Invalid Vector3 index!") };
@@ -152,8 +88,6 @@ public struct Vector3 : IEquatable<Vector3>, IFormattable
     public static Vector3 right => new Vector3(1f, 0f, 0f);
     public static Vector3 forward => new Vector3(0f, 0f, 1f);
     public static Vector3 back => new Vector3(0f, 0f, -1f);
-    public static Vector3 positiveInfinity => new Vector3(float.PositiveInfinity, float.PositiveInfinity, float.PositiveInfinity);
-    public static Vector3 negativeInfinity => new Vector3(float.NegativeInfinity, float.NegativeInfinity, float.NegativeInfinity);
 
     public float magnitude => MathF.Sqrt(x * x + y * y + z * z);
     public float sqrMagnitude => x * x + y * y + z * z;
@@ -161,28 +95,12 @@ public struct Vector3 : IEquatable<Vector3>, IFormattable
 
     public void Normalize() => this = Normalize(this);
 
-    public void Set(float newX, float newY, float newZ)
-    {
-        x = newX;
-        y = newY;
-        z = newZ;
-    }
-
-    public void Scale(Vector3 scale)
-    {
-        x *= scale.x;
-        y *= scale.y;
-        z *= scale.z;
-    }
-
     public static Vector3 Normalize(Vector3 value)
     {
         float m = value.magnitude;
         return m > kEpsilon ? value / m : zero;
     }
 
-    public static float Magnitude(Vector3 v) => v.magnitude;
-    public static float SqrMagnitude(Vector3 v) => v.sqrMagnitude;
     public static float Dot(Vector3 a, Vector3 b) => a.x * b.x + a.y * b.y + a.z * b.z;
 
     public static Vector3 Cross(Vector3 a, Vector3 b) =>
@@ -211,36 +129,11 @@ public struct Vector3 : IEquatable<Vector3>, IFormattable
         return Dot(axis, c) < 0f ? -angle : angle;
     }
 
-    public static Vector3 Project(Vector3 vector, Vector3 onNormal)
-    {
-        float sq = Dot(onNormal, onNormal);
-        if (sq < Mathf.Epsilon) return zero;
-        return onNormal * (Dot(vector, onNormal) / sq);
-    }
-
     public static Vector3 ProjectOnPlane(Vector3 vector, Vector3 planeNormal)
     {
         float sq = Dot(planeNormal, planeNormal);
         if (sq < Mathf.Epsilon) return vector;
         return vector - planeNormal * (Dot(vector, planeNormal) / sq);
-    }
-
-    public static Vector3 Reflect(Vector3 inDirection, Vector3 inNormal) =>
-        inDirection - 2f * Dot(inNormal, inDirection) * inNormal;
-
-    public static Vector3 ClampMagnitude(Vector3 vector, float maxLength)
-    {
-        float sq = vector.sqrMagnitude;
-        if (sq <= maxLength * maxLength) return vector;
-        return vector * (maxLength / MathF.Sqrt(sq));
-    }
-
-    public static Vector3 MoveTowards(Vector3 current, Vector3 target, float maxDistanceDelta)
-    {
-        Vector3 d = target - current;
-        float sq = d.sqrMagnitude;
-        if (sq == 0f || (maxDistanceDelta >= 0f && sq <= maxDistanceDelta * maxDistanceDelta)) return target;
-        return current + d / MathF.Sqrt(sq) * maxDistanceDelta;
     }
 
     public static Vector3 Slerp(Vector3 a, Vector3 b, float t) => SlerpUnclamped(a, b, Mathf.Clamp01(t));
@@ -307,40 +200,7 @@ public struct Vector4 : IEquatable<Vector4>, IFormattable
         this.w = w;
     }
 
-    public Vector4(float x, float y, float z)
-        : this(x, y, z, 0f)
-    {
-    }
-
-    public float this[int index]
-    {
-        get => index switch { 0 => x, 1 => y, 2 => z, 3 => w, _ => throw new IndexOutOfRangeException("Invalid Vector4 index!") };
-        set
-        {
-            switch (index)
-            {
-                case 0: x = value; break;
-                case 1: y = value; break;
-                case 2: z = value; break;
-                case 3: w = value; break;
-                default: throw new IndexOutOfRangeException("Invalid Vector4 index!");
-            }
-        }
-    }
-
-    public static Vector4 zero => new Vector4(0f, 0f, 0f, 0f);
-    public static Vector4 one => new Vector4(1f, 1f, 1f, 1f);
     public float sqrMagnitude => x * x + y * y + z * z + w * w;
-    public float magnitude => MathF.Sqrt(sqrMagnitude);
-    public Vector4 normalized => magnitude > 1e-5f ? this / magnitude : zero;
-
-    public static float Dot(Vector4 a, Vector4 b) => a.x * b.x + a.y * b.y + a.z * b.z + a.w * b.w;
-
-    public static Vector4 Lerp(Vector4 a, Vector4 b, float t)
-    {
-        t = Mathf.Clamp01(t);
-        return a + (b - a) * t;
-    }
 
     public static Vector4 operator +(Vector4 a, Vector4 b) => new Vector4(a.x + b.x, a.y + b.y, a.z + b.z, a.w + b.w);
     public static Vector4 operator -(Vector4 a, Vector4 b) => new Vector4(a.x - b.x, a.y - b.y, a.z - b.z, a.w - b.w);
