@@ -26,11 +26,11 @@ public class CommandTests
         Assert.Contains("Unknown bike. motor <bike>|list", Play.Type("motor"));
         Assert.Contains("Unknown bike. motor <bike>|list", Play.Type("motor nosuchbike"));
         Assert.Contains("Spawned a Hel Cycle", Play.Type("motor hel"));
-        Assert.Contains("Spawned a Wraith Cycle", Play.Type("motor wra"));
         MotorcycleController hel = Bikes.Single(b => b.name.StartsWith("HelCycle"));
         Vector3 flat = hel.transform.position - Play.Player.transform.position;
         flat.y = 0f;
         Assert.Equal(3.5f, flat.magnitude, 2);
+        Assert.Contains("Spawned a Wraith Cycle", Play.Type("motor wra"));
 
         Assert.Contains("motor fuel [percent]", Play.Type("motor fuel x"));
         Assert.Contains("Set the tank of 2 bike(s) within 10 m to 40%", Play.Type("motor fuel 40"));

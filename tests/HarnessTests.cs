@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using System.Text.Json;
+using System.Text.RegularExpressions;
 using System.Threading;
 using Xunit;
 
@@ -203,6 +204,23 @@ public class HarnessCheckTests : IClassFixture<HarnessGame>
         string log = string.Join("\n", HarnessProcess.Passed(m_game.Ask(Check("fuel"))));
         Assert.Contains("fuel: Hel Cycle built with 0 m", log);
         Assert.Contains("fuel: burn per metre driven", log);
+    }
+
+    [Fact]
+    public void WaterCheckFindsTheSeaAndRidesOnIt()
+    {
+        string log = string.Join("\n", HarnessProcess.Passed(m_game.Ask("{\"bikes\":[\"hel\"],\"water\":true,\"ride\":3}")));
+        Assert.Matches("water found [-0-9. ]+, [0-9]+ m away", log);
+        Assert.Contains("hel: ride 3.0 s at 50 fps, speed 18.0 m/s", log);
+    }
+
+    [Fact]
+    public void WallCheckDamagesTheWallAndTheBike()
+    {
+        string log = string.Join("\n", HarnessProcess.Passed(m_game.Ask("{\"bikes\":[\"hel\"],\"wall\":\"woodwall\"}")));
+        Match hit = Regex.Match(log, "hel: wall, woodwall \\(400 health\\) 22 m ahead at full throttle: hit at [0-9.]+ m/s; wall 400 -> ([0-9]+); bike 3000 -> ([0-9]+)");
+        Assert.True(hit.Success, log);
+        Assert.True(int.Parse(hit.Groups[1].Value) < 400 && int.Parse(hit.Groups[2].Value) < 3000, hit.Value);
     }
 
     [Fact]

@@ -9,11 +9,33 @@ public class HealthTests
 {
     public HealthTests(GameFixture game) { Play.Reset(); }
 
-    /// <summary>The physics' part: the bike meets the collider with this velocity (by default head-on
-    /// against the contact normal).</summary>
-    static void Crash(MotorcycleController bike, Collider other, float speed, Vector3? velocity = null) =>
-        EngineLoop.SendMessageTo(bike.gameObject, "OnCollisionEnter",
-            new Collision(other, velocity ?? Vector3.forward * speed, new ContactPoint(bike.transform.position, Vector3.back, other)));
+    static readonly BikeDefinition Hel = BikeDefinition.Find("hel");
+
+    /// <summary>Rides the mounted bike up (or down) to this top speed.</summary>
+    static void RideAt(MotorcycleController bike, float speed)
+    {
+        Hel.CfgTopSpeed.Value = speed;
+        ZInput.SetKey(KeyCode.W, true);
+        Assert.True(EngineLoop.RunUntil(() => bike.Speed == speed, 10f));
+    }
+
+    /// <summary>Puts the collider just ahead of the bike, so the next physics step runs the bike into it, then moves it
+    /// out of the way, so the step after ends the contact.</summary>
+    static void RunInto(MotorcycleController bike, Collider other)
+    {
+        Transform t = other.transform;
+        t.position = bike.transform.position;
+        t.position += Vector3.forward * (bike.GetComponent<Collider>().bounds.max.z - other.bounds.min.z);
+        EngineLoop.Step();
+        t.position = Vector3.left * 20f;
+        EngineLoop.Step();
+    }
+
+    static void Crash(MotorcycleController bike, Collider other, float speed)
+    {
+        RideAt(bike, speed);
+        RunInto(bike, other);
+    }
 
     internal static float Health(Component c) => c.GetComponent<ZNetView>().GetZDO().GetFloat(ZDOVars.s_health, c.GetComponent<WearNTear>().m_health);
 
@@ -27,36 +49,47 @@ public class HealthTests
         BikeHealth health = bike.GetComponent<BikeHealth>();
         WearNTear wall = Object.Instantiate(ZNetScene.instance.GetPrefab("woodwall"), Vector3.left * 20f, Quaternion.identity).GetComponent<WearNTear>();
         Collider boards = wall.GetComponent<Collider>();
-        Crash(bike, boards, 5f);
-        Crash(bike, boards, 0f, new Vector3(20f, 0f, 1f));
-        Assert.Equal(400f, Health(wall));
-        Crash(bike, boards, 8f);
-        Assert.Equal(400f - 8f * 8f, Health(wall), 1);
-        Assert.Equal(3000f, health.Health);
-        Crash(bike, boards, 10f);
-        Assert.Equal(400f - 8f * 8f, Health(wall), 1);
-        Assert.Equal(2800f, health.Health, 1);
-        Assert.Contains("Condition 94%", bike.GetHoverText());
-        Play.Seconds(1.05f);
-        Crash(bike, boards, 6f);
-        Assert.Equal(400f - 14f * 8f, Health(wall), 1);
-
         Hands.Give(bike.Storage.GetInventory(), "Wood", 2);
         bike.Fuel.SetFraction(1f);
         Hands.Mount(bike);
-        int blasts = Count("fx_dynamite_explosion");
-        Crash(bike, boards, 24f);
-        Assert.Equal("Your bike blew apart.", Hands.Last);
-        Assert.Null(Play.Player.GetDoodadController());
-        Assert.Equal(blasts + 1, Count("fx_dynamite_explosion"));
-        Play.Seconds(0.1f);
-        Assert.True(bike == null);
-        ItemDrop[] drops = Object.FindObjectsByType<ItemDrop>(FindObjectsSortMode.None);
-        foreach (string part in new[] { "$item_silver", "$item_iron", "$item_trophy_skeleton", "$item_chain" })
-            Assert.Contains(drops, d => d.m_itemData.m_shared.m_name == part);
-        Container wreck = Object.FindObjectsByType<Container>(FindObjectsSortMode.None).Single(c => c.name == "MotorModSaddlebag(Clone)");
-        Assert.Equal(2, wreck.GetInventory().CountItems("$item_wood"));
-        foreach (Component c in drops.Cast<Component>().Append(wreck).Append(wall)) ZNetScene.instance.Destroy(c.gameObject);
+        try
+        {
+            Crash(bike, boards, 5f);
+            // Glancing off a wall at 20 m/s, 1 m/s of it into the wall.
+            RideAt(bike, 20f);
+            Vector3 across = -Vector3.right * Mathf.Sqrt(1f - 0.05f * 0.05f) - Vector3.forward * 0.05f;
+            wall.transform.SetPositionAndRotation(bike.transform.position + Vector3.right * 0.405f, Quaternion.LookRotation(across));
+            EngineLoop.Step();
+            wall.transform.SetPositionAndRotation(Vector3.left * 20f, Quaternion.identity);
+            EngineLoop.Step();
+            Assert.Equal(400f, Health(wall));
+            Assert.Equal(3000f, health.Health);
+            Crash(bike, boards, 8f);
+            Assert.Equal(400f - 8f * 8f, Health(wall), 1);
+            Assert.Equal(3000f, health.Health);
+            Crash(bike, boards, 10f);
+            Assert.Equal(400f - 8f * 8f, Health(wall), 1);
+            Assert.Equal(2800f, health.Health, 1);
+            Assert.Contains("Condition 94%", bike.GetHoverText());
+            Play.Seconds(1.05f);
+            Crash(bike, boards, 6f);
+            Assert.Equal(400f - 14f * 8f, Health(wall), 1);
+
+            int blasts = Count("fx_dynamite_explosion");
+            Crash(bike, boards, 24f);
+            Assert.Equal("Your bike blew apart.", Hands.Last);
+            Assert.Null(Play.Player.GetDoodadController());
+            Assert.Equal(blasts + 1, Count("fx_dynamite_explosion"));
+            Play.Seconds(0.1f);
+            Assert.True(bike == null);
+            ItemDrop[] drops = Object.FindObjectsByType<ItemDrop>(FindObjectsSortMode.None);
+            foreach (string part in new[] { "$item_silver", "$item_iron", "$item_trophy_skeleton", "$item_chain" })
+                Assert.Contains(drops, d => d.m_itemData.m_shared.m_name == part);
+            Container wreck = Object.FindObjectsByType<Container>(FindObjectsSortMode.None).Single(c => c.name == "MotorModSaddlebag(Clone)");
+            Assert.Equal(2, wreck.GetInventory().CountItems("$item_wood"));
+            foreach (Component c in drops.Cast<Component>().Append(wreck).Append(wall)) ZNetScene.instance.Destroy(c.gameObject);
+        }
+        finally { Hel.CfgTopSpeed.Value = 18f; }
     }
 
     [Fact]
@@ -71,10 +104,8 @@ public class HealthTests
         float boarHealth = 1000f, bikeHealth = 3000f;
         void Ram(Character c, bool hurts)
         {
-            c.transform.position = bike.transform.position + bike.transform.forward * 1.5f;
             float speed = bike.Speed;
-            Crash(bike, c.GetComponent<Collider>(), speed);
-            c.transform.position = Vector3.left * 20f; // out of the fire trail
+            RunInto(bike, c.GetComponent<Collider>());
             if (hurts) { boarHealth -= speed * 4f; bikeHealth -= speed * 1.5f; }
             Assert.Equal(boarHealth, boar.GetHealth(), 1);
             Assert.Equal(bikeHealth, health.Health, 1);

@@ -289,22 +289,11 @@ public class RidingTests
         MotorcycleController bike = Ridden();
         ZInput.SetKey(KeyCode.W, true);
         Play.Seconds(4f);
-        Collider wall = new GameObject("Wall").AddComponent<BoxCollider>();
-        Vector3 normal = Vector3.right;
-        Vector3 held = bike.transform.position;
-        // The physics' part: the wall keeps the bike where it is and reports the contact.
-        Action<float> physics = _ =>
-        {
-            bike.transform.position = held;
-            EngineLoop.SendMessageTo(bike.gameObject, "OnCollisionStay",
-                new Collision(wall, Vector3.zero, new ContactPoint(held + Vector3.forward, normal, wall)));
-        };
-        EngineLoop.FixedStep += physics;
+        BoxCollider wall = new GameObject("Wall").AddComponent<BoxCollider>();
         try
         {
-            Play.Seconds(0.5f);  // a contact to the side is no wall ahead
-            Assert.Equal(18f, bike.Speed);
-            normal = Vector3.back;
+            wall.size = new Vector3(4f, 2f, 1f);
+            wall.transform.position = bike.transform.position + new Vector3(0f, 1f, 1.5f);
             Play.Seconds(0.12f);
             Assert.Equal(18f, bike.Speed);
             Play.Seconds(0.4f);
@@ -312,7 +301,6 @@ public class RidingTests
         }
         finally
         {
-            EngineLoop.FixedStep -= physics;
             UnityEngine.Object.Destroy(wall.gameObject);
         }
     }

@@ -152,17 +152,15 @@ namespace MotorMod.Harness
             {
                 yield return null;
                 top = Mathf.Max(top, bike.Speed);
-                if (c != null && !c.IsDead())
+                // A target killed (and gone) by the hit counts as down to 0 health.
+                float h = c != null && !c.IsDead() ? c.GetHealth() : 0f;
+                if (h < last - 0.01f)
                 {
-                    float h = c.GetHealth();
-                    if (h < last - 0.01f)
-                    {
-                        hits++;
-                        last = h;
-                        // Records the top speed reached at the first counted hit, as the impact
-                        // speed.
-                        if (hitSpeed == 0f) hitSpeed = top;
-                    }
+                    hits++;
+                    last = h;
+                    // Records the top speed reached at the first counted hit, as the impact
+                    // speed.
+                    if (hitSpeed == 0f) hitSpeed = top;
                 }
                 // Ends once the bike is more than 3 m past the target along its heading, because
                 // the pass is over.

@@ -1,5 +1,6 @@
 // Stand-in for the Unity engine's AssetBundle (see README.md): reads a placeholder bundle, a text file naming its blank
-// assets (GameObject with parts and engine components, Sprite, AudioClip with a length); LoadAsset gives them by name.
+// assets (GameObject with parts and engine components, a BoxCollider with its centre and size as x,y,z after it, Sprite,
+// AudioClip with a length); LoadAsset gives them by name.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -155,8 +156,33 @@ namespace UnityEngine
             // An asset, like a prefab: it never wakes, and Instantiate makes live copies.
             MarkAsPrefab(root);
             foreach (var (go, components) in nodes)
-                foreach (string comp in components) AddPart(go, comp);
+                for (int i = 0; i < components.Length; i++)
+                {
+                    if (components[i] == "BoxCollider" && i + 2 < components.Length
+                        && TryVector(components[i + 1], out Vector3 center) && TryVector(components[i + 2], out Vector3 size))
+                    {
+                        BoxCollider box = go.AddComponent<BoxCollider>();
+                        box.center = center;
+                        box.size = size;
+                        i += 2;
+                        continue;
+                    }
+                    AddPart(go, components[i]);
+                }
             return root;
+        }
+
+        private static bool TryVector(string text, out Vector3 v)
+        {
+            string[] xyz = text.Split(',');
+            v = default;
+            if (xyz.Length != 3) return false;
+            for (int i = 0; i < 3; i++)
+            {
+                if (!float.TryParse(xyz[i], NumberStyles.Float, CultureInfo.InvariantCulture, out float f)) return false;
+                v[i] = f;
+            }
+            return true;
         }
 
         private static GameObject Child(Transform root, string path)

@@ -1,4 +1,5 @@
-// Stand-in for the Unity engine's physics (see README.md): colliders as boxes, a flat ground, ray and overlap queries, bodies that move by their velocity; no solver.
+// Stand-in for the Unity engine's physics (see README.md): colliders as boxes, a flat ground with one step down along z,
+// ray and overlap queries, bodies that move by their velocity and are stopped by the colliders they run into; no solver.
 using System;
 using System.Collections.Generic;
 using Object = UnityEngine.Object;
@@ -34,6 +35,19 @@ public static class Physics
     // Stand-in only: height of the flat ground plane (normal up) that rays and bodies meet.
     public static float GroundHeight { get; set; }
 
+    // Stand-in only: from this z on (along +z) the ground lies at LowGroundHeight instead, e.g. a sea floor; none unless set.
+    public static float LowGroundFromZ { get; set; } = float.PositiveInfinity;
+    public static float LowGroundHeight { get; set; }
+
+    // Stand-in only: the ground's height at (x, z).
+    public static float GroundHeightAt(float x, float z) => z >= LowGroundFromZ ? LowGroundHeight : GroundHeight;
+
+    // The highest ground between two z.
+    internal static float GroundTop(float minZ, float maxZ) =>
+        minZ >= LowGroundFromZ ? LowGroundHeight : maxZ < LowGroundFromZ ? GroundHeight : Mathf.Max(GroundHeight, LowGroundHeight);
+
+    private static readonly HashSet<(Collider, Collider)> s_ignored = new HashSet<(Collider, Collider)>();
+
     // Stand-in only: the collider reported for ground hits (e.g. the terrain's); null when none was set.
     // That collider itself is not tested as a box: the plane stands for it.
     public static Collider GroundCollider { get; set; }
@@ -54,6 +68,14 @@ public static class Physics
     public static void SyncTransforms()
     {
     }
+
+    public static void IgnoreCollision(Collider collider1, Collider collider2, bool ignore = true)
+    {
+        if (ignore) s_ignored.Add((collider1, collider2));
+        else s_ignored.Remove((collider1, collider2));
+    }
+
+    internal static bool Ignored(Collider a, Collider b) => s_ignored.Contains((a, b)) || s_ignored.Contains((b, a));
 
     // Moves every live body by one step (the loop calls this once per fixed step).
     public static void Simulate(float step)
@@ -94,7 +116,7 @@ public static class Physics
             if (c.OverlapsSphere(position, radius)) found.Add(c);
         }
         Collider ground = Ground(layerMask);
-        if (ground != null && position.y - radius <= GroundHeight) found.Add(ground);
+        if (ground != null && position.y - radius <= GroundTop(position.z - radius, position.z + radius)) found.Add(ground);
         return found.ToArray();
     }
 
@@ -109,7 +131,8 @@ public static class Physics
             if (Obb.Overlap(box, c.WorldBox())) found.Add(c);
         }
         Collider ground = Ground(layerMask);
-        if (ground != null && box.LowestY() <= GroundHeight) found.Add(ground);
+        Bounds aabb = box.Aabb();
+        if (ground != null && box.LowestY() <= GroundTop(aabb.min.z, aabb.max.z)) found.Add(ground);
         return found.ToArray();
     }
 
@@ -119,7 +142,7 @@ public static class Physics
     internal static bool InMask(GameObject go, int layerMask) => (layerMask & (1 << (go.layer & 31))) != 0;
 
     // The live, enabled colliders that pass the mask and trigger rule (the ground's own collider aside).
-    private static IEnumerable<Collider> Candidates(int layerMask, QueryTriggerInteraction q)
+    internal static IEnumerable<Collider> Candidates(int layerMask, QueryTriggerInteraction q)
     {
         bool triggers = HitsTriggers(q);
         Collider ground = GroundCollider;
@@ -152,14 +175,10 @@ public static class Physics
         var hits = new List<RaycastHit>();
         Vector3 dir = direction.normalized;
         if (dir.sqrMagnitude < 0.5f || maxDistance < 0f) return hits;
-        if (dir.y < -1e-6f && origin.y >= GroundHeight && GroundInMask(layerMask))
+        if (GroundInMask(layerMask) && GroundHit(origin, dir, out float t, out Vector3 n) && t <= maxDistance)
         {
-            float t = (origin.y - GroundHeight) / -dir.y;
-            if (t <= maxDistance)
-            {
-                Collider g = GroundCollider;
-                hits.Add(new RaycastHit(origin + dir * t, Vector3.up, t, g == null ? null : g));
-            }
+            Collider g = GroundCollider;
+            hits.Add(new RaycastHit(origin + dir * t, n, t, g == null ? null : g));
         }
         foreach (Collider c in Candidates(layerMask, q))
         {
@@ -167,6 +186,34 @@ public static class Physics
                 hits.Add(new RaycastHit(origin + dir * dist, normal, dist, c));
         }
         return hits;
+    }
+
+    // Where a ray from above meets the ground: the plane on the side of the step where it lands, or the step's face.
+    private static bool GroundHit(Vector3 origin, Vector3 dir, out float distance, out Vector3 normal)
+    {
+        distance = float.PositiveInfinity;
+        normal = Vector3.up;
+        float step = LowGroundFromZ;
+        for (int side = 0; side < 2; side++)
+        {
+            float h = side == 0 ? GroundHeight : LowGroundHeight;
+            if (dir.y >= -1e-6f || origin.y < h) continue;
+            float t = (origin.y - h) / -dir.y;
+            if ((origin.z + dir.z * t >= step) == (side == 1)) distance = Mathf.Min(distance, t);
+        }
+        // The face between the two heights looks toward the lower side; a ray from there moving back meets it.
+        bool landHigher = GroundHeight > LowGroundHeight;
+        if (!float.IsInfinity(step) && dir.z != 0f && (origin.z >= step) == landHigher && (dir.z < 0f) == landHigher)
+        {
+            float t = (step - origin.z) / dir.z;
+            float y = origin.y + dir.y * t;
+            if (t < distance && y >= Mathf.Min(GroundHeight, LowGroundHeight) && y <= Mathf.Max(GroundHeight, LowGroundHeight))
+            {
+                distance = t;
+                normal = landHigher ? Vector3.forward : Vector3.back;
+            }
+        }
+        return !float.IsPositiveInfinity(distance);
     }
 }
 
@@ -213,6 +260,30 @@ internal struct Obb
             Mathf.Abs(u0.y) * e.x + Mathf.Abs(u1.y) * e.y + Mathf.Abs(u2.y) * e.z,
             Mathf.Abs(u0.z) * e.x + Mathf.Abs(u1.z) * e.y + Mathf.Abs(u2.z) * e.z);
         return new Bounds(c, ext * 2f);
+    }
+
+    // How far the box reaches along a unit axis from its centre.
+    public float Reach(Vector3 axis) =>
+        e.x * Mathf.Abs(Vector3.Dot(u0, axis)) + e.y * Mathf.Abs(Vector3.Dot(u1, axis)) + e.z * Mathf.Abs(Vector3.Dot(u2, axis));
+
+    // The way out of 'box' for 'body' along one of box's face normals, taken on the side where the body's centre was
+    // ('from', before it moved in): the normal, and how far the body must go along it to just touch.
+    public static Vector3 PushOut(Obb box, Obb body, Vector3 from, out float depth)
+    {
+        Vector3 best = box.u0;
+        depth = float.PositiveInfinity;
+        for (int i = 0; i < 3; i++)
+        {
+            Vector3 ax = box.Axis(i);
+            float side = Vector3.Dot(from - box.c, ax) >= 0f ? 1f : -1f;
+            float need = box.e[i] + body.Reach(ax) - side * Vector3.Dot(body.c - box.c, ax);
+            if (need < depth)
+            {
+                depth = need;
+                best = ax * side;
+            }
+        }
+        return best;
     }
 
     public float LowestY() => c.y - (Mathf.Abs(u0.y) * e.x + Mathf.Abs(u1.y) * e.y + Mathf.Abs(u2.y) * e.z);
@@ -518,6 +589,7 @@ public class Rigidbody : Component
     private Vector3 m_LinearVelocity;
     private Vector3 m_AngularVelocity;
     private Quaternion? m_TurnTo;
+    private HashSet<Collider> m_Touching = new HashSet<Collider>();
 
     public Rigidbody()
     {
@@ -605,6 +677,7 @@ public class Rigidbody : Component
     internal void Step(float dt)
     {
         Transform t = transform;
+        Vector3 start = t.position;
         if (m_TurnTo.HasValue)
         {
             t.rotation = m_TurnTo.Value;
@@ -627,23 +700,65 @@ public class Rigidbody : Component
             if (m_LinearVelocity.sqrMagnitude > 0f) t.position += m_LinearVelocity * dt;
         }
         if (m_IsKinematic) return;
-        float lowest = LowestPoint();
-        if (lowest < Physics.GroundHeight)
+        List<Collider> own = SolidColliders();
+        float lowest = float.PositiveInfinity, minZ = t.position.z, maxZ = t.position.z;
+        foreach (Collider c in own)
         {
-            t.position += new Vector3(0f, Physics.GroundHeight - lowest, 0f);
+            Obb box = c.WorldBox();
+            Bounds b = box.Aabb();
+            lowest = Mathf.Min(lowest, box.LowestY());
+            minZ = Mathf.Min(minZ, b.min.z);
+            maxZ = Mathf.Max(maxZ, b.max.z);
+        }
+        if (float.IsPositiveInfinity(lowest)) lowest = t.position.y;
+        float ground = Physics.GroundTop(minZ, maxZ);
+        if (lowest < ground)
+        {
+            t.position += new Vector3(0f, ground - lowest, 0f);
             if (m_LinearVelocity.y < 0f) m_LinearVelocity.y = 0f;
         }
+        Meet(own, t.position - start);
     }
 
-    // The lowest world height of the body's own solid colliders, or its transform's height without any.
-    private float LowestPoint()
+    // The body's own solid colliders (its children's without a body of their own).
+    private List<Collider> SolidColliders()
     {
-        float lowest = float.PositiveInfinity;
+        var own = new List<Collider>();
         foreach (Collider c in GetComponentsInChildren<Collider>())
         {
-            if (c == null || !c.enabled || c.isTrigger || !ReferenceEquals(c.attachedRigidbody, this)) continue;
-            lowest = Mathf.Min(lowest, c.WorldBox().LowestY());
+            if (c != null && c.enabled && !c.isTrigger && ReferenceEquals(c.attachedRigidbody, this)) own.Add(c);
         }
-        return float.IsPositiveInfinity(lowest) ? transform.position.y : lowest;
+        return own;
+    }
+
+    // A solid collider of another object that the body's own colliders now overlap stops it: the body goes back out of
+    // that box and loses its velocity into it, and its object hears OnCollisionEnter on the contact's first step and
+    // OnCollisionStay on the steps after, with the other collider, the velocity from before the stop and the contact.
+    private void Meet(List<Collider> own, Vector3 moved)
+    {
+        var touching = new HashSet<Collider>();
+        Vector3 velocity = m_LinearVelocity;
+        foreach (Collider other in own.Count == 0 ? new Collider[0] : Physics.Candidates(Physics.AllLayers, QueryTriggerInteraction.Ignore))
+        {
+            if (ReferenceEquals(other.attachedRigidbody, this)) continue;
+            foreach (Collider mine in own)
+            {
+                Obb box = other.WorldBox();
+                Obb body = mine.WorldBox();
+                if (Physics.Ignored(mine, other) || !Obb.Overlap(box, body)) continue;
+                Vector3 normal = Obb.PushOut(box, body, body.c - moved, out float depth);
+                transform.position += normal * Mathf.Max(0f, depth);
+                float into = Vector3.Dot(m_LinearVelocity, normal);
+                if (into < 0f) m_LinearVelocity -= normal * into;
+                Rigidbody otherBody = other.attachedRigidbody;
+                var hit = new Collision(other, velocity - (otherBody != null ? otherBody.linearVelocity : Vector3.zero),
+                    new ContactPoint(box.ClosestPoint(body.c), normal, other));
+                EngineLoop.SendMessageTo(gameObject, m_Touching.Contains(other) ? "OnCollisionStay" : "OnCollisionEnter", hit);
+                touching.Add(other);
+                break;
+            }
+            if (!IsAlive(this)) return;
+        }
+        m_Touching = touching;
     }
 }

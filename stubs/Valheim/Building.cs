@@ -529,16 +529,20 @@ public class Heightmap : MonoBehaviour
     }
 }
 
-// The world's shape: flat ground at Physics.GroundHeight, meadows everywhere except under the stand-in's water.
+// The world's shape: flat meadows at Physics.GroundHeight, and from SeaFromZ on along +z the open sea, its flat floor
+// SeaDepth under the sea level (the engine's lower ground); Ocean wherever water stands over the ground.
 public class WorldGenerator
 {
+    public const float SeaFromZ = 2000f;
+    public const float SeaDepth = 6f;
+
     private static WorldGenerator s_instance;
 
     public static WorldGenerator instance => s_instance ??= new WorldGenerator();
 
     public static void Initialize(World world) => s_instance = new WorldGenerator();
 
-    public float GetHeight(float wx, float wy) => Physics.GroundHeight;
+    public float GetHeight(float wx, float wy) => Physics.GroundHeightAt(wx, wy);
 
     public Heightmap.Biome GetBiome(float wx, float wy, float oceanLevel = 0.02f, bool waterAlwaysOcean = false)
     {
@@ -547,15 +551,20 @@ public class WorldGenerator
     }
 }
 
-// The zones: all loaded, on the flat ground. The sea level m_waterLevel is -100 here (the game has 30 over its sea
-// floor): below the ground, so no sea floods the land unless it is raised; other water is where Floating.SetWater put it.
+// The zones: all loaded. The sea level m_waterLevel stands 5 m under the land (the game has 30 over its sea floor), so
+// the sea fills only the world's sea; other water is where Floating.SetWater put it.
 public class ZoneSystem : MonoBehaviour
 {
     public static ZoneSystem instance;
 
-    public float m_waterLevel = -100f;
+    public float m_waterLevel = -5f;
 
-    private void Awake() => instance = this;
+    private void Awake()
+    {
+        instance = this;
+        Physics.LowGroundFromZ = WorldGenerator.SeaFromZ;
+        Physics.LowGroundHeight = m_waterLevel - WorldGenerator.SeaDepth;
+    }
 
     private void OnDestroy()
     {

@@ -469,6 +469,7 @@ public class Player : Humanoid
     private string m_attachAnimation = "";
     private Transform m_attachPoint;
     private Vector3 m_detachOffset;
+    private Collider[] m_attachColliders = new Collider[0];
     private IDoodadController m_doodadController;
     private GameObject m_hovering;
     private GameObject m_forcedHover;
@@ -580,6 +581,12 @@ public class Player : Humanoid
         m_detachOffset = detachOffset;
         m_attachAnimation = attachAnimation ?? "";
         m_fallSpeed = 0f;
+        // What the player sits on does not collide with them.
+        if (colliderRoot != null && m_collider != null)
+        {
+            m_attachColliders = colliderRoot.GetComponentsInChildren<Collider>();
+            foreach (Collider c in m_attachColliders) Physics.IgnoreCollision(m_collider, c, true);
+        }
         if (hideWeapons) HideHandItems();
         if (attachPoint != null) transform.SetPositionAndRotation(attachPoint.position, attachPoint.rotation);
     }
@@ -591,6 +598,8 @@ public class Player : Humanoid
         m_attached = false;
         m_attachPoint = null;
         m_attachAnimation = "";
+        foreach (Collider c in m_attachColliders) Physics.IgnoreCollision(m_collider, c, false);
+        m_attachColliders = new Collider[0];
         m_fallSpeed = 0f;
     }
 
@@ -690,7 +699,7 @@ public class Player : Humanoid
             if (hit.collider == null || hit.collider.isTrigger || hit.collider.transform.IsChildOf(transform)) continue;
             if (hit.point.y > best) best = hit.point.y;
         }
-        return float.IsNegativeInfinity(best) ? Physics.GroundHeight : best;
+        return float.IsNegativeInfinity(best) ? Physics.GroundHeightAt(p.x, p.z) : best;
     }
 
     protected virtual void LateUpdate()
@@ -778,7 +787,7 @@ public class Player : Humanoid
         if (m_hovering != null && m_hoveringPiece == null) m_hoveringPiece = m_hovering.GetComponentInParent<Piece>();
     }
 
-    // Items lying within reach for half a second go into the inventory (while Player.m_enableAutoPickup is on).
+    // Items lying within reach for a second go into the inventory (while Player.m_enableAutoPickup is on).
     private void AutoPickup()
     {
         if (!m_enableAutoPickup || IsDead() || IsTeleporting() || m_inventory == null) return;
@@ -789,7 +798,7 @@ public class Player : Humanoid
             if (drop == null || !drop.m_autoPickup || drop.m_itemData == null || drop.transform.parent != null) continue;
             if (Vector3.Distance(drop.transform.position, transform.position) > m_autoPickupRange) continue;
             if (!m_seenDrops.TryGetValue(drop, out float since)) { m_seenDrops[drop] = Time.time; continue; }
-            if (Time.time - since < 0.5f) continue;
+            if (Time.time - since < 1f) continue;
             if (drop.Interact(this, false, false)) m_seenDrops.Remove(drop);
         }
     }
