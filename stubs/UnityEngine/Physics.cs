@@ -77,12 +77,14 @@ public static class Physics
 
     internal static bool Ignored(Collider a, Collider b) => s_ignored.Contains((a, b)) || s_ignored.Contains((b, a));
 
-    // Moves every live body by one step (the loop calls this once per fixed step).
+    // Moves every live body by one step (the loop calls this once per fixed step). The colliders are listed once for
+    // the step; each body meets them as they stand when it moves.
     public static void Simulate(float step)
     {
+        Collider[] colliders = Object.FindObjectsByType<Collider>(FindObjectsSortMode.None);
         foreach (Rigidbody body in Object.FindObjectsByType<Rigidbody>(FindObjectsSortMode.None))
         {
-            if (body != null) body.Step(step);
+            if (body != null) body.Step(step, colliders);
         }
     }
 
@@ -132,7 +134,7 @@ public static class Physics
         }
         Collider ground = Ground(layerMask);
         Bounds aabb = box.Aabb();
-        if (ground != null && box.LowestY() <= GroundTop(aabb.min.z, aabb.max.z)) found.Add(ground);
+        if (ground != null && aabb.min.y <= GroundTop(aabb.min.z, aabb.max.z)) found.Add(ground);
         return found.ToArray();
     }
 
@@ -141,12 +143,15 @@ public static class Physics
 
     internal static bool InMask(GameObject go, int layerMask) => (layerMask & (1 << (go.layer & 31))) != 0;
 
+    private static IEnumerable<Collider> Candidates(int layerMask, QueryTriggerInteraction q) =>
+        Candidates(Object.FindObjectsByType<Collider>(FindObjectsSortMode.None), layerMask, q);
+
     // The live, enabled colliders that pass the mask and trigger rule (the ground's own collider aside).
-    internal static IEnumerable<Collider> Candidates(int layerMask, QueryTriggerInteraction q)
+    internal static IEnumerable<Collider> Candidates(Collider[] colliders, int layerMask, QueryTriggerInteraction q)
     {
         bool triggers = HitsTriggers(q);
         Collider ground = GroundCollider;
-        foreach (Collider c in Object.FindObjectsByType<Collider>(FindObjectsSortMode.None))
+        foreach (Collider c in colliders)
         {
             if (c == null || !c.enabled || !c.gameObject.activeInHierarchy) continue;
             if (ground != null && ReferenceEquals(c, ground)) continue;
@@ -285,8 +290,6 @@ internal struct Obb
         }
         return best;
     }
-
-    public float LowestY() => c.y - (Mathf.Abs(u0.y) * e.x + Mathf.Abs(u1.y) * e.y + Mathf.Abs(u2.y) * e.z);
 
     public Vector3 ToLocal(Vector3 p)
     {
@@ -674,7 +677,7 @@ public class Rigidbody : Component
     private bool Frozen(RigidbodyConstraints c) => (m_Constraints & c) == c;
 
     // One physics step: pending moves, then velocity (with gravity) for a non-kinematic body, then the ground.
-    internal void Step(float dt)
+    internal void Step(float dt, Collider[] colliders)
     {
         Transform t = transform;
         Vector3 start = t.position;
@@ -704,9 +707,8 @@ public class Rigidbody : Component
         float lowest = float.PositiveInfinity, minZ = t.position.z, maxZ = t.position.z;
         foreach (Collider c in own)
         {
-            Obb box = c.WorldBox();
-            Bounds b = box.Aabb();
-            lowest = Mathf.Min(lowest, box.LowestY());
+            Bounds b = c.WorldBox().Aabb();
+            lowest = Mathf.Min(lowest, b.min.y);
             minZ = Mathf.Min(minZ, b.min.z);
             maxZ = Mathf.Max(maxZ, b.max.z);
         }
@@ -717,7 +719,8 @@ public class Rigidbody : Component
             t.position += new Vector3(0f, ground - lowest, 0f);
             if (m_LinearVelocity.y < 0f) m_LinearVelocity.y = 0f;
         }
-        Meet(own, t.position - start);
+        if (own.Count > 0) Meet(own, t.position - start, colliders);
+        else m_Touching.Clear();
     }
 
     // The body's own solid colliders (its children's without a body of their own).
@@ -734,16 +737,16 @@ public class Rigidbody : Component
     // A solid collider of another object that the body's own colliders now overlap stops it: the body goes back out of
     // that box and loses its velocity into it, and its object hears OnCollisionEnter on the contact's first step and
     // OnCollisionStay on the steps after, with the other collider, the velocity from before the stop and the contact.
-    private void Meet(List<Collider> own, Vector3 moved)
+    private void Meet(List<Collider> own, Vector3 moved, Collider[] colliders)
     {
         var touching = new HashSet<Collider>();
         Vector3 velocity = m_LinearVelocity;
-        foreach (Collider other in own.Count == 0 ? new Collider[0] : Physics.Candidates(Physics.AllLayers, QueryTriggerInteraction.Ignore))
+        foreach (Collider other in Physics.Candidates(colliders, Physics.AllLayers, QueryTriggerInteraction.Ignore))
         {
             if (ReferenceEquals(other.attachedRigidbody, this)) continue;
+            Obb box = other.WorldBox();
             foreach (Collider mine in own)
             {
-                Obb box = other.WorldBox();
                 Obb body = mine.WorldBox();
                 if (Physics.Ignored(mine, other) || !Obb.Overlap(box, body)) continue;
                 Vector3 normal = Obb.PushOut(box, body, body.c - moved, out float depth);
