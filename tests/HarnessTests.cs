@@ -224,6 +224,13 @@ public class HarnessCheckTests : IClassFixture<HarnessGame>
     }
 
     [Fact]
+    public void BoostedWallCrashGivesBackTheRecipe()
+    {
+        string log = string.Join("\n", HarnessProcess.Passed(m_game.Ask("{\"bikes\":[\"hel\"],\"wall\":\"woodwall\",\"boost\":true}")));
+        Assert.Contains("113 items (recipe 113) loose", log);
+    }
+
+    [Fact]
     public void RefundCheckPasses()
     {
         string log = string.Join("\n", HarnessProcess.Passed(m_game.Ask(Check("refund"))));

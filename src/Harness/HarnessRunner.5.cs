@@ -203,8 +203,14 @@ namespace MotorMod.Harness
             float bike0 = health ? health.Health : -1f;
             float top = 0f;
             float accel0 = def.CfgAcceleration.Value;
+            // Auto pickup is switched off for the boosted run, so the rider set down beside the
+            // wreck cannot gather the crash's items before they are counted. Its value is put
+            // back on both ways out below.
+            Traverse pickup = Traverse.Create(typeof(Player)).Field("m_enableAutoPickup");
+            bool pickupWas = pickup.GetValue<bool>();
             if (boost)
             {
+                pickup.SetValue(false);
                 // Mark the local player as the bike's builder.
                 Traverse.Create(bike.GetComponent<Piece>()).Field("m_creator").SetValue(Game.instance.GetPlayerProfile().GetPlayerID());
                 // The acceleration is raised only for the boosted run. It is written back to
@@ -254,6 +260,7 @@ namespace MotorMod.Harness
                 // m.
                 yield return new WaitForSeconds(2.5f);
                 var (_, total, _, names) = LooseItems(last, 15f, drops0);
+                pickup.SetValue(pickupWas);
                 int items = def.Requirements.Sum(r => r.Amount);
                 log.Add($"{def.Key}: wall, {piece} ({max:0} health) 22 m ahead {(boost ? "with boost" : "at full throttle")}: hit at {top:0.0} m/s and broke apart at {brokeAt:0.0} s; wall {before:0} -> {(w == null ? "destroyed" : after.ToString("0"))}; fireballs {fireballs}; {total} items (recipe {items}) loose ({names})");
                 if (!boost) errors.Add(def.Key + ": the crash without boost broke the bike");
@@ -264,6 +271,7 @@ namespace MotorMod.Harness
                 if (w != null) RemoveObject(w);
                 yield break;
             }
+            pickup.SetValue(pickupWas);
             log.Add($"{def.Key}: wall, {piece} ({max:0} health) 22 m ahead {(boost ? "with boost" : "at full throttle")}: hit at {top:0.0} m/s; wall {before:0} -> {(w == null ? "destroyed" : after.ToString("0"))}; bike {bike0:0} -> {(health ? health.Health : -1f):0}; bike speed while pushing on {bike.Speed:0.0} m/s");
             if (w != null && after >= before - 0.01f) errors.Add(def.Key + ": the crash did not damage the " + piece);
             // Reaching this point with boost means the bike survived a boosted crash, which the
