@@ -124,8 +124,7 @@ public class FuelTests
     [Fact]
     public void RidingBurnsTheDistanceBoostingTwiceWarnsAt20And10OnceAndStopsWhenEmpty()
     {
-        MotorcycleController bike = Play.Spawn();
-        bike.Fuel.SetFraction(1f);
+        MotorcycleController bike = Play.Spawn(fuel: 100);
         Hands.Mount(bike);
         ZInput.SetKey(KeyCode.W, true);
         foreach (float rate in new[] { 1f, 2f })

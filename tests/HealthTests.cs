@@ -45,12 +45,11 @@ public class HealthTests
     [Fact]
     public void CrashesHurtAboveCrashSpeedSmashPiecesOnceASecondAndAFatalOneBlowsTheBikeApart()
     {
-        MotorcycleController bike = Play.Spawn();
+        MotorcycleController bike = Play.Spawn(fuel: 100);
         BikeHealth health = bike.GetComponent<BikeHealth>();
         WearNTear wall = Object.Instantiate(ZNetScene.instance.GetPrefab("woodwall"), Vector3.left * 20f, Quaternion.identity).GetComponent<WearNTear>();
         Collider boards = wall.GetComponent<Collider>();
         Hands.Give(bike.Storage.GetInventory(), "Wood", 2);
-        bike.Fuel.SetFraction(1f);
         Hands.Mount(bike);
         try
         {
@@ -95,9 +94,8 @@ public class HealthTests
     [Fact]
     public void RammingHurtsCreaturesFromRamSpeedOnceASecondButNeitherTamesNorPlayers()
     {
-        MotorcycleController bike = Play.Spawn();
+        MotorcycleController bike = Play.Spawn(fuel: 100);
         BikeHealth health = bike.GetComponent<BikeHealth>();
-        bike.Fuel.SetFraction(1f);
         Hands.Mount(bike);
         Character boar = Object.Instantiate(ZNetScene.instance.GetPrefab("Boar"), Vector3.left * 20f, Quaternion.identity).GetComponent<Character>();
         boar.SetMaxHealth(1000f);
@@ -201,8 +199,7 @@ public class HealthTests
     [Fact]
     public void OnDeepWaterItSinksSlowerCruisingRisesBoostingOrInAWheelieThenSwampsAndBreaks()
     {
-        MotorcycleController bike = Play.Spawn();
-        bike.Fuel.SetFraction(1f);
+        MotorcycleController bike = Play.Spawn(fuel: 100);
         Hands.Mount(bike);
         ZInput.SetKey(KeyCode.W, true);
         Assert.True(EngineLoop.RunUntil(() => bike.Speed > 17.9f, 6f));
