@@ -348,7 +348,8 @@ namespace MotorMod
             try {
                 re = new System.Text.RegularExpressions.Regex(MotorModPlugin.LampMaterials.Value,
                     System.Text.RegularExpressions.RegexOptions.IgnoreCase);
-            } catch {
+            } catch (System.Exception ex) {
+                MotorModPlugin.Log.LogWarning($"lamp materials: {ex.Message}");
                 return;
             }
             foreach (Renderer rend in m_visual.GetComponentsInChildren<Renderer>()) {

@@ -55,6 +55,8 @@ namespace MotorMod
             p.m_feetDown = 0f;
             p.m_mountTime = Time.time;
             p.m_seatAligned = false;
+            // A remount searches the pegs of this bike again.
+            p.m_footSurfaceL = p.m_footSurfaceR = float.NaN;
             p.m_hips = Bi(HumanBodyBones.Hips);
             p.m_spine = Bi(HumanBodyBones.Spine);
             // Rigs without a chest bone use the spine twice. The checks m_chest != m_spine below

@@ -207,6 +207,37 @@ public class HarnessCheckTests : IClassFixture<HarnessGame>
     }
 
     [Fact]
+    public void FuelCheckPassesWhenTwoCoresFillTheTank()
+    {
+        string dir = ExampleProcess.Copy();
+        Directory.CreateDirectory(Path.Combine(dir, "BepInEx", "config"));
+        File.WriteAllText(Path.Combine(dir, "BepInEx", "config", MotorModPlugin.PluginGuid + ".cfg"), "[Fuel]\nTankKm = 2\n");
+        using var game = new HarnessProcess(dir);
+        game.Ready();
+        string log = string.Join("\n", HarnessProcess.Passed(game.Ask(Check("fuel"))));
+        Assert.Contains("fuel: Shift+E with 2 SurtlingCore in the bag: 2000 m, 0 left", log);
+    }
+
+    [Fact]
+    public void AStageIsKeptWhenAnotherBiomeHasNoSpot()
+    {
+        JsonElement meadows = m_game.Ask("{\"bikes\":[\"none\"],\"biome\":\"Meadows\"}");
+        HarnessProcess.Passed(meadows);
+        JsonElement mountain = m_game.Ask("{\"bikes\":[\"none\"],\"biome\":\"Mountain\"}");
+        Assert.Contains("no flat Mountain spot with a clear lane found", HarnessProcess.Lines(mountain, "errors"));
+        JsonElement again = m_game.Ask("{\"bikes\":[\"none\"],\"biome\":\"Meadows\"}");
+        HarnessProcess.Passed(again);
+        Assert.Equal(meadows.GetProperty("stage").GetString(), again.GetProperty("stage").GetString());
+    }
+
+    [Fact]
+    public void RamCheckCountsTheKillingHit()
+    {
+        string log = string.Join("\n", HarnessProcess.Passed(m_game.Ask("{\"bikes\":[\"hel\"],\"views\":[\"right\"],\"ram\":\"Boar\"}")));
+        Assert.Matches("hel: ram 2, Boar 16 m down the lane at full throttle: 1 hits .*health 10 -> dead", log);
+    }
+
+    [Fact]
     public void WaterCheckFindsTheSeaAndRidesOnIt()
     {
         string log = string.Join("\n", HarnessProcess.Passed(m_game.Ask("{\"bikes\":[\"hel\"],\"water\":true,\"ride\":3}")));

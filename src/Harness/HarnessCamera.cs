@@ -29,8 +29,14 @@ namespace MotorMod.Harness
                 Texture2D tex = new Texture2D(width, height, TextureFormat.RGB24, false);
                 tex.ReadPixels(new Rect(0, 0, width, height), 0, 0);
                 tex.Apply();
-                File.WriteAllBytes(path, tex.EncodeToPNG());
-                Object.Destroy(tex);
+                try
+                {
+                    File.WriteAllBytes(path, tex.EncodeToPNG());
+                }
+                finally
+                {
+                    Object.Destroy(tex);
+                }
             }
             finally
             {

@@ -129,6 +129,9 @@ namespace MotorMod.Harness
             {
                 errors.Add("fuel: cores from the bag went wrong");
             }
+            // Two cores can fill the tank, so it is emptied to leave room for the saddlebags' core
+            // and the hotbar's core.
+            fuel.SetFraction(0f);
 
             // A core from the saddlebags.
             Container bags = bike.Storage;
@@ -144,9 +147,9 @@ namespace MotorMod.Harness
                 yield return new WaitForSeconds(0.2f);
                 log.Add(string.Format("fuel: Shift+E with 1 {0} in the saddlebags only: {1:0} m, {2} left in them",
                     core, fuel.Metres, CountItems(bags.GetInventory(), core)));
-                // This expected value builds on afterBag, so it assumes nothing burned fuel
-                // between the two fills.
-                if (Mathf.Abs(fuel.Metres - Mathf.Min(cap, afterBag + per)) > 1f)
+                // This expected value builds on the emptied tank, so it assumes nothing burned
+                // fuel since.
+                if (Mathf.Abs(fuel.Metres - Mathf.Min(cap, per)) > 1f)
                 {
                     errors.Add("fuel: a core from the saddlebags went wrong");
                 }

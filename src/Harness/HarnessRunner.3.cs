@@ -546,11 +546,12 @@ namespace MotorMod.Harness
                         errors.Add("unknown biome '" + biome + "'");
                         yield break;
                     }
-                    if (!FindBiomeSpot(wanted, out m_stage))
+                    if (!FindBiomeSpot(wanted, out Vector3 spot))
                     {
                         errors.Add("no flat " + biome + " spot with a clear lane found");
                         yield break;
                     }
+                    m_stage = spot;
                     log.Add(wanted + " stage found " + Fmt(m_stage) + ", "
                         + Vector3.Distance(player.transform.position, m_stage).ToString("0") + " m away");
                 }

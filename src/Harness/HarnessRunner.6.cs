@@ -343,6 +343,8 @@ namespace MotorMod.Harness
             {
                 if (m)
                 {
+                    // Each ball's material is its own copy, made in Ball.
+                    UnityEngine.Object.Destroy(m.GetComponent<MeshRenderer>().sharedMaterial);
                     UnityEngine.Object.Destroy(m);
                 }
             }

@@ -234,7 +234,7 @@ namespace MotorMod.Soundtrack
                 yield return req.SendWebRequest();
                 if (req.result != UnityWebRequest.Result.Success) { Unreadable++; MotorModPlugin.Log.LogWarning($"Soundtrack: cannot read {Path.GetFileName(song.File)}: {req.error}"); yield break; }
                 var clip = DownloadHandlerAudioClip.GetContent(req);
-                if (clip == null || clip.samples <= 0) { Unreadable++; MotorModPlugin.Log.LogWarning($"Soundtrack: {Path.GetFileName(song.File)} has no audio"); yield break; }
+                if (clip == null || clip.samples <= 0) { if (clip) UnityEngine.Object.Destroy(clip); Unreadable++; MotorModPlugin.Log.LogWarning($"Soundtrack: {Path.GetFileName(song.File)} has no audio"); yield break; }
                 // Samples per channel divided by rate: 2646000 at 44100 Hz is 60 s.
                 song.Seconds = (double)clip.samples / clip.frequency;
 

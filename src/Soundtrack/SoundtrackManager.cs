@@ -485,6 +485,7 @@ namespace MotorMod.Soundtrack
                 if (clip == null || clip.length <= 0f)
                 {
                     MotorModPlugin.Log.LogWarning($"Soundtrack: {Path.GetFileName(song.File)} decoded to nothing");
+                    if (clip) Destroy(clip);
                     m_loadingSong = null;
                     yield break;
                 }
