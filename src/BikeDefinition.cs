@@ -150,9 +150,9 @@ public class BikeDefinition
             "Torso lean toward the bars, degrees; more is added automatically when the grips are out of reach.");
         CfgLeanMax = config.Bind(Key, "RiderLeanMax", LeanMax,
             "Most extra lean the rider adds to reach the grips, degrees. Beyond that the arms stretch and the shoulders roll forward instead.");
-        FootForward_ = config.Bind(Key, "FootForward", DefaultFootForward, "Footpegs ahead of the seat, metres.");
-        FootUp_ = config.Bind(Key, "FootUp", DefaultFootUp, "Footpeg height above the ground, metres.");
-        FootSide_ = config.Bind(Key, "FootSide", DefaultFootSide, "Footpegs out from the centre line, metres.");
+        FootForward = config.Bind(Key, "FootForward", DefaultFootForward, "Footpegs ahead of the seat, metres.");
+        FootUp = config.Bind(Key, "FootUp", DefaultFootUp, "Footpeg height above the ground, metres.");
+        FootSide = config.Bind(Key, "FootSide", DefaultFootSide, "Footpegs out from the centre line, metres.");
         SeatOffsetUp = config.Bind(Key, "SeatOffsetUp", DefaultSeatUp,
             "Raise (+) or lower (-) the rider on the seat, metres. Re-mount after \"motor reload\".");
         SeatOffsetForward = config.Bind(Key, "SeatOffsetForward", DefaultSeatForward,
@@ -179,10 +179,7 @@ public class BikeDefinition
     public float DefaultGripUp, DefaultGripSide, DefaultGripForward;
 
     /// <summary>Footpeg entries, bound as FootForward/FootUp/FootSide.</summary>
-    public ConfigEntry<float> FootForward_, FootUp_, FootSide_;
-    public ConfigEntry<float> FootForward => FootForward_;
-    public ConfigEntry<float> FootUp => FootUp_;
-    public ConfigEntry<float> FootSide => FootSide_;
+    public ConfigEntry<float> FootForward, FootUp, FootSide;
 
     public ConfigEntry<float> BagForward, BagUp, BagScale;
     public float DefaultBagScale = 0.85f;

@@ -42,8 +42,8 @@ public class BikeFuel : MonoBehaviour
     /// <summary>Rounded up.</summary>
     public string Percent => $"{Mathf.CeilToInt(Fraction * 100f)}%";
 
-    private BikeDefinition D => m_bike != null ? m_bike.m_definition : null;
-    public string FuelItem => D?.FuelItem;
+    private BikeDefinition Definition => m_bike != null ? m_bike.m_definition : null;
+    public string FuelItem => Definition?.FuelItem;
     /// <summary>Display name of the bike's fuel, resolved at hover time rather than cached so
     /// localization switches and re-registered prefabs read correctly.</summary>
     public string FuelName
@@ -65,7 +65,7 @@ public class BikeFuel : MonoBehaviour
     }
 
     /// <summary>Fuel added by one item of the given prefab: 0 for anything the bike does not take.</summary>
-    public float MetresPer(string prefabName) => D != null && prefabName == D.FuelItem ? D.FuelMetres : 0f;
+    public float MetresPer(string prefabName) => Definition != null && prefabName == Definition.FuelItem ? Definition.FuelMetres : 0f;
 
     public void Burn(float metres)
     {
@@ -89,18 +89,18 @@ public class BikeFuel : MonoBehaviour
         var item = FuelItem;
         if (item == null) return;
         var bags = m_bike.Storage;
-        int bought = Pour(player, player.GetInventory(), item);
+        int taken = Pour(player, player.GetInventory(), item);
         // The player's own inventory is drained before the saddlebags.
         int bagged = bags != null ? Pour(player, bags.GetInventory(), item) : 0;
         string name = FuelName.ToLowerInvariant();
-        if (bought + bagged == 0)
+        if (taken + bagged == 0)
         {
             player.Message(MessageHud.MessageType.Center,
                 Metres >= Capacity - 1f ? "The tank is full" : "No " + name + " in your bag or the saddlebags");
             return;
         }
         player.Message(MessageHud.MessageType.Center,
-            $"Fuel {Percent} ({bought + bagged} {name}{(bagged > 0 ? $", {bagged} from the saddlebags" : "")})");
+            $"Fuel {Percent} ({taken + bagged} {name}{(bagged > 0 ? $", {bagged} from the saddlebags" : "")})");
     }
 
     /// <summary>A fuel item used on the bike. True when the item was handled, so the caller
@@ -111,10 +111,10 @@ public class BikeFuel : MonoBehaviour
         if (drop == null || MetresPer(drop) <= 0f) return false;
         // Returns true even when filling is refused, so the item use is still treated as handled.
         if (!CanFill(player)) return true;
-        int bought = Pour(player, player.GetInventory(), drop);
-        player.Message(MessageHud.MessageType.Center, bought == 0
+        int taken = Pour(player, player.GetInventory(), drop);
+        player.Message(MessageHud.MessageType.Center, taken == 0
             ? "The tank is full"
-            : $"Fuel {Percent} ({bought} {Localization.instance.Localize(item.m_shared.m_name).ToLowerInvariant()})");
+            : $"Fuel {Percent} ({taken} {Localization.instance.Localize(item.m_shared.m_name).ToLowerInvariant()})");
         return true;
     }
 
@@ -143,13 +143,13 @@ public class BikeFuel : MonoBehaviour
         string shared = drop.m_itemData.m_shared.m_name;
         // Rounding up may waste part of one item; at 1334 m each with 1500 m free, 2 items are
         // taken and the tank caps at capacity.
-        int bought = Mathf.Min(inventory.CountItems(shared, -1, true), Mathf.CeilToInt(space / each));
-        if (bought <= 0) return 0;
+        int taken = Mathf.Min(inventory.CountItems(shared, -1, true), Mathf.CeilToInt(space / each));
+        if (taken <= 0) return 0;
         // Items are counted and removed by shared name, so any item with that name counts.
-        inventory.RemoveItem(shared, bought, -1, true);
-        m_nview.GetZDO().Set(s_fuelHash, Mathf.Min(Capacity, Metres + bought * each));
-        MotorModPlugin.Log.LogInfo($"{name}: {player.GetPlayerName()} added {bought} {prefabName}, fuel {Metres:0} m of {Capacity:0}");
-        return bought;
+        inventory.RemoveItem(shared, taken, -1, true);
+        m_nview.GetZDO().Set(s_fuelHash, Mathf.Min(Capacity, Metres + taken * each));
+        MotorModPlugin.Log.LogInfo($"{name}: {player.GetPlayerName()} added {taken} {prefabName}, fuel {Metres:0} m of {Capacity:0}");
+        return taken;
     }
 
     /// <summary>Sets the tank to a fraction of its capacity; skipped while another client

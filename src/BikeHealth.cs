@@ -17,7 +17,7 @@ public class BikeHealth : MonoBehaviour
     /// Null when no MotorcycleController sits on the same object, so callers must check before
     /// reading the definition.
     /// </summary>
-    private BikeDefinition? D => m_bike ? m_bike.m_definition : null;
+    private BikeDefinition? Definition => m_bike ? m_bike.m_definition : null;
 
     private string m_breakReason = "wrecked";
 

@@ -22,7 +22,7 @@ namespace MotorMod
         private Light m_fill;
 
         public BikeDefinition m_definition;
-        private BikeDefinition D => m_definition ?? (m_definition = BikeDefinition.ForObject(gameObject.name));
+        private BikeDefinition Definition => m_definition ?? (m_definition = BikeDefinition.ForObject(gameObject.name));
         public Container Storage { get; private set; }
         public bool BagsOpen => Storage != null && (Storage.IsInUse() || (m_nview != null && m_nview.IsValid() && m_nview.GetZDO().GetInt(ZDOVars.s_inUse, 0) == 1));
         public string m_hoverText = "Motorcycle";
@@ -210,7 +210,7 @@ namespace MotorMod
 
         public void ApplySeatOffset()
         {
-            BikeDefinition d = D;
+            BikeDefinition d = Definition;
             if (d == null) {
                 return;
             }
@@ -265,7 +265,7 @@ namespace MotorMod
             if (m_bags == null || BikePrefabSetup.BagSize == Vector3.zero) {
                 return;
             }
-            BikeDefinition d = D;
+            BikeDefinition d = Definition;
             // Saddlebag scale is per bike, 0.3 smallest to 2 biggest.
             float scale = d != null && d.BagScale != null ? Mathf.Clamp(d.BagScale.Value, 0.3f, 2f) : 0.85f;
             Vector3 size = BikePrefabSetup.BagSize * scale;
@@ -359,14 +359,14 @@ namespace MotorMod
                 // Check the shared materials first so renderers without a lamp
                 // material keep their shared ones.
                 Material[] shared = rend.sharedMaterials;
-                bool wholly = false;
+                bool hasLampMaterial = false;
                 foreach (Material sm in shared) {
                     if (sm && re.IsMatch(sm.name)) {
-                        wholly = true;
+                        hasLampMaterial = true;
                         break;
                     }
                 }
-                if (!wholly) {
+                if (!hasLampMaterial) {
                     continue;
                 }
                 foreach (Material mat in rend.materials) {
@@ -437,13 +437,13 @@ namespace MotorMod
             // The grips should sit mirrored about the centreline. If they don't,
             // mirror the outer one onto both sides.
             if (m_gripLeft != null && m_gripRight != null) {
-                Vector3 rightPad = transform.InverseTransformPoint(m_gripRight.position);
+                Vector3 rightBase = transform.InverseTransformPoint(m_gripRight.position);
                 // Grips count as symmetric within 2 cm on height, depth and distance from the
                 // centreline.
-                if (Mathf.Abs(m_gripLeftBase.y - rightPad.y) > 0.02f || Mathf.Abs(m_gripLeftBase.z - rightPad.z) > 0.02f
-                    || Mathf.Abs(Mathf.Abs(m_gripLeftBase.x) - Mathf.Abs(rightPad.x)) > 0.02f) {
-                    Vector3 outer = Mathf.Abs(m_gripLeftBase.x) >= Mathf.Abs(rightPad.x) ? m_gripLeftBase : rightPad;
-                    MotorModPlugin.Log.LogWarning($"{gameObject.name}: grips asymmetric (L {m_gripLeftBase} R {rightPad}); mirroring the outer end");
+                if (Mathf.Abs(m_gripLeftBase.y - rightBase.y) > 0.02f || Mathf.Abs(m_gripLeftBase.z - rightBase.z) > 0.02f
+                    || Mathf.Abs(Mathf.Abs(m_gripLeftBase.x) - Mathf.Abs(rightBase.x)) > 0.02f) {
+                    Vector3 outer = Mathf.Abs(m_gripLeftBase.x) >= Mathf.Abs(rightBase.x) ? m_gripLeftBase : rightBase;
+                    MotorModPlugin.Log.LogWarning($"{gameObject.name}: grips asymmetric (L {m_gripLeftBase} R {rightBase}); mirroring the outer end");
                     m_gripLeftBase = new Vector3(-Mathf.Abs(outer.x), outer.y, outer.z);
                     // The right grip transform is moved itself, so the right base read after this
                     // is already mirrored.
@@ -674,7 +674,7 @@ namespace MotorMod
                 pl.Message(MessageHud.MessageType.Center, "Out of fuel: get off and fill the tank (Shift+E)");
             }
             if (m_attachPoint != null) {
-                pl.AttachStart(m_attachPoint, gameObject, true, false, false, D != null ? D.CfgPose.Value : "attach_lox", m_detachOffset, null);
+                pl.AttachStart(m_attachPoint, gameObject, true, false, false, Definition != null ? Definition.CfgPose.Value : "attach_lox", m_detachOffset, null);
             }
         }
 
@@ -785,7 +785,7 @@ namespace MotorMod
             if (Swamped) {
                 m_throttle = 0f;
             }
-            BikeDefinition d = D;
+            BikeDefinition d = Definition;
 
             float top = d != null ? d.CfgTopSpeed.Value : 16f;
             float accel = d != null ? d.CfgAcceleration.Value : 5f;
@@ -891,8 +891,7 @@ namespace MotorMod
                 }
             }
 
-            Quaternion byaw = Quaternion.Euler(0f, m_yaw, 0f);
-            Quaternion align = Quaternion.FromToRotation(Vector3.up, normal) * byaw;
+            Quaternion align = Quaternion.FromToRotation(Vector3.up, normal) * Quaternion.Euler(0f, m_yaw, 0f);
             // Angular velocity is zeroed so collisions can't spin the body; heading comes only
             // from m_yaw and the ground normal.
             m_body.angularVelocity = Vector3.zero;
@@ -939,7 +938,7 @@ namespace MotorMod
             if (!Swamped) {
                 // Boosting at speed or riding a wheelie lifts her; otherwise she sinks,
                 // slower the faster she goes.
-                BikeDefinition d = D;
+                BikeDefinition d = Definition;
                 float top = d != null ? d.CfgTopSpeed.Value : 16f;
                 float sinkSeconds = Mathf.Max(0.5f, MotorModPlugin.SinkSeconds.Value);
                 float shown = Mathf.Abs(m_speed);
@@ -982,7 +981,7 @@ namespace MotorMod
         private void UpdateWheelie(float dt, bool grounded)
         {
             // The bike's own lift, gravity and damping, scaled by her wheelie ease.
-            BikeDefinition d = D;
+            BikeDefinition d = Definition;
             // Ease is clamped to 0.5–2. Forces scale by 1/ease² and damping by 1/ease, so ease 2
             // gives a quarter of the lift and gravity.
             float ease = d != null && d.CfgWheelieEase != null ? Mathf.Clamp(d.CfgWheelieEase.Value, 0.5f, 2f) : 1f;
@@ -1057,11 +1056,11 @@ namespace MotorMod
             if (bar == null || bottom == null || top == null || bar.parent == null) {
                 return;
             }
-            Transform visual = bar.parent;
-            m_steerPivot = visual.InverseTransformPoint(bottom.position);
+            Transform barParent = bar.parent;
+            m_steerPivot = barParent.InverseTransformPoint(bottom.position);
             // The steer axis runs bottom marker to top marker in the bar parent's space, which is
             // how BarTurn and BarPointAt turn it back into world space.
-            m_steerAxis = (visual.InverseTransformPoint(top.position) - m_steerPivot).normalized;
+            m_steerAxis = (barParent.InverseTransformPoint(top.position) - m_steerPivot).normalized;
             m_steerBasePos = bar.localPosition;
             m_steerBaseRot = bar.localRotation;
             m_steerPart = bar;
@@ -1074,7 +1073,7 @@ namespace MotorMod
             m_wheelAngle = Mathf.Repeat(m_wheelAngle + (m_speed / Mathf.Max(0.05f, m_wheelRadius)) * Mathf.Rad2Deg * dt, 360f);
             if (m_steerPart != null) {
                 // The bars turn less the faster the bike goes.
-                BikeDefinition d = D;
+                BikeDefinition d = Definition;
                 float top = d != null ? d.CfgTopSpeed.Value : 16f;
                 m_barLock = Mathf.Lerp(MotorModPlugin.BarTurn.Value, MotorModPlugin.BarTurnFast.Value,
                     Mathf.Clamp01(Mathf.Abs(m_speed) / Mathf.Max(1f, top)));
@@ -1093,7 +1092,7 @@ namespace MotorMod
                 m_wheelRear.localRotation = Quaternion.AngleAxis(m_wheelAngle, m_rearAxle) * m_rearBaseRot;
             }
             if (m_visual) {
-                BikeDefinition d = D;
+                BikeDefinition d = Definition;
                 float top = d != null ? d.CfgTopSpeed.Value : 16f;
                 float leanMax = d != null ? d.CfgLeanAngle.Value : 16f;
                 float speedFraction = Mathf.Clamp01(Mathf.Abs(m_speed) / Mathf.Max(1f, top));

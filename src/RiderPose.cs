@@ -276,15 +276,15 @@ namespace MotorMod
                     // With both pegs on a surface, the higher one sets the height for both feet,
                     // so they stay level in the bike's frame.
                     float pegs = (lFound && rFound) ? Mathf.Max(m_footSurfaceL, m_footSurfaceR) : lFound ? m_footSurfaceL : m_footSurfaceR;
-                    Vector3 pitch = frame.InverseTransformPoint(lg), prch = frame.InverseTransformPoint(rg);
-                    pitch.y = pegs; prch.y = pegs;
-                    lg = frame.TransformPoint(pitch); rg = frame.TransformPoint(prch);
+                    Vector3 lLocal = frame.InverseTransformPoint(lg), rLocal = frame.InverseTransformPoint(rg);
+                    lLocal.y = pegs; rLocal.y = pegs;
+                    lg = frame.TransformPoint(lLocal); rg = frame.TransformPoint(rLocal);
                 }
                 // The found point is where the sole rests. The ankle bone sits the configured
                 // height above it.
                 lg += up * ankle; rg += up * ankle;
                 Vector3 toes = fwd - up * 0.1f;
-                Vector3 level = toes;
+                Vector3 toesR = toes;
 
                 // At a standstill the feet come down toward the ground.
                 bool stopped = Mathf.Abs(m_bike.Speed) < 0.5f && !m_bike.IsOnWater && !m_bike.OnWaterSynced
@@ -301,16 +301,16 @@ namespace MotorMod
                     float legs = (m_lShin.position - m_lThigh.position).magnitude + (m_lFoot.position - m_lShin.position).magnitude;
                     float toeLeg = m_lToes ? (m_lToes.position - m_lFoot.position).magnitude : 0.15f;
                     GroundFoot(m_lThigh.position, -right, fwd, ankle, legs, toeLeg, ref lg, ref toes, ref m_groundGapL, ref m_groundYL);
-                    // The right foot's toe direction is carried in level, the left one in toes;
+                    // The right foot's toe direction is carried in toesR, the left one in toes;
                     // both start from the same vector.
-                    GroundFoot(m_rThigh.position, right, fwd, ankle, legs, toeLeg, ref rg, ref level, ref m_groundGapR, ref m_groundYR);
+                    GroundFoot(m_rThigh.position, right, fwd, ankle, legs, toeLeg, ref rg, ref toesR, ref m_groundGapR, ref m_groundYR);
                 }
                 // Poles set ahead of, above and outside each foot bend the knees forward and
                 // outward.
                 Solve(m_lThigh, m_lShin, m_lFoot, lg, lg - right * 0.25f + fwd * 0.5f + up * 0.6f, m_weight);
                 Solve(m_rThigh, m_rShin, m_rFoot, rg, rg + right * 0.25f + fwd * 0.5f + up * 0.6f, m_weight);
                 Level(m_lFoot, m_lToes, toes);
-                Level(m_rFoot, m_rToes, level);
+                Level(m_rFoot, m_rToes, toesR);
             }
         }
 
@@ -539,12 +539,12 @@ namespace MotorMod
             string bars = $"bars {m_bike.BarAngle:+0.0;-0.0} deg (lock {m_bike.BarLock:0.0}, the hands allow right {m_bike.m_barReachRight:0.0} left {m_bike.m_barReachLeft:0.0})";
             float chestYaw = m_chest ? Vector3.SignedAngle(frame.forward, Vector3.ProjectOnPlane(m_chest.forward, frame.up), frame.up) : 0f;
             float reach = ArmReach(m_lUpper, m_lLower, m_lPalm);
-            float whole = (m_bike.m_gripLeft ? (m_bike.m_gripLeft.position - m_lUpper.position).magnitude : 0f);
-            float wholeR = (m_bike.m_gripRight ? (m_bike.m_gripRight.position - m_rUpper.position).magnitude : 0f);
+            float needL = (m_bike.m_gripLeft ? (m_bike.m_gripLeft.position - m_lUpper.position).magnitude : 0f);
+            float needR = (m_bike.m_gripRight ? (m_bike.m_gripRight.position - m_rUpper.position).magnitude : 0f);
             int fingers = 0;
             foreach (Transform b in m_lFingers ?? new Transform[0]) if (b) fingers++;
             string ground = float.IsNaN(m_groundGapL) ? "" : $", ankle higher than flat L {m_groundGapL:0.0} R {m_groundGapR:0.0} cm, toes above ground L {ToeAbove(m_lToes, m_lFoot, m_groundYL):0.0} R {ToeAbove(m_rToes, m_rFoot, m_groundYR):0.0} cm";
-            return $"restoredFrames {m_restoredFrames} fingerBones {fingers} | handL {Gap(m_lPalm, m_bike.m_gripLeft)} | handR {Gap(m_rPalm, m_bike.m_gripRight)} | footL {Gap(m_lFoot, m_bike.m_footLeft)}{FootNote(m_footSurfaceL, m_bike.m_footLeft)} | footR {Gap(m_rFoot, m_bike.m_footRight)}{FootNote(m_footSurfaceR, m_bike.m_footRight)} | {sit} | yaw hips {hipsYaw:+0.0} chest {chestYaw:+0.0} deg | reach {reach * 100:0.0} cm need L {whole * 100:0.0} R {wholeR * 100:0.0} | lean {m_autoLean:0.0} | {bars} | feet down {m_feetDown:0.00}{ground}";
+            return $"restoredFrames {m_restoredFrames} fingerBones {fingers} | handL {Gap(m_lPalm, m_bike.m_gripLeft)} | handR {Gap(m_rPalm, m_bike.m_gripRight)} | footL {Gap(m_lFoot, m_bike.m_footLeft)}{FootNote(m_footSurfaceL, m_bike.m_footLeft)} | footR {Gap(m_rFoot, m_bike.m_footRight)}{FootNote(m_footSurfaceR, m_bike.m_footRight)} | {sit} | yaw hips {hipsYaw:+0.0} chest {chestYaw:+0.0} deg | reach {reach * 100:0.0} cm need L {needL * 100:0.0} R {needR * 100:0.0} | lean {m_autoLean:0.0} | {bars} | feet down {m_feetDown:0.00}{ground}";
         }
 
         // The toes' height above the ground found under the foot, in centimetres.
@@ -586,9 +586,9 @@ namespace MotorMod
             {
                 // Only the change from the current bar angle counts, because the bones already
                 // carry the present twist.
-                float unused = Twist(turn) - Twist(now);
-                Quaternion bend = Quaternion.AngleAxis(unused * 0.4f, up);
-                Quaternion whole = Quaternion.AngleAxis(unused * 0.6f, up);
+                float twistChange = Twist(turn) - Twist(now);
+                Quaternion bend = Quaternion.AngleAxis(twistChange * 0.4f, up);
+                Quaternion whole = Quaternion.AngleAxis(twistChange * 0.6f, up);
                 Vector3 top = spine + bend * (chest - spine);
                 Vector3 socket = spine + bend * (shoulder - spine);
                 return top + whole * (socket - top);
