@@ -338,8 +338,8 @@ public class EngineAudio : MonoBehaviour
         m_accelTime += dt;
 
         // throttle off, slowing down, reaching the fast band or the sample ending cuts it
-        bool Slowing = signedSpeed < m_lastSpeed - 0.05f;
-        if (m_accelWanted && (throttle <= 0.5f || Slowing || m_band == Band.Fast || !m_accelSrc.isPlaying || m_accelTime > 5f))
+        bool slowing = signedSpeed < m_lastSpeed - 0.05f;
+        if (m_accelWanted && (throttle <= 0.5f || slowing || m_band == Band.Fast || !m_accelSrc.isPlaying || m_accelTime > 5f))
         {
             m_accelWanted = false;
         }

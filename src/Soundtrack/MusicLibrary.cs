@@ -246,7 +246,7 @@ namespace MotorMod.Soundtrack
                     // floats.
                     var buffer = new float[clip.frequency / 2 * clip.channels];     // half a second per GetData call
                     int frames = clip.samples, at = 0;
-                    float next = Time.realtimeSinceStartup;
+                    float lastYield = Time.realtimeSinceStartup;
                     while (at < frames)
                     {
                         int take = Math.Min(buffer.Length / clip.channels, frames - at);
@@ -260,7 +260,7 @@ namespace MotorMod.Soundtrack
                         at += take;
                         // Yields once about 6 ms of work has piled up, so long decodes do not
                         // stall a frame.
-                        if (Time.realtimeSinceStartup - next > 0.006f) { yield return null; next = Time.realtimeSinceStartup; }
+                        if (Time.realtimeSinceStartup - lastYield > 0.006f) { yield return null; lastYield = Time.realtimeSinceStartup; }
                     }
                     song.Lufs = meter.Integrated();
                     // A song at -24 LUFS gets +6 dB. Gain is capped between -20 and +10 dB, and
