@@ -46,11 +46,11 @@ internal static class BikePrefabSetup
         nview.m_distant = false;
         nview.m_type = ZDO.ObjectType.Default;
 
-        ZSyncTransform transform = prefab.GetComponent<ZSyncTransform>() ?? prefab.AddComponent<ZSyncTransform>();
-        transform.m_syncPosition = true;
-        transform.m_syncRotation = true;
+        ZSyncTransform sync = prefab.GetComponent<ZSyncTransform>() ?? prefab.AddComponent<ZSyncTransform>();
+        sync.m_syncPosition = true;
+        sync.m_syncRotation = true;
         // Body velocity is synced along with position and rotation.
-        transform.m_syncBodyVelocity = true;
+        sync.m_syncBodyVelocity = true;
 
         MotorcycleController bike = prefab.GetComponent<MotorcycleController>() ?? prefab.AddComponent<MotorcycleController>();
         bike.m_attachPoint = FindDeep(prefab.transform, "SeatAttach");
@@ -148,8 +148,8 @@ internal static class BikePrefabSetup
             foreach (Collider c in bag.GetComponentsInChildren<Collider>(true)) Object.DestroyImmediate(c, true);
 
             // One trigger box is added to the root for each bag, so the root ends up with two.
-            BoxCollider marked = root.AddComponent<BoxCollider>();
-            marked.isTrigger = true;
+            BoxCollider trigger = root.AddComponent<BoxCollider>();
+            trigger.isTrigger = true;
         }
 
         Container container = root.AddComponent<Container>();

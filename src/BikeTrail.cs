@@ -295,9 +295,8 @@ namespace MotorMod
         private void DropMark()
         {
             Vector3 p = this.m_bike.m_wheelRear != null ? this.m_bike.m_wheelRear.position : base.transform.position;
-            Vector3 from = this.m_lastMark;
             // A new mark needs at least 1 unit of travel from the last one (squared distance 1).
-            if ((p - from).sqrMagnitude < 1f) return;
+            if ((p - this.m_lastMark).sqrMagnitude < 1f) return;
             this.m_lastMark = p;
             this.m_marks.Add(new Mark { pos = p, time = Time.time });
             // At most 64 marks are kept; the oldest goes first.
@@ -336,7 +335,7 @@ namespace MotorMod
                 // Overlap by the creature's radius, not just its centre point, so big creatures
                 // are reached too.
                 Vector3 pos = c.transform.position;
-                float sharpness = TrailHalfWidth + Mathf.Clamp(c.GetRadius(), 0.2f, 1.5f);
+                float reach = TrailHalfWidth + Mathf.Clamp(c.GetRadius(), 0.2f, 1.5f);
                 int n = this.m_marks.Count;
                 for (int i = 0; i < n; i++)
                 {
@@ -345,18 +344,18 @@ namespace MotorMod
                     // Each mark joins the next, so the trail burns as a strip, not as separate
                     // points; the newest mark tests as a point.
                     Vector3 b = i + 1 < n ? this.m_marks[i + 1].pos : m.pos;
-                    if (!NearSegment(pos, a, b, sharpness)) continue;
-                    HitData hit3 = new HitData();
-                    hit3.m_point = c.GetCenterPoint();
+                    if (!NearSegment(pos, a, b, reach)) continue;
+                    HitData hitData = new HitData();
+                    hitData.m_point = c.GetCenterPoint();
                     Vector3 away = c.transform.position - m.pos;
                     away.y = 0f;
                     // Pushes the creature away from the mark on the ground plane; falls back to
                     // forward when it stands right on it.
-                    hit3.m_dir = away.sqrMagnitude > 0.0001f ? away.normalized : Vector3.forward;
+                    hitData.m_dir = away.sqrMagnitude > 0.0001f ? away.normalized : Vector3.forward;
                     // Only the local rider is credited as attacker; otherwise the hit has none.
-                    if (rider != null) hit3.m_attacker = rider.GetZDOID();
-                    hit3.m_damage.m_fire = MotorModPlugin.FireDamage.Value;
-                    c.Damage(hit3);
+                    if (rider != null) hitData.m_attacker = rider.GetZDOID();
+                    hitData.m_damage.m_fire = MotorModPlugin.FireDamage.Value;
+                    c.Damage(hitData);
                     this.m_lastHit[id] = now;
                     // One hit per scan, however many segments the creature overlaps.
                     break;

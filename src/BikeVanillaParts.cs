@@ -122,10 +122,10 @@ namespace MotorMod
             if (bag == null) return;
 
             // Nothing of the crate's child tree rides along.
-            List<GameObject> trees = new List<GameObject>();
-            foreach (Transform child in bag.transform) trees.Add(child.gameObject);
+            List<GameObject> children = new List<GameObject>();
+            foreach (Transform child in bag.transform) children.Add(child.gameObject);
             // Collected first, then destroyed, so the loop never alters the child list it walks.
-            foreach (GameObject tree in trees) Object.DestroyImmediate(tree);
+            foreach (GameObject child in children) Object.DestroyImmediate(child);
             LODGroup inheritedLod = bag.GetComponent<LODGroup>();
             // Removed because the children it pointed at are gone.
             if (inheritedLod != null) Object.DestroyImmediate(inheritedLod);

@@ -111,9 +111,9 @@ namespace MotorMod
             glow.type = LightType.Point; glow.color = k.Glow; glow.range = 2.6f; glow.intensity = 0.9f; glow.shadows = LightShadows.None;
 
             // Takes the item's layer so the dropped item can still be hit and picked up.
-            var fx = new GameObject("collider") { layer = skull.layer };
-            fx.transform.SetParent(attach, false);
-            fx.AddComponent<BoxCollider>().size = new Vector3(0.24f, 0.3f, 0.3f);
+            var collider = new GameObject("collider") { layer = skull.layer };
+            collider.transform.SetParent(attach, false);
+            collider.AddComponent<BoxCollider>().size = new Vector3(0.24f, 0.3f, 0.3f);
 
             holder.AddComponent<SkullHead>();
 
@@ -236,12 +236,12 @@ namespace MotorMod
             float wearer = m_wearer != null ? m_wearer.lossyScale.x : 1f;
             // Floored at 0.001 so a zero-scaled parent cannot divide by zero.
             float parent = transform.parent != null ? Mathf.Max(0.001f, transform.parent.lossyScale.x) : 1f;
-            // With wearer scale 1 and a parent of lossy scale 0.5, right is 2: the skull doubles
+            // With wearer scale 1 and a parent of lossy scale 0.5, correction is 2: the skull doubles
             // its local scale and offset to cancel the bone.
-            float right = wearer / parent;
+            float correction = wearer / parent;
             // Skull size setting is clamped to 0.3..3 before the correction.
-            transform.localScale = Vector3.one * Mathf.Clamp(MotorModPlugin.SkullScale.Value, 0.3f, 3f) * right;
-            transform.localPosition = new Vector3(0f, MotorModPlugin.SkullUp.Value, MotorModPlugin.SkullForward.Value) * right;
+            transform.localScale = Vector3.one * Mathf.Clamp(MotorModPlugin.SkullScale.Value, 0.3f, 3f) * correction;
+            transform.localPosition = new Vector3(0f, MotorModPlugin.SkullUp.Value, MotorModPlugin.SkullForward.Value) * correction;
             transform.localRotation = Quaternion.Euler(MotorModPlugin.SkullTilt.Value, MotorModPlugin.SkullTurn.Value, 0f);
         }
 

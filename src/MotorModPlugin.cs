@@ -263,8 +263,7 @@ namespace MotorMod
                 "Fire damage to enemies in the flames (they also catch fire).");
             // These attributes mark the three fuel entries as admin-only for a configuration
             // manager. The other entries carry no such attributes.
-            bool isAdmin = true;
-            ConfigurationManagerAttributes adminOnly = new ConfigurationManagerAttributes { IsAdminOnly = isAdmin };
+            ConfigurationManagerAttributes adminOnly = new ConfigurationManagerAttributes { IsAdminOnly = true };
             FuelEnabled = Config.Bind("Fuel", "Enabled", true, new ConfigDescription(
                 "Bikes need fuel: Surtling cores, 1.33 km each, by Shift+E or from the " +
                 "hotbar while the bike stands still. Off: they run forever.",

@@ -44,8 +44,8 @@ namespace MotorMod
                 foreach (Component c in copy.GetComponentsInChildren<Component>(true))
                     if (c is MonoBehaviour || c is Collider) UnityEngine.Object.DestroyImmediate(c);
                 // Only the head's own flames, not the trailing ones.
-                Transform signal = copy.transform.Find("flames_trail");
-                if (signal != null) UnityEngine.Object.DestroyImmediate(signal.gameObject);
+                Transform trail = copy.transform.Find("flames_trail");
+                if (trail != null) UnityEngine.Object.DestroyImmediate(trail.gameObject);
                 foreach (Transform t in copy.GetComponentsInChildren<Transform>(true))
                     t.gameObject.layer = Layer;
                 Bounds bounds = default(Bounds);
