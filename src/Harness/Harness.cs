@@ -103,7 +103,7 @@ namespace MotorMod.Harness
             // Dropped items get 4 s to appear and settle before the 15 m search.
             yield return new WaitForSeconds(4f);
 
-            var (piles, items, depth, where) = LooseItems(lastPosition, 15f, dropsBefore);
+            var (piles, items, depth, names) = LooseItems(lastPosition, 15f, dropsBefore);
             var (bags, bagItems, _) = WreckBags(lastPosition, 15f);
             // The expected count is the sum of all requirement amounts, e.g. 10 + 5 gives 15.
             int recipe = def.Requirements.Sum(r => r.Amount);
@@ -111,7 +111,7 @@ namespace MotorMod.Harness
                 def.Key, stoppedAt, swampedAt,
                 sank ? string.Format("broke apart at {0:0.0} s", brokeAt) : "STILL THERE after 20 s",
                 string.Join(" ", samples), player.IsAttached(), player.GetDoodadController() != null, player.IsSwimming(),
-                items, recipe, piles, where, depth, bags, bagItems));
+                items, recipe, piles, names, depth, bags, bagItems));
             if (!sank)
                 errors.Add(def.Key + ": the bike never sank");
             if (player.GetDoodadController() != null)

@@ -378,7 +378,7 @@ namespace MotorMod.Harness
             {
                 problem = "the world is open to others";
             }
-            else if (ZNet.instance.GetWorldName() != "Harness")
+            else if (ZNet.instance.GetWorldName() != HarnessMode.WorldName)
             {
                 problem = "world is '" + ZNet.instance.GetWorldName() + "', not 'Harness'";
             }

@@ -284,16 +284,16 @@ namespace MotorMod.Harness
                         // Reposition the rider first, so every view below agrees with the
                         // measurement that describes it.
                         if (poseNow) poseNow.Apply();
-                        var ahead = bike.transform.position; Vector3 back = bike.transform.forward;
+                        var pos = bike.transform.position; Vector3 fwd = bike.transform.forward;
                         // The first shot has no number suffix; later ones are suffixed 2 to 4.
                         string p1 = Path.Combine(HarnessMode.Dir, $"{def.Key}_moving{(trailShots > 1 ? trailShots.ToString() : "")}.png");
-                        try { HarnessCamera.Shoot(p1, ahead - back * 6f + Vector3.up * 3f + bike.transform.right * 1.5f,
-                                                  ahead - back * 2f, req.width, req.height, 50f); pics.Add(p1); }
+                        try { HarnessCamera.Shoot(p1, pos - fwd * 6f + Vector3.up * 3f + bike.transform.right * 1.5f,
+                                                  pos - fwd * 2f, req.width, req.height, 50f); pics.Add(p1); }
                         catch (Exception e) { errors.Add("moving shot: " + e.Message); }
                         // and one from alongside it
                         string side = Path.Combine(HarnessMode.Dir, $"{def.Key}_movingside{(trailShots > 1 ? trailShots.ToString() : "")}.png");
-                        try { HarnessCamera.Shoot(side, ahead + bike.transform.right * 6.5f + Vector3.up * 1.1f - back * 1.5f,
-                                                  ahead - back * 1.2f + Vector3.up * 0.3f, req.width, req.height, 45f); pics.Add(side); }
+                        try { HarnessCamera.Shoot(side, pos + bike.transform.right * 6.5f + Vector3.up * 1.1f - fwd * 1.5f,
+                                                  pos - fwd * 1.2f + Vector3.up * 0.3f, req.width, req.height, 45f); pics.Add(side); }
                         catch (Exception e) { errors.Add("moving side shot: " + e.Message); }
                         // And a pair from ahead of it, one from each side, looking back at the
                         // machine and the rider on it.
@@ -301,9 +301,9 @@ namespace MotorMod.Harness
                         {
                             string fp = Path.Combine(HarnessMode.Dir, $"{def.Key}_{vn}{(trailShots > 1 ? trailShots.ToString() : "")}.png");
                             // sign 1 places the camera ahead on the right of the bike's path and
-                            // -1 on the left, 6.5 m out, since back is the forward vector.
-                            try { HarnessCamera.Shoot(fp, ahead + (back + bike.transform.right * sign).normalized * 6.5f + Vector3.up * 1.4f,
-                                                      ahead + Vector3.up * 0.5f, req.width, req.height, 45f); pics.Add(fp); }
+                            // -1 on the left, 6.5 m out.
+                            try { HarnessCamera.Shoot(fp, pos + (fwd + bike.transform.right * sign).normalized * 6.5f + Vector3.up * 1.4f,
+                                                      pos + Vector3.up * 0.5f, req.width, req.height, 45f); pics.Add(fp); }
                             catch (Exception e) { errors.Add(def.Key + ": " + vn + " shot " + e.Message); }
                         }
                         if (trailShots == 1 && req.census)
@@ -413,7 +413,7 @@ namespace MotorMod.Harness
         }
 
         // --------------------------------------------------------------- targets
-        class Target { public Character c; public string name; public float hp0, minHp, closest = float.MaxValue; public Vector2 spot; public List<string> effects = new List<string>(); }
+        class Target { public Character creature; public string name; public float hp0, minHp, closest = float.MaxValue; public Vector2 spot; public List<string> effects = new List<string>(); }
 
         static void SpawnTargets(MotorcycleController bike, string[] names, List<Target> into, List<string> errors)
         {
@@ -433,7 +433,7 @@ namespace MotorMod.Harness
                 foreach (var ai in go.GetComponentsInChildren<BaseAI>(true)) ai.enabled = false;
                 var ch = go.GetComponent<Character>();
                 // hp0 and minHp start at max health, not current health.
-                into.Add(new Target { c = ch, name = names[i], hp0 = ch.GetMaxHealth(), minHp = ch.GetMaxHealth(), spot = s_targetSpots[i] });
+                into.Add(new Target { creature = ch, name = names[i], hp0 = ch.GetMaxHealth(), minHp = ch.GetMaxHealth(), spot = s_targetSpots[i] });
             }
         }
 
@@ -443,14 +443,14 @@ namespace MotorMod.Harness
             Vector3 rear = bike.m_wheelRear ? bike.m_wheelRear.position : bike.transform.position;
             foreach (var t in targets)
             {
-                if (t.c == null) continue;
-                Vector3 d = t.c.transform.position - rear;
+                if (t.creature == null) continue;
+                Vector3 d = t.creature.transform.position - rear;
                 // Only horizontal distance counts, so a creature's height does not change the
                 // closest pass.
                 d.y = 0f;
                 t.closest = Mathf.Min(t.closest, d.magnitude);
-                t.minHp = Mathf.Min(t.minHp, t.c.GetHealth());
-                var se = t.c.GetSEMan();
+                t.minHp = Mathf.Min(t.minHp, t.creature.GetHealth());
+                var se = t.creature.GetSEMan();
                 // Effects are added every frame, so repeated names are expected in the report.
                 if (se != null) foreach (var e in se.GetStatusEffects()) if (e != null) t.effects.Add(e.name);
             }
@@ -461,16 +461,16 @@ namespace MotorMod.Harness
             foreach (var t in targets)
             {
                 // A destroyed creature counts as dead, and its health is not read.
-                bool dead = t.c == null || t.c.IsDead();
+                bool dead = t.creature == null || t.creature.IsDead();
                 log.Add($"{def.Key}: target {t.name} at {t.spot.x:+0.0;-0.0} m side {t.spot.y:0} m ahead: rear "
-                        + $"wheel passed {t.closest:0.0} m away; health {t.hp0:0} -> {(dead ? "dead" : t.c.GetHealth().ToString("0"))} "
+                        + $"wheel passed {t.closest:0.0} m away; health {t.hp0:0} -> {(dead ? "dead" : t.creature.GetHealth().ToString("0"))} "
                         + $"(lowest {t.minHp:0}); effects seen [{string.Join(", ", t.effects)}]");
-                if (t.c != null)
+                if (t.creature != null)
                 {
-                    var view = t.c.GetComponent<ZNetView>();
+                    var view = t.creature.GetComponent<ZNetView>();
                     // Targets are removed after reporting, so they do not carry into the next
                     // bike's run.
-                    if (view && view.IsValid()) { view.ClaimOwnership(); ZNetScene.instance.Destroy(t.c.gameObject); }
+                    if (view && view.IsValid()) { view.ClaimOwnership(); ZNetScene.instance.Destroy(t.creature.gameObject); }
                 }
             }
         }
@@ -508,11 +508,11 @@ namespace MotorMod.Harness
                 {
                     shot = true;
                     if (pose) pose.Apply();
-                    Vector3 ccenter = bike.m_seatMarker ? bike.m_seatMarker.position : bike.transform.position + Vector3.up * 0.9f;
+                    Vector3 center = bike.m_seatMarker ? bike.m_seatMarker.position : bike.transform.position + Vector3.up * 0.9f;
                     float size = BikeSize(bike);
                     foreach (string vn in new[] { "right", "rear34", "front34", "front34l" })
                     {
-                        if (!ViewPose(vn, bike, ccenter, size, out Vector3 cp, out Vector3 cl)) continue;
+                        if (!ViewPose(vn, bike, center, size, out Vector3 cp, out Vector3 cl)) continue;
                         string path = Path.Combine(HarnessMode.Dir, $"{def.Key}_wheelie_{vn}.png");
                         try { HarnessCamera.Shoot(path, cp, cl, req.width, req.height, req.fov); pics.Add(path); }
                         catch (Exception e) { errors.Add("wheelie shot: " + e.Message); }

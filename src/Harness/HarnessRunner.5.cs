@@ -98,9 +98,9 @@ namespace MotorMod.Harness
             yield return new WaitForSeconds(0.5f);
 
             // A standing target just ahead of the front wheel.
-            Character c = SpawnStill(cprefab, bike.transform.position + bike.transform.forward * (front + 0.6f), bike.transform.position);
+            Character target = SpawnStill(cprefab, bike.transform.position + bike.transform.forward * (front + 0.6f), bike.transform.position);
             yield return new WaitForSeconds(0.6f);
-            float hp0 = c.GetHealth();
+            float hp0 = target.GetHealth();
             float last = hp0;
             float top = 0f;
             // Reset for each ram so that ram 1 counts hits and top speed only from its own run;
@@ -111,18 +111,18 @@ namespace MotorMod.Harness
             bike.m_forceThrottle = 1f;
             // The loop stops at 3 s, or as soon as the target dies or is gone. The null check
             // comes before IsDead, so a destroyed creature ends the loop instead of throwing.
-            for (float t0 = Time.time; Time.time - t0 < 3f && c != null && !c.IsDead(); )
+            for (float t0 = Time.time; Time.time - t0 < 3f && target != null && !target.IsDead(); )
             {
                 yield return null;
-                float h = c.GetHealth();
+                float h = target.GetHealth();
                 // A drop counts as a hit only when it is more than 0.01 below the last counted
                 // health. Regeneration or float jitter then never adds a hit. A hit that lowers
                 // health from 100 to 80 moves 'last' to 80.
                 if (h < last - 0.01f) { hits++; last = h; }
                 top = Mathf.Max(top, bike.Speed);
             }
-            log.Add($"{def.Key}: ram 1, {creature} standing {0.6f:0.0} m ahead of the front wheel, throttle held 3 s: {hits} hits, health {hp0:0} -> {(c == null || c.IsDead() ? "dead" : c.GetHealth().ToString("0"))}, bike speed up to {top:0.0} m/s");
-            RemoveObject(c);
+            log.Add($"{def.Key}: ram 1, {creature} standing {0.6f:0.0} m ahead of the front wheel, throttle held 3 s: {hits} hits, health {hp0:0} -> {(target == null || target.IsDead() ? "dead" : target.GetHealth().ToString("0"))}, bike speed up to {top:0.0} m/s");
+            RemoveObject(target);
 
             // Ride back, then move the bike to the spawn point.
             bike.m_forceThrottle = -1f;
@@ -137,11 +137,11 @@ namespace MotorMod.Harness
             fwd.Normalize();
             // Ram 2 target sits 16 m along the flattened heading, giving the bike a run-up to
             // reach speed before contact.
-            Vector3 front2 = bike.transform.position + fwd * (16f);
+            Vector3 front2 = bike.transform.position + fwd * 16f;
             log.Add($"{def.Key}: bike moved from {Fmt(was)} to {Fmt(m_spawnAt)}, now at {Fmt(bike.transform.position)} facing {Fmt(bike.transform.forward)}; ram 2 target at {Fmt(front2)}");
-            c = SpawnStill(cprefab, front2, bike.transform.position);
+            target = SpawnStill(cprefab, front2, bike.transform.position);
             yield return new WaitForSeconds(0.6f);
-            hp0 = c.GetHealth();
+            hp0 = target.GetHealth();
             last = hp0;
             hits = 0;
             top = 0f;
@@ -153,7 +153,7 @@ namespace MotorMod.Harness
                 yield return null;
                 top = Mathf.Max(top, bike.Speed);
                 // A target killed (and gone) by the hit counts as down to 0 health.
-                float h = c != null && !c.IsDead() ? c.GetHealth() : 0f;
+                float h = target != null && !target.IsDead() ? target.GetHealth() : 0f;
                 if (h < last - 0.01f)
                 {
                     hits++;
@@ -166,10 +166,10 @@ namespace MotorMod.Harness
                 // the pass is over.
                 if (Vector3.Dot(bike.transform.position - front2, bike.transform.forward) > 3f) break;
             }
-            log.Add($"{def.Key}: ram 2, {creature} 16 m down the lane at full throttle: {hits} hits (at {hitSpeed:0.0} m/s), health {hp0:0} -> {(c == null || c.IsDead() ? "dead" : c.GetHealth().ToString("0"))}; bike {bike0:0} -> {(health ? health.Health : -1f):0}");
+            log.Add($"{def.Key}: ram 2, {creature} 16 m down the lane at full throttle: {hits} hits (at {hitSpeed:0.0} m/s), health {hp0:0} -> {(target == null || target.IsDead() ? "dead" : target.GetHealth().ToString("0"))}; bike {bike0:0} -> {(health ? health.Health : -1f):0}");
             if (hits == 0) errors.Add(def.Key + ": the full-speed ram did not hurt the " + creature);
-            log.Add($"{def.Key}: after ram 2 the bike is at {Fmt(bike.transform.position)}, the {creature} at {(c != null ? Fmt(c.transform.position) : "gone")}; ahead: {WhatIsAhead(bike)}");
-            RemoveObject(c);
+            log.Add($"{def.Key}: after ram 2 the bike is at {Fmt(bike.transform.position)}, the {creature} at {(target != null ? Fmt(target.transform.position) : "gone")}; ahead: {WhatIsAhead(bike)}");
+            RemoveObject(target);
             bike.m_forceThrottle = -1f;
             yield return new WaitForSeconds(1.5f);
             // NaN appears to release the forced throttle after each test; the tests set it to 1,
@@ -193,13 +193,13 @@ namespace MotorMod.Harness
             yield return new WaitForSeconds(1.2f);
             // After the 1.2 s settle, the piece may have been destroyed, for example by
             // collapsing. Then there is nothing to test.
-            WearNTear w = go != null ? go.GetComponent<WearNTear>() : null;
-            if (w == null) { errors.Add("wall: the " + piece + " fell down before the test"); yield break; }
+            WearNTear wall = go != null ? go.GetComponent<WearNTear>() : null;
+            if (wall == null) { errors.Add("wall: the " + piece + " fell down before the test"); yield break; }
             BikeHealth health = bike.GetComponent<BikeHealth>();
-            float max = w.m_health;
+            float max = wall.m_health;
             // Health is rebuilt from the percentage times m_health, so 'before' and 'after'
             // compare in health points.
-            float before = w.GetHealthPercentage() * max;
+            float before = wall.GetHealthPercentage() * max;
             float bike0 = health ? health.Health : -1f;
             float top = 0f;
             float accel0 = def.CfgAcceleration.Value;
@@ -236,13 +236,13 @@ namespace MotorMod.Harness
                 last = bike.transform.position;
                 top = Mathf.Max(top, bike.Speed);
                 // A wall that disappeared also counts as hit.
-                if (hitAt < 0f && (w == null || w.GetHealthPercentage() * max < before - 0.01f)) hitAt = Time.time;
+                if (hitAt < 0f && (wall == null || wall.GetHealthPercentage() * max < before - 0.01f)) hitAt = Time.time;
                 // The ride goes on 1.5 s past the first wall damage to see whether the bike pushes
                 // through or breaks.
                 if (hitAt > 0f && Time.time - hitAt > 1.5f) break;
             }
             def.CfgAcceleration.Value = accel0;
-            float after = w != null ? w.GetHealthPercentage() * max : 0f;
+            float after = wall != null ? wall.GetHealthPercentage() * max : 0f;
             if (bike == null)
             {
                 // Fireballs are counted as explosion objects within 10 m of where the bike was
@@ -262,18 +262,18 @@ namespace MotorMod.Harness
                 var (_, total, _, names) = LooseItems(last, 15f, drops0);
                 pickup.SetValue(pickupWas);
                 int items = def.Requirements.Sum(r => r.Amount);
-                log.Add($"{def.Key}: wall, {piece} ({max:0} health) 22 m ahead {(boost ? "with boost" : "at full throttle")}: hit at {top:0.0} m/s and broke apart at {brokeAt:0.0} s; wall {before:0} -> {(w == null ? "destroyed" : after.ToString("0"))}; fireballs {fireballs}; {total} items (recipe {items}) loose ({names})");
+                log.Add($"{def.Key}: wall, {piece} ({max:0} health) 22 m ahead {(boost ? "with boost" : "at full throttle")}: hit at {top:0.0} m/s and broke apart at {brokeAt:0.0} s; wall {before:0} -> {(wall == null ? "destroyed" : after.ToString("0"))}; fireballs {fireballs}; {total} items (recipe {items}) loose ({names})");
                 if (!boost) errors.Add(def.Key + ": the crash without boost broke the bike");
                 if (fireballs < 1) errors.Add(def.Key + ": the fatal crash made no fireball");
                 // The items must match the recipe exactly: both too few and too many count as
                 // errors.
                 if (total != items) errors.Add($"{def.Key}: {total} of {items} items came back from the crash");
-                if (w != null) RemoveObject(w);
+                if (wall != null) RemoveObject(wall);
                 yield break;
             }
             pickup.SetValue(pickupWas);
-            log.Add($"{def.Key}: wall, {piece} ({max:0} health) 22 m ahead {(boost ? "with boost" : "at full throttle")}: hit at {top:0.0} m/s; wall {before:0} -> {(w == null ? "destroyed" : after.ToString("0"))}; bike {bike0:0} -> {(health ? health.Health : -1f):0}; bike speed while pushing on {bike.Speed:0.0} m/s");
-            if (w != null && after >= before - 0.01f) errors.Add(def.Key + ": the crash did not damage the " + piece);
+            log.Add($"{def.Key}: wall, {piece} ({max:0} health) 22 m ahead {(boost ? "with boost" : "at full throttle")}: hit at {top:0.0} m/s; wall {before:0} -> {(wall == null ? "destroyed" : after.ToString("0"))}; bike {bike0:0} -> {(health ? health.Health : -1f):0}; bike speed while pushing on {bike.Speed:0.0} m/s");
+            if (wall != null && after >= before - 0.01f) errors.Add(def.Key + ": the crash did not damage the " + piece);
             // Reaching this point with boost means the bike survived a boosted crash, which the
             // test treats as a failure.
             if (boost) errors.Add($"{def.Key}: the crash at boost speed did not break the bike ({(health ? health.Health : -1f):0} health left)");
@@ -281,7 +281,7 @@ namespace MotorMod.Harness
             bike.m_forceBoost = false;
             yield return new WaitForSeconds(1f);
             bike.m_forceThrottle = float.NaN;
-            if (w != null) RemoveObject(w);
+            if (wall != null) RemoveObject(wall);
         }
 
         private static void ListPrefabs(string pattern, List<string> log, List<string> errors)

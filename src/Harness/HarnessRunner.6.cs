@@ -41,14 +41,14 @@ namespace MotorMod.Harness
                 int systems = 0;
                 foreach (ParticleSystem ps in fx.GetComponentsInChildren<ParticleSystem>(true))
                 {
-                    ParticleSystem.ShapeModule cone = ps.shape;
+                    ParticleSystem.ShapeModule shape = ps.shape;
                     // An enabled mesh-type shape whose source mesh or renderer is unset has
                     // nothing to emit from, so the effect would stay invisible in the picture.
-                    if (cone.enabled && (cone.shapeType == ParticleSystemShapeType.MeshRenderer && cone.meshRenderer == null || cone.shapeType == ParticleSystemShapeType.SkinnedMeshRenderer && cone.skinnedMeshRenderer == null || cone.shapeType == ParticleSystemShapeType.Mesh && cone.mesh == null))
+                    if (shape.enabled && (shape.shapeType == ParticleSystemShapeType.MeshRenderer && shape.meshRenderer == null || shape.shapeType == ParticleSystemShapeType.SkinnedMeshRenderer && shape.skinnedMeshRenderer == null || shape.shapeType == ParticleSystemShapeType.Mesh && shape.mesh == null))
                     {
                         // A mesh source without its mesh: emit from a point instead.
-                        cone.shapeType = ParticleSystemShapeType.Sphere;
-                        cone.radius = 0.35f;
+                        shape.shapeType = ParticleSystemShapeType.Sphere;
+                        shape.radius = 0.35f;
                     }
 
                     ParticleSystem.MainModule main = ps.main;
@@ -268,13 +268,13 @@ namespace MotorMod.Harness
             }
 
             // The handling points as numbers, in the same space.
-            Vector3 Seat = root.InverseTransformPoint(bike.m_seatMarker ? bike.m_seatMarker.position : root.position);
+            Vector3 seat = root.InverseTransformPoint(bike.m_seatMarker ? bike.m_seatMarker.position : root.position);
             // A missing marker is printed as (0,0,0), which looks the same as a marker placed
             // exactly at the root. A missing seat falls back to the root position.
-            Vector3 GripL = bike.m_gripLeft ? root.InverseTransformPoint(bike.m_gripLeft.position) : Vector3.zero;
-            Vector3 GripR = bike.m_gripRight ? root.InverseTransformPoint(bike.m_gripRight.position) : Vector3.zero;
-            Vector3 Foot = bike.m_footLeft ? root.InverseTransformPoint(bike.m_footLeft.position) : Vector3.zero;
-            sb.AppendLine($"# markers (x,y,z cm): seat ({Seat.x * 100f:0},{Seat.y * 100f:0},{Seat.z * 100f:0}) gripL ({GripL.x * 100f:0},{GripL.y * 100f:0},{GripL.z * 100f:0}) gripR ({GripR.x * 100f:0},{GripR.y * 100f:0},{GripR.z * 100f:0}) footL ({Foot.x * 100f:0},{Foot.y * 100f:0},{Foot.z * 100f:0})");
+            Vector3 gripL = bike.m_gripLeft ? root.InverseTransformPoint(bike.m_gripLeft.position) : Vector3.zero;
+            Vector3 gripR = bike.m_gripRight ? root.InverseTransformPoint(bike.m_gripRight.position) : Vector3.zero;
+            Vector3 footL = bike.m_footLeft ? root.InverseTransformPoint(bike.m_footLeft.position) : Vector3.zero;
+            sb.AppendLine($"# markers (x,y,z cm): seat ({seat.x * 100f:0},{seat.y * 100f:0},{seat.z * 100f:0}) gripL ({gripL.x * 100f:0},{gripL.y * 100f:0},{gripL.z * 100f:0}) gripR ({gripR.x * 100f:0},{gripR.y * 100f:0},{gripR.z * 100f:0}) footL ({footL.x * 100f:0},{footL.y * 100f:0},{footL.z * 100f:0})");
             File.WriteAllText(Path.Combine(HarnessMode.Dir, def.Key + "_profile.txt"), sb.ToString());
         }
 

@@ -39,7 +39,7 @@ namespace MotorMod.Harness
         static (int, int, List<Container>) WreckBags(Vector3 c, float r)
         {
             var bags = UnityEngine.Object.FindObjectsByType<Container>(UnityEngine.FindObjectsSortMode.None)
-                .Where(k => k != null && k.gameObject.name.StartsWith("MotorModSaddlebag")
+                .Where(k => k != null && k.gameObject.name.StartsWith(BikeVanillaParts.WreckBagName)
                     && Vector3.Distance(k.transform.position, c) < r).ToList();
             // The tuple holds the bag count, the total stack size across all bags, and the bags
             // themselves.
@@ -82,11 +82,11 @@ namespace MotorMod.Harness
                         && i.m_dropPrefab.name == prefab);
                 }
                 // Sheathed weapons sit in the hidden slots.
-                var holstered = Traverse.Create(p).Field("m_hiddenRightItem").GetValue<ItemDrop.ItemData>();
-                var holstered2 = Traverse.Create(p).Field("m_hiddenLeftItem").GetValue<ItemDrop.ItemData>();
+                var hiddenRight = Traverse.Create(p).Field("m_hiddenRightItem").GetValue<ItemDrop.ItemData>();
+                var hiddenLeft = Traverse.Create(p).Field("m_hiddenLeftItem").GetValue<ItemDrop.ItemData>();
                 // An item held in a hidden hand slot counts as worn, so it is not equipped a
                 // second time.
-                bool sheathed = item != null && (item == holstered || item == holstered2);
+                bool sheathed = item != null && (item == hiddenRight || item == hiddenLeft);
                 // EquipItem is only called when the item is neither equipped nor sheathed. A null
                 // item counts as a failure.
                 if (item == null || (!item.m_equipped && !sheathed && !p.EquipItem(item)))
@@ -166,11 +166,11 @@ namespace MotorMod.Harness
             int full = def.Requirements.Sum(r => r.Amount);
             // A console-spawned bike is expected to refund a third of each requirement, rounded
             // down but never below one: an amount of 10 refunds 3, and an amount of 2 refunds 1.
-            int diy = def.Requirements.Sum(r => Mathf.Max(1, r.Amount / 3));
+            int spawnedRefund = def.Requirements.Sum(r => Mathf.Max(1, r.Amount / 3));
             foreach (var (name, creator, expected, smash) in new[] {
                 ("built, smashed with a weapon", playerId, full, true),
                 ("built, hammer", playerId, full, false),
-                ("console-spawned, smashed", 0L, diy, true)})
+                ("console-spawned, smashed", 0L, spawnedRefund, true)})
             {
                 // Each case starts from an empty lane. Leftover bikes, drops or bags from the
                 // previous case would be counted again.
@@ -211,7 +211,7 @@ namespace MotorMod.Harness
                 // This wait gives the drops and any wreck bag time to appear before anything is
                 // counted.
                 yield return new WaitForSeconds(1.5f);
-                var (docked, deposited, _) = WreckBags(at, 15f);
+                var (bags, bagItems, _) = WreckBags(at, 15f);
                 // What the bike drops loose is matched by the count: a refund that
                 // comes as a wreck bag looks like nothing at all on the ground.
                 int loose = UnityEngine.Object.FindObjectsByType<ItemDrop>(UnityEngine.FindObjectsSortMode.None)
@@ -220,13 +220,13 @@ namespace MotorMod.Harness
                 log.Add("refund: " + def.DisplayName + " " + name + ": " + (gone ? "broke" : "STILL THERE")
                         + (smash ? " after " + hits + " hits of 400" : "")
                         + "; " + loose + " items loose on the ground (expected " + expected + "), "
-                        + docked + " wreck bag(s) holding " + deposited);
+                        + bags + " wreck bag(s) holding " + bagItems);
                 // A bike that survives is removed by hand so it does not leak into the next case.
                 if (!gone) { errors.Add("refund: " + name + ": the bike did not break"); bike.Remove(); }
                 if (loose != expected) errors.Add("refund: " + name + ": " + loose + " items lie loose, expected " + expected);
                 // Any wreck bag counts as a failure, because the materials are expected to lie
                 // loose.
-                if (docked > 0) errors.Add("refund: " + name + ": a wreck bag appeared for the bike's materials");
+                if (bags > 0) errors.Add("refund: " + name + ": a wreck bag appeared for the bike's materials");
             }
             ClearBikes(m_spawnAt, 25f);
             ClearWreckBags(m_spawnAt, 20f);
